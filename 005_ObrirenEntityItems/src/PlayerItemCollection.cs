@@ -1,0 +1,127 @@
+using Obriren.Items;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace Obriren.Entity.Items
+{
+    [DisallowMultipleComponent]
+    /// <summary>
+    /// 玩家物品集合 - 管理玩家的物品列表
+    /// </summary>
+    public sealed partial class PlayerItemCollection : NetworkBehaviour
+    {
+        public event OnItemAdd OnItemAdd
+        {
+            add
+            {
+                _itemAddListeners.Add(new WeakReference<OnItemAdd>(value));
+            }
+            remove
+            {
+                var listener = _itemAddListeners.FirstOrDefault(listener => listener.TryGetTarget(out var @delegate) && @delegate == value);
+                if (listener == null)
+                {
+                    return;
+                }
+                _ = _itemAddListeners.Remove(listener);
+            }
+        }
+        public event OnItemRemove OnItemRemove
+        {
+            add
+            {
+                _itemRemoveListeners.Add(new WeakReference<OnItemRemove>(value));
+            }
+            remove
+            {
+                var listener = _itemRemoveListeners.FirstOrDefault(listener => listener.TryGetTarget(out var @delegate) && @delegate == value);
+                if (listener == null)
+                {
+                    return;
+                }
+                _ = _itemRemoveListeners.Remove(listener);
+            }
+        }
+
+        private readonly NetworkList<ushort> _itemIds = new(
+            readPerm: NetworkVariableReadPermission.Everyone,
+            writePerm: NetworkVariableWritePermission.Owner);
+        private ItemLoader _itemLoader;
+        private List<Item> _items;
+
+        void Awake()
+        {
+            _itemIds.OnListChanged += HandleNetworkEvent;
+            _items = new List<Item>();
+        }
+
+        void Start()
+        {
+            if (_itemLoader == null)
+            {
+                _itemLoader = FindAnyObjectByType<ItemLoader>();
+            }
+        }
+
+        /// <summary>
+        /// 网络对象销毁时清理
+        /// </summary>
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+            
+            // 取消网络变量监听
+            _itemIds.OnListChanged -= HandleNetworkEvent;
+            
+            // 清空物品列表
+            _items.Clear();
+            _items = null;
+        }
+
+        public void BindItemLoader(ItemLoader itemLoader) =>
+            _itemLoader = itemLoader;
+
+        public void AddItem(Item item)
+        {
+            if (!IsOwner) { return; }
+            var itemId = ushort.Parse(item.Id);
+            _itemIds.Add(itemId);
+        }
+
+        public void RemoveItem(Item item)
+        {
+            if (!IsOwner) { return; }
+            var itemId = ushort.Parse(item.Id);
+            _ = _itemIds.Remove(itemId);
+        }
+
+        public IEnumerable<Item> GetItems() => _items;
+
+        private readonly List<WeakReference<OnItemAdd>> _itemAddListeners = new List<WeakReference<OnItemAdd>>();
+        private readonly List<WeakReference<OnItemRemove>> _itemRemoveListeners = new List<WeakReference<OnItemRemove>>();
+
+        private void InvokeItemAddListeners(Item item)
+        {
+            foreach (var listener in _itemAddListeners)
+            {
+                if (listener.TryGetTarget(out var @delegate))
+                {
+                    @delegate(item);
+                }
+            }
+        }
+        private void InvokeItemRemoveListeners(Item item)
+        {
+            foreach (var listener in _itemRemoveListeners)
+            {
+                if (listener.TryGetTarget(out var @delegate))
+                {
+                    @delegate(item);
+                }
+            }
+        }
+    }
+}
