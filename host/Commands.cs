@@ -20,6 +20,7 @@ namespace Obriren.Host
             _host = host;
             _handlers["wait"] = (a, o) => Engine.Run(ParseFloat(a, 1));
             _handlers["show"] = (a, o) => Show(o);
+            UiCommands.Register(_handlers);
         }
 
         public bool Execute(string line, TextWriter output)
@@ -54,6 +55,7 @@ namespace Obriren.Host
             {
                 o.WriteLine($"  {go.name}");
             }
+            UiCommands.Show(o);
         }
     }
 }

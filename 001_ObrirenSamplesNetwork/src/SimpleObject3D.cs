@@ -667,7 +667,7 @@ namespace Obriren.Samples.Network
                     string.Empty,
                     1.0f,
                     1.0f,
-                    "Blood1", "Slash1"
+                    new[] { "Blood1", "Slash1" }
                 );
             }
         }

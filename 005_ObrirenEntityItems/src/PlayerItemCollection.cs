@@ -100,6 +100,32 @@ namespace Obriren.Entity.Items
 
         public IEnumerable<Item> GetItems() => _items;
 
+        /// <summary>
+        /// Rebuilds the item list from the synced ids, then tells the listeners which items went
+        /// and which came (items are equal by id).
+        /// </summary>
+        private void HandleNetworkEvent(NetworkListEvent<ushort> changeEvent)
+        {
+            if (_itemLoader == null)
+            {
+                _itemLoader = FindAnyObjectByType<ItemLoader>();
+            }
+
+            var removedItems = new List<Item>(_items);
+            var addedItems = new List<Item>();
+            _items = _itemIds.Select(itemId => _itemLoader[itemId.ToString()]).ToList();
+            foreach (var item in _items)
+            {
+                if (!removedItems.Remove(item))
+                {
+                    addedItems.Add(item);
+                }
+            }
+
+            removedItems.ForEach(InvokeItemRemoveListeners);
+            addedItems.ForEach(InvokeItemAddListeners);
+        }
+
         private readonly List<WeakReference<OnItemAdd>> _itemAddListeners = new List<WeakReference<OnItemAdd>>();
         private readonly List<WeakReference<OnItemRemove>> _itemRemoveListeners = new List<WeakReference<OnItemRemove>>();
 

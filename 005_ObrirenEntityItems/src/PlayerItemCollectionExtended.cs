@@ -10,6 +10,21 @@ using UnityEngine.InputSystem;
 
 namespace Obriren.Entity.Items {
     /// <summary>
+    /// Delegate signatures for item usage, inventory and hold-progress events; slotIndex names the
+    /// inventory slot concerned.
+    /// </summary>
+    public delegate void OnActiveItemUsed(Item item, int slotIndex);
+    public delegate void OnConsumableUsed(Item item);
+    public delegate void OnItemAdd(Item item);
+    public delegate void OnItemAddedToSlot(Item item, int slotIndex);
+    /// <summary>
+    /// Progress of holding the use input on a slot.
+    /// </summary>
+    public delegate void OnItemHoldProgress(int slotIndex, float progress);
+    public delegate void OnItemRemove(Item item);
+    public delegate void OnItemRemovedFromSlot(Item item, int slotIndex);
+
+    /// <summary>
     /// 플레이어의 아이템을 관리하고 서버와 동기화하는 Extended 버전 컴포넌트입니다.
     /// 슬롯 1: 소모품 전용, 슬롯 2~4: 일반 아이템
     /// </summary>
@@ -277,6 +292,27 @@ namespace Obriren.Entity.Items {
                     _slotActions[i].Disable();
                     _slotActions[i].Dispose();
                 }
+        }
+
+        /// <summary>
+        /// Keeps the local slots in step with the synced id list: a slot whose id differs from its
+        /// item takes the item of the new id (none for 0), and the add/remove listeners hear of it.
+        /// The peer that wrote the list already holds those items, so nothing runs twice there.
+        /// </summary>
+        private void HandleNetworkEvent(NetworkListEvent<ushort> changeEvent) {
+            for (var i = 0; i < MAX_ITEM_SLOTS && i < _slotItemIds.Count; i++) {
+                var itemId = _slotItemIds[i];
+                var previousItem = _itemSlots[i];
+                if ((previousItem == null ? 0 : ushort.Parse(previousItem.Id)) == itemId) continue;
+
+                if (_itemLoader == null) _itemLoader = FindAnyObjectByType<ItemLoader>();
+                var item = itemId == 0 ? null : _itemLoader![itemId.ToString()];
+                _itemSlots[i] = item;
+                UpdateSlotDropdown(i, item?.Id ?? "None");
+
+                if (previousItem != null) InvokeItemRemoveListeners(previousItem, i);
+                if (item != null) InvokeItemAddListeners(item, i);
+            }
         }
 #endregion
 

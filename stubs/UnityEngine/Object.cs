@@ -17,7 +17,11 @@ namespace UnityEngine
         private string _name = "";
         internal bool _destroyed;
 
-        public string name { get => _name; set => _name = value ?? ""; }
+        public string name
+        {
+            get => this is Component c && !(c.gameObject is null) ? c.gameObject.name : _name;
+            set { if (this is Component c && !(c.gameObject is null)) c.gameObject.name = value; else _name = value ?? ""; }
+        }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _instanceId;
         public override int GetHashCode() => _instanceId;

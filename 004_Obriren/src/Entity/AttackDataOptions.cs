@@ -1,4 +1,4 @@
-using Obriren.Item;
+using Obriren.Items;
 using UnityEngine;
 
 namespace Obriren.Entity

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Obriren.Entity;
 using Obriren.Entity.Champions;
 using Obriren.Entity.Player.Networks;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -50,7 +51,7 @@ namespace Obriren.Test {
 
         public void HandleCommands(IEnumerable<CommandData> commands) {
             foreach (var cmd in commands) {
-                if (cmd.Type == CommandColliderType.Move) {
+                if (cmd.Type == CommandType.Move) {
                     _moveInput = cmd.MoveDir;
                 }
             }

@@ -114,10 +114,10 @@ namespace Obriren.UI
             GetImage(ImageList.ConsumableItemIcon).BindEvent(() =>
             {
                 ShowItemInfo(_consumableItem, GetImage(ImageList.ConsumableItemIcon).GetComponent<RectTransform>());
-            }, eEvent: UiEvent.PointerEnter);
+            }, type: UiEvent.PointerEnter);
             
             GetImage(ImageList.ConsumableItemIcon).BindEvent(DisableItemInfo,
-                eEvent: UiEvent.PointerExit);
+                type: UiEvent.PointerExit);
             GetImage(ImageList.ConsumableItemIcon).gameObject.SetActive(false);
             
             GetImage(ImageList.ConsumableCooldownIcon).fillAmount = 0f; 
@@ -127,11 +127,11 @@ namespace Obriren.UI
                 {
                     ShowItemInfo(_equipmentItems[0], itemIcon1.GetComponent<RectTransform>());
                 },
-                eEvent: UiEvent.PointerEnter);
+                type: UiEvent.PointerEnter);
 
             itemIcon1.BindEvent(
                 DisableItemInfo,
-                eEvent: UiEvent.PointerExit);
+                type: UiEvent.PointerExit);
             
             itemIcon1.gameObject.SetActive(false);
             GetImage(ImageList.ItemCooldownIcon1).fillAmount = 0f;
@@ -142,11 +142,11 @@ namespace Obriren.UI
                 {
                     ShowItemInfo(_equipmentItems[1], itemIcon2.GetComponent<RectTransform>());
                 },
-                eEvent: UiEvent.PointerEnter);
+                type: UiEvent.PointerEnter);
 
             itemIcon2.BindEvent(
                 DisableItemInfo,
-                eEvent: UiEvent.PointerExit);
+                type: UiEvent.PointerExit);
             
             itemIcon2.gameObject.SetActive(false);
             GetImage(ImageList.ItemCooldownIcon2).fillAmount = 0f;
@@ -157,11 +157,11 @@ namespace Obriren.UI
                 {
                     ShowItemInfo(_equipmentItems[2], itemIcon3.GetComponent<RectTransform>());
                 },
-                eEvent: UiEvent.PointerEnter);
+                type: UiEvent.PointerEnter);
 
             itemIcon3.BindEvent(
                 DisableItemInfo,
-                eEvent: UiEvent.PointerExit);
+                type: UiEvent.PointerExit);
             
             itemIcon3.gameObject.SetActive(false);
             GetImage(ImageList.ItemCooldownIcon3).fillAmount = 0f;

@@ -17,7 +17,6 @@ using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Tilemaps;
-using static Obriren.Entity.Models.ChampionActions;
 using static UnityEngine.EventSystems.EventTrigger;
 using static UnityEngine.GraphicsBuffer;
 
@@ -685,7 +684,7 @@ namespace Obriren.Entity.Champions
         #endregion
 
         #region Action Action
-        protected abstract IEnumerable<ChampionActions.IChampionAction> GetAvailableActions();
+        protected abstract IEnumerable<IChampionAction> GetAvailableActions();
         #endregion
 
         public abstract void ReviveRpc();

@@ -116,7 +116,7 @@ namespace Obriren.Entity.Monster.Implementations {
             protected override IEnumerator ExecuteAsyncInternal() {
                 _animationSynchronizer.ResetTrigger("IDLE");
                 _animationSynchronizer.SetTrigger("WALK");
-                Obriren.Entity.Monster.MonsterUtility.Reference<bool> result = new MonsterUtility.Reference<bool>();
+                Obriren.Entity.Monster.Implementations.MonsterUtility.Reference<bool> result = new MonsterUtility.Reference<bool>();
                 // The 5f value is passed to ChaseAsync as it stands. The outcome comes back
                 // through the result reference.
                 yield return _entity.ChaseAsync(_entity.ChaseRange, _entity.AttackRange, 5f, result);

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Obriren.Entity.Items;
-using Obriren.Entity.Sprite.Monster;
 using Unity.Netcode;
 using Unity.Netcode.Components;
 using UnityEngine;
@@ -100,7 +99,7 @@ namespace Obriren.Entity.Monster.Implementations
                 {
                     // Loot is spawned only on the server, with a guaranteed drop of two items, to
                     // avoid duplicate drops from clients.
-                    NetworkItemEntitySpawnerExtended.Instance.DropMonsterLoot(transform.position, dropChance: 1.0f, dropCount: 2);
+                    NetworkItemEntitySpawnerExtended.Instance.DropMonsterLoot(transform.position, dropChance: 1.0f, maxItems: 2);
                 }
             }, beforeDespawn: InvokeDeathEvent));
 
@@ -116,7 +115,7 @@ namespace Obriren.Entity.Monster.Implementations
             base.Awake();
 
             _actionSelector = new AttackActionSelector();
-            _coroutineRegistry = new MonsterActionCoroutineRegistry<Kubinashi>(this, initialCapacity: 32);
+            _coroutineRegistry = new MonsterActionCoroutineRegistry<Kubinashi>(this, capacity: 32);
         }
 
         protected override void Start()

@@ -48,5 +48,10 @@ namespace Obriren.Entity.Player.Inventory
         private void ApplyItem(ushort id)
         {
         }
+
+        private void OnListChanged(NetworkListEvent<ushort> changeEvent)
+        {
+            if (changeEvent.Type == NetworkListEvent<ushort>.EventType.Add) ApplyItem(changeEvent.Value);
+        }
     }
 }

@@ -200,7 +200,7 @@ namespace Obriren.Entity.Summon.Implementations
 
                     // create attack data
                     Vector3 localCenter = _entity.transform.position;
-                    Vector3 attackPoint = _entity.AttackPoint;
+                    float attackPoint = _entity.AttackPoint;
                     float rotation = _entity.SpriteRenderer.flipX ? 180f : 0f;
 
                     _entity.SynchronizeSpriteFlip(_entity.RotateSpriteForward(dir));
@@ -219,11 +219,11 @@ namespace Obriren.Entity.Summon.Implementations
                         new Vector2(2f, 2f),
                         AttackDataType.Circle,
                         _entity.Owner.AttackTargets,
-                        damageDelay: 0.3f,
+                        delay: 0.3f,
                         0.1f,
-                        useCameraShake: false,
-                        useFreeze: false,
-                        playSfx: true,
+                        isVisible: false,
+                        isLocal: false,
+                        showsDelay: true,
                         "event:/Character/Character-pink/spear attack",
                         0.5f,
                         1f
@@ -294,11 +294,11 @@ namespace Obriren.Entity.Summon.Implementations
                     new Vector2(2f, 2f),
                     AttackDataType.Circle,
                     _entity.Owner.AttackTargets,
-                    damageDelay: 0.3f,
+                    delay: 0.3f,
                     0.1f,
-                    useCameraShake: false,
-                    useFreeze: false,
-                    playSfx: true,
+                    isVisible: false,
+                    isLocal: false,
+                    showsDelay: true,
                     "event:/Character/Character-pink/spear attack",
                     0.5f,
                     1f

@@ -1,0 +1,15 @@
+using Obriren.Entity.Actions;
+
+namespace Obriren.Entity.Champions
+{
+    /// <summary>
+    /// A champion's action: a higher priority replaces a lower one waiting in the
+    /// <see cref="ChampionActionQueue"/>; an action that is not ready (cooling down) is not queued.
+    /// </summary>
+    public interface IChampionAction : IEntityAction
+    {
+        int Priority { get; }
+
+        bool IsReady { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using Unity.Netcode;
+
+namespace Obriren.Entity
+{
+    public interface INetworkEntity
+    {
+        NetworkObject NetworkObject { get; }
+    }
+}

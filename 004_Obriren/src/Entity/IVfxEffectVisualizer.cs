@@ -1,0 +1,6 @@
+namespace Obriren.Entity
+{
+    public interface IVfxEffectVisualizer
+    {
+    }
+}

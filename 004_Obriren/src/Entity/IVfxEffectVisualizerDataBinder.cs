@@ -1,0 +1,7 @@
+namespace Obriren.Entity
+{
+    public interface IVfxEffectVisualizerDataBinder<T>
+    {
+        void Bind(T data);
+    }
+}

@@ -1,0 +1,19 @@
+using Obriren.Entity.Actions;
+
+namespace Obriren.Entity.Monster
+{
+    /// <summary>
+    /// A monster action that runs until it finishes or is replaced. Prepare starts it and Finish
+    /// stops it; a running action is only replaced by one of equal or higher priority.
+    /// </summary>
+    public interface IMonsterAction : IEntityAction
+    {
+        int Priority { get; }
+
+        bool IsFinished { get; }
+
+        void Prepare();
+
+        void Finish();
+    }
+}

@@ -1,0 +1,23 @@
+namespace Obriren.Entity.Player
+{
+    /// <summary>
+    /// States of the Elf champion. The declaration order is the priority of the state queue
+    /// (SetNextState keeps a candidate only when it is >= NextState): it follows the Priority of
+    /// each state's champion action, Idle lowest and Dead highest.
+    /// </summary>
+    public enum ElfChampionState
+    {
+        Idle,           // Move: 0
+        Walk,           // Move: 0
+        BasicAttack,    // 1
+        Hit,            // 2
+        Dash,           // 3
+        Shift,          // 4
+        Ultimate,       // 5
+        Guard,          // MouseR: 6
+        Counter,        // 6
+        Parry,          // 6
+        Stun,           // 7
+        Dead,           // 8
+    }
+}
