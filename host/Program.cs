@@ -51,7 +51,7 @@ namespace Obriren.Host
             string line;
             while ((line = input.ReadLine()) != null)
             {
-                if (!Execute(line, output)) break;
+                if (!Execute(line, output) || UnityEngine.Application.QuitRequested) break;
             }
         }
 

@@ -1,0 +1,19 @@
+// The host's scene builders: scenes are not written as files, so each builds its objects with the
+// project's real classes and assets. One builder a scene, each in its own file.
+using UnityEngine.StandIn;
+
+namespace Obriren.Host
+{
+    public static class Scenes
+    {
+        public static readonly string[] Names = { "game", "network-sample", "localization-sample", "hud-sample" };
+
+        public static void RegisterAll()
+        {
+            Engine.RegisterScene("game", StartSceneBuilder.Build);
+            Engine.RegisterScene("network-sample", NetworkSampleBuilder.Build);
+            Engine.RegisterScene("localization-sample", LocalizationSampleBuilder.Build);
+            Engine.RegisterScene("hud-sample", HudSampleBuilder.Build);
+        }
+    }
+}
