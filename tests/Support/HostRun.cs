@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Obriren.Host;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Obriren.Tests.Support
+{
+    /// <summary>
+    /// One run of the host on a fresh engine, with its own PlayerPrefs folder; commands as typed,
+    /// output and Debug logs collected.
+    /// </summary>
+    public sealed class HostRun : IDisposable
+    {
+        private readonly string _prefsDir;
+        private readonly Action<LogType, string> _onLog;
+
+        public GameHost Host { get; } = new GameHost();
+        public StringWriter Output { get; } = new StringWriter();
+        public List<string> Logs { get; } = new List<string>();
+
+        private HostRun(Action<string> preparePrefs)
+        {
+            Engine.Reset();
+            _prefsDir = Path.Combine(Path.GetTempPath(), "obriren-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(_prefsDir);
+            Environment.SetEnvironmentVariable("OBRIREN_PREFS_DIR", _prefsDir);
+            _onLog = (type, text) => Logs.Add(text);
+            Debug.LogReceived += _onLog;
+        }
+
+        /// <summary>Starts the host on a scene; prepare runs first, e.g. to save PlayerPrefs.</summary>
+        public static HostRun Start(string scene, Action prepare = null)
+        {
+            var run = new HostRun(null);
+            prepare?.Invoke();
+            Assert.True(run.Host.Start(scene), $"scene {scene} not built");
+            return run;
+        }
+
+        /// <summary>Runs typed commands; returns what they printed.</summary>
+        public string Do(params string[] commands)
+        {
+            var sb = new StringWriter();
+            foreach (var c in commands) Host.Execute(c, sb);
+            Output.Write(sb.ToString());
+            return sb.ToString();
+        }
+
+        public string Show() => Do("show");
+
+        public void Dispose()
+        {
+            Debug.LogReceived -= _onLog;
+            Engine.Reset();
+            try { Directory.Delete(_prefsDir, true); } catch (IOException) { }
+        }
+    }
+}
