@@ -11,6 +11,8 @@ namespace Obriren.Host
         public static void RegisterAll()
         {
             Engine.RegisterScene("game", StartSceneBuilder.Build);
+            // The game's own name for its start scene (it loads "Start" to go back to the menu).
+            Engine.RegisterScene("Start", StartSceneBuilder.Build);
             Engine.RegisterScene("network-sample", NetworkSampleBuilder.Build);
             Engine.RegisterScene("localization-sample", LocalizationSampleBuilder.Build);
             Engine.RegisterScene("hud-sample", HudSampleBuilder.Build);

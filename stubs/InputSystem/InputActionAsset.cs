@@ -95,10 +95,12 @@ namespace UnityEngine.InputSystem
             if (slash > 0) action = FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1));
             else if (actionNameOrId != null)
             {
+                // A bare name in several maps: the enabled one, else the first (as Unity does).
                 foreach (var m in _maps)
                 {
-                    action = m.FindAction(actionNameOrId);
-                    if (action != null) break;
+                    var found = m.FindAction(actionNameOrId);
+                    if (found != null && found.enabled) { action = found; break; }
+                    action ??= found;
                 }
             }
             if (action == null && throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in '{name}'");
