@@ -21,6 +21,7 @@ namespace Obriren.Host
             _handlers["wait"] = (a, o) => Engine.Run(ParseFloat(a, 1));
             _handlers["show"] = (a, o) => Show(o);
             UiCommands.Register(_handlers);
+            RemoteCommands.Register(_handlers);
         }
 
         public bool Execute(string line, TextWriter output)
@@ -55,6 +56,7 @@ namespace Obriren.Host
             {
                 o.WriteLine($"  {go.name}");
             }
+            WorldShow.Show(o);
             UiCommands.Show(o);
         }
     }

@@ -11,6 +11,11 @@ namespace Obriren.Host
         public static int Main(string[] args)
         {
             string scene = args.Length > 0 ? args[0] : "game";
+            // `--scene SampleScene [--character PinkPlayer]`: the game scene at once, the menus skipped.
+            int option = Array.IndexOf(args, "--scene");
+            if (option >= 0 && option + 1 < args.Length) scene = args[option + 1];
+            option = Array.IndexOf(args, "--character");
+            if (option >= 0 && option + 1 < args.Length) GameSceneBuilder.StartCharacter = Enum.Parse<Character>(args[option + 1], true);
             var host = new GameHost();
             if (!host.Start(scene))
             {
@@ -38,7 +43,8 @@ namespace Obriren.Host
             Engine.Boot(typeof(Obriren.GlobalDataBus<int>).Assembly, typeof(UnityEngine.Object).Assembly);
             Scenes.RegisterAll();
             if (!Engine.HasScene(scene)) return false;
-            Engine.LoadScene(scene);
+            if (scene == GameSceneBuilder.SceneName) GameSceneBuilder.StartDirect();
+            else Engine.LoadScene(scene);
             Engine.Step();
             return true;
         }

@@ -16,6 +16,7 @@ namespace Obriren.Host
             Engine.RegisterScene("network-sample", NetworkSampleBuilder.Build);
             Engine.RegisterScene("localization-sample", LocalizationSampleBuilder.Build);
             Engine.RegisterScene("hud-sample", HudSampleBuilder.Build);
+            Engine.RegisterScene("SampleScene", GameSceneBuilder.Build);
         }
     }
 }

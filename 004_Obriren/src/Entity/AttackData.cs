@@ -276,7 +276,7 @@ namespace Obriren.Entity
         /// <summary>
         /// The size of the attacks collider.
         /// </summary>
-        public float Range => default;
+        public float Range => _scale.x;
 
         /// <summary>
         /// The size of the attack collider.

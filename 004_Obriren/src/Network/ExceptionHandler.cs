@@ -36,6 +36,16 @@ namespace Obriren.Network
                 SessionConnector.Instance.OnSessionError += OnSessionError;
             }
         }
+
+        private void OnDestroy()
+        {
+            // SessionConnector outlives the scene, so the handler of an unloaded scene must leave
+            // its event, or every error shows one more dialog after each return to the start.
+            if (SessionConnector.Instance != null)
+            {
+                SessionConnector.Instance.OnSessionError -= OnSessionError;
+            }
+        }
         
         private void HandleLanguageChanged(bool first, Language a)
         {

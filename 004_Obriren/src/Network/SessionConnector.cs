@@ -626,9 +626,9 @@ namespace Obriren.Network
 
             try
             {
-                // The lock is stored as a session property; the query filter in
-                // QueryAvailableSessionsAsync reads IsLocked.
-                _currentSession.AsHost().SetProperty("IsLocked", new("true", VisibilityPropertyOptions.Public));
+                // The session's own IsLocked flag, saved with the properties, is what the query
+                // filter in QueryAvailableSessionsAsync reads and what refuses new joins.
+                _currentSession.AsHost().IsLocked = true;
                 await _currentSession.AsHost().SavePropertiesAsync();
                 Debug.Log("세션이 잠겼습니다. 새로운 플레이어는 참가할 수 없습니다.");
                 return true;

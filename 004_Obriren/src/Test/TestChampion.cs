@@ -155,6 +155,7 @@ namespace Obriren.Test {
 
         private void OnStatCheckPerformed(InputAction.CallbackContext context) {
             PrintStats();
+            PrintInventory();
         }
 
         private void PrintStats() {

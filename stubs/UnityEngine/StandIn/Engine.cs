@@ -18,6 +18,7 @@ namespace UnityEngine.StandIn
         private static readonly List<InvokeTimer> _invokes = new();
         private static readonly Dictionary<(Type, string), MethodInfo> _methodCache = new();
         private static bool _booted;
+        private static bool _resetting;
         private static string _pendingScene;
         private static float _fixedAccumulator;
 
@@ -85,7 +86,10 @@ namespace UnityEngine.StandIn
         /// <summary>Destroys every object and clears the frame state (between tests).</summary>
         public static void Reset()
         {
-            foreach (var go in _objects.ToList()) if (go.transform.parent == null) DestroyNow(go);
+            // An object going away may ask for a scene (a session left on destroy): none is built now.
+            _resetting = true;
+            try { foreach (var go in _objects.ToList()) if (go.transform.parent == null) DestroyNow(go); }
+            finally { _resetting = false; }
             _objects.Clear();
             _behaviours.Clear();
             _destroyQueue.Clear();
@@ -271,6 +275,7 @@ namespace UnityEngine.StandIn
         /// <summary>Unloads the scene's objects (all but DontDestroyOnLoad ones) and builds the named scene; inside a frame, at its end.</summary>
         public static void LoadScene(string name)
         {
+            if (_resetting) return;
             if (InFrame) { _pendingScene = name; return; }
             DoLoadScene(name);
         }
@@ -282,6 +287,8 @@ namespace UnityEngine.StandIn
                 Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
                 return;
             }
+            // Objects destroyed before the load are gone before the new scene starts, as Unity ends the frame first.
+            RunDestroyQueue();
             foreach (var go in _objects.ToList())
             {
                 if (!go._destroyed && go.transform.parent == null && !go._dontDestroy) DestroyNow(go);

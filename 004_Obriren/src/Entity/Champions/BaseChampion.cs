@@ -161,11 +161,11 @@ namespace Obriren.Entity.Champions
         #region Player Combat Layers
         public AttackTargets AttackTargets => _attackTargets.Value;
 
-        protected NetworkVariable<AttackTargets> _attackTargets = new NetworkVariable<AttackTargets>(AttackTargets.Player, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
+        protected NetworkVariable<AttackTargets> _attackTargets = new NetworkVariable<AttackTargets>(AttackTargets.MONSTER, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
 
         public AttackTargets HitTargets => _hitkTargets.Value;
 
-        protected NetworkVariable<AttackTargets> _hitkTargets = new NetworkVariable<AttackTargets>(AttackTargets.Monster, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
+        protected NetworkVariable<AttackTargets> _hitkTargets = new NetworkVariable<AttackTargets>(AttackTargets.OPPONNENT, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
         #endregion
 
         #endregion

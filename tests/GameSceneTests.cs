@@ -1,0 +1,141 @@
+using System.Linq;
+using System.Reflection;
+using Obriren.Entity;
+using Obriren.Entity.Monster.Implementations;
+using Obriren.Entity.Player;
+using Obriren.Host;
+using Obriren.Tests.Support;
+using UnityEngine;
+using Xunit;
+
+namespace Obriren.Tests
+{
+    /// <summary>The game scene ("SampleScene", started with the menus skipped): spawn, stages, attacks, the end.</summary>
+    public class GameSceneTests
+    {
+        private const string StageClear = "스테이지 클리어";
+
+        /// <summary>The dungeon intro skipped, walked right to the entry stage's portal and through it.</summary>
+        private static void ToMonsterStage(HostRun run) =>
+            run.Do("wait 2.5", "tap tab", "mouse 1920 540", "press d", "wait 3.4", "release d", "tap f", "wait 0.5");
+
+        private static BasicZombie[] Zombies() => Object.FindObjectsByType<BasicZombie>(FindObjectsSortMode.None);
+
+        /// <summary>An attack of another entity as it reaches every peer: on the bus the resolver listens to.</summary>
+        private static void Strike(Vector3 position, float damage, AttackTargets targets, float size = 1f) =>
+            GlobalDataBus<AttackData>.Send(new AttackData(999, 0, AttackDataResolver.CircleRangeAttack, position, 0f, damage,
+                new Vector2(size, size), AttackDataType.Single, targets, 0f, 0.1f));
+
+        [Fact]
+        public void TheChosenChampion_SpawnsWithItsProfileStats_AndTheHudShowsItsHealth()
+        {
+            using var run = HostRun.Start("SampleScene", () => GameSceneBuilder.StartCharacter = Character.PinkPlayer);
+            string shown = run.Do("wait 1", "show");
+            Assert.Contains("champion PinkChampion(Clone) (client 0, local) at (108, -49.85, 13) HP 150/150 attack 25 speed 4 Idle", shown);
+            Assert.Contains("fill HpBarImage: 1", shown);
+            Assert.Contains("canvas UiOpenMouthPopup(Clone)", shown);
+            Assert.Equal(2, shown.Split('\n').Count(l => l.Contains("(id 1) at (115, -49.8,"))); // the starting potions
+
+            Strike(new Vector3(108, -49.85f, 13), 30, AttackTargets.Champion);
+            shown = run.Do("wait 0.5", "show");
+            Assert.Contains("HP 120/150", shown);
+            Assert.Contains("fill HpBarImage: 0.8", shown);
+        }
+
+        [Fact]
+        public void EnteringAStage_SwitchesTheCameraToFollowTheChampion_AndPlaysItsBattleMusic()
+        {
+            using var run = HostRun.Start("SampleScene");
+            string entry = run.Do("wait 1", "show");
+            Assert.Contains("camera EntryStage/StageCamera (priority 10) follows ElfChampion(Clone)", entry);
+            Assert.Contains("-- playing: event:/BGM/Dungeon", entry);
+
+            ToMonsterStage(run);
+            string monsters = run.Show();
+            Assert.Contains("champion ElfChampion(Clone) (client 0, local) at (142, -49.85, 13)", monsters);
+            Assert.Contains("camera MonsterStage/StageCamera (priority 10) follows ElfChampion(Clone)", monsters);
+            Assert.Contains("-- playing: event:/BGM/Battle", monsters);
+            Assert.Equal(2, Zombies().Length);
+        }
+
+        [Fact]
+        public void AnAttack_HitsWhatIsInItsAreaAfterItsDelay_OnceEach_FilteredByTargets()
+        {
+            using var run = HostRun.Start("SampleScene");
+            ToMonsterStage(run);
+            var champion = Object.FindAnyObjectByType<ElfChampion>();
+            run.Do("press d", "wait 0.6", "release d");
+            for (int i = 0; i < 40 && Zombies().Any(z => Vector3.Distance(z.transform.position, champion.transform.position) > 1f); i++) run.Do("wait 0.1");
+
+            // The combo's first hit: attack 20, drawn at once, live after its 0.2 s delay.
+            run.Do("tap leftButton", "wait 0.1");
+            Assert.All(Zombies(), z => Assert.Equal(50, z.HealthPoint));
+            Assert.Contains("AttackRangeVisualizer(Clone)", run.Show());
+            string hit = run.Do("wait 0.25", "show");
+            Assert.All(Zombies(), z => Assert.Equal(30, z.HealthPoint));
+            Assert.Contains("HitVfxEffectAnimator(Clone)", hit);
+            Assert.Contains("DamageTextVfxEffectVisualizer(Clone)", hit);
+
+            // One area over the champion and a monster: only the targets named are hit.
+            var zombie = Zombies()[0];
+            float health = champion.HealthPoint.Value;
+            Strike((champion.transform.position + zombie.transform.position) / 2, 5, AttackTargets.Monster, 4f);
+            run.Do("wait 0.3");
+            Assert.Equal(25, zombie.HealthPoint);
+            Assert.Equal(health, champion.HealthPoint.Value);
+            Strike((champion.transform.position + zombie.transform.position) / 2, 5, AttackTargets.Champion, 4f);
+            run.Do("wait 0.3");
+            Assert.Equal(25, zombie.HealthPoint);
+            Assert.Equal(health - 5, champion.HealthPoint.Value);
+        }
+
+        [Fact]
+        public void TheStages_ClearWhenTheLastMonsterDies_PortalsLeadOn_AndTheBossEndsTheGame()
+        {
+            using var run = HostRun.Start("SampleScene");
+            ToMonsterStage(run);
+            Assert.Single(run.Logs, StageClear); // the entry stage, on entering
+
+            var zombies = Zombies();
+            Strike(zombies[0].transform.position, 100, AttackTargets.Monster, 0.5f);
+            string one = run.Do("wait 3", "show");
+            Assert.Single(Zombies());
+            Assert.Single(run.Logs, StageClear);
+            Assert.DoesNotContain("portal at (176", one);
+
+            Strike(zombies[1].transform.position, 100, AttackTargets.Monster, 0.5f);
+            string cleared = run.Do("wait 3", "show");
+            Assert.Equal(2, run.Logs.Count(l => l == StageClear));
+            Assert.Contains("portal at (176, -49.85, 13)", cleared);
+            Assert.Contains("chest at (173, -49.85, 13)", cleared);
+            Assert.Contains("-- playing: event:/BGM/Dungeon", cleared);
+
+            string boss = run.Do("mouse 1920 540", "press d", "wait 7", "release d", "tap f", "wait 0.5", "show");
+            Assert.Contains("champion ElfChampion(Clone) (client 0, local) at (242, -49.85, 13)", boss);
+            Assert.Contains("-- playing: event:/BGM/Boss", boss);
+            Strike(Zombies().Single().transform.position, 100, AttackTargets.Monster, 0.5f);
+            string end = run.Do("wait 3", "show");
+            Assert.Contains("text MessageText: '보스를 처치했습니다! 게임 클리어!'", end);
+        }
+
+        [Fact]
+        public void TheGameIsOver_OnlyWhenEveryPlayerIsDown()
+        {
+            using var run = HostRun.Start("SampleScene", () => GameSceneBuilder.RemotePlayers = 1);
+            string two = run.Do("wait 1", "show");
+            Assert.Contains("champion PinkChampion(Clone) (client 1) at (108, -49.85, 11)", two);
+            Assert.Contains("text NicknameText: '<Remote1>'", two); // the party's HP bar
+
+            var local = Object.FindAnyObjectByType<ElfChampion>();
+            Strike(local.transform.position, 100, AttackTargets.Champion);
+            string one = run.Do("wait 0.5", "show");
+            Assert.Contains("HP 0/100 attack 20 speed 5 Stun", one);
+            Assert.DoesNotContain("UiDialoguePopup", one);
+
+            // The other player's champion goes down on its own machine; its stun reaches the server.
+            var remote = Object.FindAnyObjectByType<PinkChampion>();
+            typeof(Entity.Champions.BaseChampion).GetMethod("RaiseOnStun", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(remote, null);
+            Assert.Contains("text MessageText: '모든 플레이어가 사망했습니다 게임오버!'", run.Do("wait 0.1", "show"));
+        }
+    }
+}

@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Obriren.Localization;
+using Obriren.Tests.Support;
+using Obriren.Tests.Utility.Messages.Scenes;
+using Obriren.UI;
+using Obriren.Utility.Messages;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Obriren.Tests
+{
+    public class LocalizationAndUiTests : Scene
+    {
+        [Fact]
+        public void Loader_RendersPathsWithArguments_AndKeptRenderersFollowTheNextLanguage()
+        {
+            var loader = Build("Localization", go => go.AddComponent<LocalizationLoader>()).GetComponent<LocalizationLoader>();
+            var heard = new List<(bool, Language)>();
+            loader.OnLanguageChanged += (first, language) => heard.Add((first, language));
+
+            loader.Load(Language.CN);
+            var text = loader.Get("ui/sample").Get("text").Renderer;
+            Assert.Equal("当前数值：7", text.Render(7));
+            Assert.Equal("取消", loader.Get("ui/confirm/cancel/text").Renderer.Render());
+
+            loader.Load(Language.EN);
+            Assert.Equal("Value: 7", text.Render(7));
+            Assert.Equal(new[] { (true, Language.CN), (false, Language.EN) }, heard);
+            Assert.Throws<KeyNotFoundException>(() => loader.Get("ui/sample/missing").Renderer);
+        }
+
+        [Fact]
+        public async Task Popup_BindsChildrenByEnumNames_InitsOnce_AndRerendersOnLanguageChange()
+        {
+            Build("UiManager", go => go.AddComponent<UiManager>());
+            Build("AudioManager", go => go.AddComponent<AudioManager>());
+            var loader = Build("Localization", go => go.AddComponent<LocalizationLoader>()).GetComponent<LocalizationLoader>();
+            var popup = UiManager.Instance.ShowPopupUI<UiConfirmPopup>();
+            var confirmText = popup.transform.Find("ConfirmButton/ConfirmButtonText").GetComponent<TextMeshProUGUI>();
+            int confirmed = 0;
+            popup.OnConfirmed += () => confirmed++;
+
+            Engine.Step(); // Start runs Init
+            Assert.Equal("확인", confirmText.text); // "Locale" unset: KR
+            Assert.False(await popup.Init());
+
+            loader.Load(Language.EN);
+            Assert.Equal("OK", confirmText.text);
+            popup.SetMessage("quit?");
+            Assert.Equal("quit?", popup.transform.Find("MessageText").GetComponent<TextMeshProUGUI>().text);
+
+            var button = popup.transform.Find("ConfirmButton").gameObject;
+            ExecuteEvents.Execute(button, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            Assert.Equal(1, confirmed);
+        }
+
+        [Fact]
+        public void Broker_DeliversAMessageToEveryEnabledReceiverOfItsType()
+        {
+            PlayerMovement Player() => Object.Instantiate(Resources.Load<GameObject>("Prefab/Test/PlayerMovement")).GetComponent<PlayerMovement>();
+            var first = Player();
+            var second = Player();
+            var bodies = new[] { first.GetComponent<Rigidbody2D>(), second.GetComponent<Rigidbody2D>() };
+            var other = new List<string>();
+            var receiver = new Receiver<Vector2>(other);
+            MessageBroker.Instance.RegisterReceiver(receiver);
+
+            MessageBroker.Instance.SendMessage(string.Empty, new PlayerMovementData(Vector2.right));
+            Engine.Step();
+            second.enabled = false; // unregisters
+            MessageBroker.Instance.SendMessage(string.Empty, new PlayerMovementData(Vector2.up));
+            second.enabled = true;
+            Engine.Step();
+            MessageBroker.Instance.UnregisterReceiver(receiver);
+
+            Assert.True(bodies[0].position.y > 0);
+            Assert.True(bodies[1].position.x > 0 && bodies[1].position.y == 0);
+            Assert.Empty(other);
+        }
+
+        private sealed class Receiver<T> : IMessageReceiver<T>
+        {
+            private readonly List<string> _heard;
+            public Receiver(List<string> heard) => _heard = heard;
+            public void OnReceiveMessage(string topic, T message) => _heard.Add(topic);
+        }
+    }
+}

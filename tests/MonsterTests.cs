@@ -1,0 +1,95 @@
+using System.Linq;
+using Obriren.Entity.Monster;
+using Obriren.Entity.Monster.Implementations;
+using Obriren.Tests.Support;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using static Obriren.Entity.Monster.MonsterActionSelectorBuilder;
+
+namespace Obriren.Tests
+{
+    public class MonsterTests : Scene
+    {
+        private static BasicZombie Zombie()
+        {
+            StartHost();
+            var zombie = Actors.SpawnZombie(Vector3.zero);
+            Engine.Step();
+            return zombie;
+        }
+
+        [Fact]
+        public void SelectorNodes_ChooseTheNextAction_ByRotationIndexAndCondition()
+        {
+            var zombie = Zombie();
+            var rotation = WithRotationSelector<BasicZombie>()
+                .AddAction(WithAction("ATTACK1"))
+                .AddAction(WithAction("ATTACK2"))
+                .SetStart(1)
+                .Build();
+            var byHealth = WithMultipleSelector<BasicZombie>()
+                .AddAction(WithAction("CHASE"))
+                .AddAction(rotation)
+                .SetSelector(z => z.HealthPoint > 20 ? 0 : 1)
+                .Build();
+            var selector = WithCondition<BasicZombie>()
+                .WithTrue(WithAction("HIT"))
+                .WithFalse(byHealth)
+                .Build(z => z.IsHitLocked);
+
+            string Next() => selector.GetAction(zombie).Name;
+            Assert.Equal("CHASE", Next());
+            zombie.HealthPoint = 10;
+            Assert.Equal(new[] { "ATTACK2", "ATTACK1", "ATTACK2" }, new[] { Next(), Next(), Next() });
+            zombie.LockHitLock();
+            Assert.Equal("HIT", Next());
+            Assert.Null(WithAction("JUMP").GetAction(zombie));
+        }
+
+        [Fact]
+        public void SafeUpdate_RefusesALowerPriorityWhileRunning_InterruptForcesIt()
+        {
+            var zombie = Zombie();
+            Assert.Equal("IDLE", zombie.CurrentAction.Name); // started on spawn, waits for a champion
+
+            Assert.True(zombie.SafeUpdateAction("HIT"));
+            var hit = zombie.CurrentAction;
+            Assert.False(zombie.SafeUpdateAction("ATTACK1"));
+            Assert.Same(hit, zombie.CurrentAction);
+            Assert.False(hit.IsFinished);
+
+            Assert.True(zombie.InterruptUpdateAction("ATTACK1"));
+            Assert.Equal("ATTACK1", zombie.CurrentAction.Name);
+            Assert.True(hit.IsFinished);
+            Assert.True(zombie.SafeUpdateAction("ATTACK2")); // equal priority replaces
+
+            zombie.SafeUpdateAction("HIT");
+            Engine.Run(1f); // HIT ends and hands over to IDLE
+            Assert.Equal("IDLE", zombie.CurrentAction.Name);
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void CoroutineRegistry_StopsTheEventsOfTheSequenceItHolds()
+        {
+            var zombie = Zombie();
+            var registry = new MonsterActionCoroutineRegistry<BasicZombie>(zombie);
+            int fired = 0;
+            MonsterAttackActionSequence<BasicZombie> Sequence() =>
+                new MonsterAttackActionSequence<BasicZombie>("attack01").AddEvent(0.3f, _ => fired++);
+
+            Sequence().StartCoroutine(zombie, registry);
+            Engine.Run(0.1f);
+            registry.StopAllCoroutines();
+            Engine.Run(1f);
+            Assert.Equal(0, fired);
+            Assert.All(registry, Assert.Null);
+
+            Sequence().StartCoroutine(zombie, registry);
+            Engine.Run(1f);
+            Assert.Equal(1, fired);
+            Assert.Empty(Errors);
+        }
+    }
+}
