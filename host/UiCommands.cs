@@ -192,6 +192,7 @@ namespace Obriren.Host
                 case TMP_Dropdown d: return $"dropdown {d.name}: {d.value} {Q(d.options.Count > 0 ? d.options[d.value].text : "")} of {d.options.Count}{state(d)}";
                 case Dropdown d: return $"dropdown {d.name}: {d.value} {Q(d.options.Count > 0 ? d.options[d.value].text : "")} of {d.options.Count}{state(d)}";
                 case Image i when i.type == Image.Type.Filled || i.fillAmount < 1f: return $"fill {i.name}: {F(i.fillAmount)}";
+                case Image i when i.sprite != null: return $"image {i.name}: {i.sprite.name}";
                 case UnityEngine.Video.VideoPlayer v when v.clip != null: return $"video {v.name}: {v.clip.name}{(v.isPlaying ? " (playing)" : "")}";
                 default: return null;
             }

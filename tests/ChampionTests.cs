@@ -43,7 +43,7 @@ namespace Obriren.Tests
             Assert.Equal((ElfChampionState.Dash, ElfChampionState.BasicAttack), (elf.CurrentState, elf.NextState));
             Engine.Run(0.4f);
             Assert.Equal(ElfChampionState.BasicAttack, elf.CurrentState);
-            Assert.Empty(Errors);
+            Assert.Empty(Exceptions);
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace Obriren.Tests
             Assert.Equal(40f, champion.HealthPoint.Value);
             items.UseItemInSlot(0);
             Assert.Equal(70f, champion.HealthPoint.Value);
-            Assert.Empty(Errors);
+            Assert.Empty(Exceptions);
         }
     }
 }

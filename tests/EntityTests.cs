@@ -55,7 +55,7 @@ namespace Obriren.Tests
             Attack(AttackTargets.Enemy);
             Assert.Equal(30, near.HealthPoint); // doubled, once
             Assert.Equal(50, far.HealthPoint);
-            Assert.Empty(Errors);
+            Assert.Empty(Exceptions);
         }
 
         [Fact]

@@ -113,7 +113,7 @@ namespace Obriren.Tests
             string boss = run.Do("mouse 1920 540", "press d", "wait 7", "release d", "tap f", "wait 0.5", "show");
             Assert.Contains("champion ElfChampion(Clone) (client 0, local) at (242, -49.85, 13)", boss);
             Assert.Contains("-- playing: event:/BGM/Boss", boss);
-            Strike(Zombies().Single().transform.position, 100, AttackTargets.Monster, 0.5f);
+            Strike(Object.FindAnyObjectByType<Belphegor>().transform.position, 400, AttackTargets.Monster, 0.5f); // the boss: Belphegor, 400 HP
             string end = run.Do("wait 3", "show");
             Assert.Contains("text MessageText: '보스를 처치했습니다! 게임 클리어!'", end);
         }

@@ -27,6 +27,7 @@ namespace Obriren.Tests
             Assert.False(awaited.IsCompleted || yielded);
 
             loader.LocalizationLoader.Load(Language.EN);
+            Assert.True(awaited.IsCompleted);
             await awaited;
             Engine.Step();
             Assert.True(yielded);

@@ -67,7 +67,7 @@ namespace Obriren.Tests
             zombie.SafeUpdateAction("HIT");
             Engine.Run(1f); // HIT ends and hands over to IDLE
             Assert.Equal("IDLE", zombie.CurrentAction.Name);
-            Assert.Empty(Errors);
+            Assert.Empty(Exceptions);
         }
 
         [Fact]
@@ -89,7 +89,7 @@ namespace Obriren.Tests
             Sequence().StartCoroutine(zombie, registry);
             Engine.Run(1f);
             Assert.Equal(1, fired);
-            Assert.Empty(Errors);
+            Assert.Empty(Exceptions);
         }
     }
 }

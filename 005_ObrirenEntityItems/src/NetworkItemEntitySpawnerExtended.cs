@@ -136,7 +136,7 @@ namespace Obriren.Entity.Items
             if (_itemLoaderPrefab != null)
             {
                 ItemLoader = Instantiate(_itemLoaderPrefab);
-                ItemLoader.LocalizationLoader.Load(Language.CN);
+                ItemLoader.LocalizationLoader.Load((Language)(byte)PlayerPrefs.GetInt("Locale"));
                 ItemLoader.transform.SetParent(transform);
                 ItemLoader.name = "ItemLoader_Instance";
                 Debug.Log($"[{nameof(NetworkItemEntitySpawnerExtended)}] ItemLoader created");

@@ -4,6 +4,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -62,10 +64,15 @@ namespace Unity.Netcode
         /// <summary>True when this process may not write: bound to a behaviour of a listening network and not allowed.</summary>
         private protected bool CannotWrite()
         {
-            if (_manager == null || !_manager.IsListening || CanClientWrite(_manager.LocalClientId)) return false;
+            if (_manager == null || !_manager.IsListening || CanClientWrite(_manager.LocalClientId) || InOwnerRpc()) return false;
             Debug.LogError($"|Client-{_manager.LocalClientId}|{(_behaviour != null ? _behaviour.name : "")}|{Name}| Write permissions ({WritePerm}) for this client instance is not allowed!");
             return true;
         }
+
+        // An RPC body runs here for the machine it is sent to: inside one sent to the owner of this
+        // variable's object, the owner writes.
+        private bool InOwnerRpc() => WritePerm == NetworkVariableWritePermission.Owner && new System.Diagnostics.StackTrace().GetFrames()
+            .Any(f => f.GetMethod() is { } m && m.GetCustomAttribute<RpcAttribute>()?.Target == SendTo.Owner && m.DeclaringType.IsInstanceOfType(_behaviour));
 
         public virtual void Dispose() { }
     }

@@ -20,7 +20,7 @@ namespace Obriren.Entity.Monster
             var position = useTranspose ? MonsterUtility.Transpose(entity,options.Position) : options.Position;
             return new AttackData(id, timestamp, options.SpriteType, position, options.Rotation,
                 options.Damage, options.Scale, options.Type, options.Targets, options.Delay, options.Duration,
-                options.IsVisible, options.IsLocal, options.ShowsDelay, options.HitEffectSoundPath, options.Knockback, options.StaggerCoefficient, null);
+                options.IsVisible, options.IsLocal, options.ShowsDelay, options.HitEffectSoundPath, options.Knockback, options.StaggerCoefficient, options.HitVfxEffectAnimations);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Obriren.Entity.Summon.Implementations
             actions.Add(new HitAction(this));
             actions.Add(new AttackAction(this));
             actions.Add(new SummonAction(this));
-            actions.Add(new DeathState(this, OnDespawned));
+            actions.Add(new DeathState(this, () => OnDespawned?.Invoke()));
 
             return actions;
         }
