@@ -38,11 +38,6 @@ namespace Obriren.Localization
             foreach (var table in _tables)
             {
                 var asset = Resources.Load<TextAsset>($"{table}/{language}");
-                if (asset == null)
-                {
-                    throw new InvalidOperationException($"Localization table not found: {table}/{language}");
-                }
-
                 using (var document = JsonDocument.Parse(asset.text))
                 {
                     AddTexts(document.RootElement, null);

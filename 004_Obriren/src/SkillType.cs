@@ -2,8 +2,8 @@ namespace Obriren
 {
 	/// <summary>
 	/// A champion's skills by the key that uses them, in the order of the room's skill icons
-	/// (attack, skill 1, skill 2, ultimate, dash); the name is part of video paths and localization
-	/// keys.
+	/// (attack, right-button skill, shift skill, ultimate, dash); the name is part of video paths
+	/// and localization keys.
 	/// </summary>
 	public enum SkillType
 	{

@@ -2,6 +2,5 @@ namespace Obriren.Entity
 {
     public interface IVfxEffectVisualizerDataBinder<T>
     {
-        void Bind(T data);
     }
 }

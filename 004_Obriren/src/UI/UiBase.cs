@@ -105,7 +105,6 @@ namespace Obriren.UI
 
         protected T Get<T>(Enum value) where T : Object => Get<T>(Convert.ToInt32(value));
 
-        protected GameObject GetObject(int index) => Get<GameObject>(index);
         protected GameObject GetObject<TEnum>(TEnum value) where TEnum : Enum => Get<GameObject>(value);
         protected Button GetButton(int index) => Get<Button>(index);
         protected Button GetButton<TEnum>(TEnum value) where TEnum : Enum => Get<Button>(value);
@@ -131,15 +130,6 @@ namespace Obriren.UI
                 case UiEvent.Click:
                     handler.OnClickHandler += action;
                     break;
-                case UiEvent.Pressed:
-                    handler.OnPointerPressedHandler += action;
-                    break;
-                case UiEvent.PointerDown:
-                    handler.OnPointerDownHandler += action;
-                    break;
-                case UiEvent.PointerUp:
-                    handler.OnPointerUpHandler += action;
-                    break;
                 case UiEvent.PointerEnter:
                     handler.OnPointerEnterHandler += action;
                     break;
@@ -148,18 +138,6 @@ namespace Obriren.UI
                     break;
                 case UiEvent.Select:
                     handler.OnSelectHandler += action;
-                    break;
-                case UiEvent.Deselect:
-                    handler.OnDeselectHandler += action;
-                    break;
-                case UiEvent.Drag:
-                    handler.OnDragHandler += dragAction;
-                    break;
-                case UiEvent.BeginDrag:
-                    handler.OnBeginDragHandler += dragAction;
-                    break;
-                case UiEvent.EndDrag:
-                    handler.OnEndDragHandler += dragAction;
                     break;
             }
         }

@@ -1,21 +1,13 @@
 namespace Obriren.UI
 {
     /// <summary>
-    /// Which UiEventHandler callback BindEvent adds to; Drag, BeginDrag and EndDrag take the
-    /// event-data action, the others the plain action.
+    /// Which UiEventHandler callback BindEvent adds the action to.
     /// </summary>
     public enum UiEvent
     {
         Click,
-        Pressed,
-        PointerDown,
-        PointerUp,
         PointerEnter,
         PointerExit,
         Select,
-        Deselect,
-        Drag,
-        BeginDrag,
-        EndDrag,
     }
 }

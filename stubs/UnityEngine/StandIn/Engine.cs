@@ -50,7 +50,6 @@ namespace UnityEngine.StandIn
         public static void Boot(params Assembly[] assemblies)
         {
             MainThreadContext.Install();
-            _timerBaseline = Timer.ActiveCount;
             if (_booted) return;
             _booted = true;
             var all = assemblies.Length > 0 ? assemblies : AppDomain.CurrentDomain.GetAssemblies();
@@ -99,7 +98,6 @@ namespace UnityEngine.StandIn
             Coroutines.Clear();
             Time.Reset();
             Resetting?.Invoke();
-            _timerBaseline = Timer.ActiveCount;
         }
 
         #region registry
@@ -349,14 +347,14 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>
-        /// Simulated time runs as fast as the frames go, but a System.Threading timer that the game
-        /// started (Task.Delay and the like) counts real time: while one is pending, each frame
-        /// takes at least its 1/60 s of real time, so such waits end after as many frames as in Unity.
+        /// Simulated time runs as fast as the frames go, but a System.Threading timer (the game's
+        /// Task.Delay and the like) counts real time: while any is pending, each frame takes at least
+        /// its 1/60 s of real time, so such waits end after as many frames as in Unity.
         /// </summary>
         private static void KeepPaceWithRealTime()
         {
             long now = System.Diagnostics.Stopwatch.GetTimestamp();
-            if (Timer.ActiveCount > _timerBaseline && _lastFrameTimestamp != 0)
+            if (Timer.ActiveCount > 0 && _lastFrameTimestamp != 0)
             {
                 var elapsed = System.Diagnostics.Stopwatch.GetElapsedTime(_lastFrameTimestamp, now);
                 var frame = TimeSpan.FromSeconds(1.0 / Time.FramesPerSecond);
@@ -367,8 +365,6 @@ namespace UnityEngine.StandIn
         }
 
         private static long _lastFrameTimestamp;
-        /// <summary>Timers of the process that are not the game's (a test runner's), counted at boot and reset.</summary>
-        private static long _timerBaseline;
 
         /// <summary>Runs frames for the given simulated seconds.</summary>
         public static void Run(float seconds)

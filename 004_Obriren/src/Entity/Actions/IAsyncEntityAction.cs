@@ -1,6 +1,3 @@
-using System.Threading;
-using UnityEngine;
-
 namespace Obriren.Entity.Actions
 {
     /// <summary>
@@ -8,6 +5,5 @@ namespace Obriren.Entity.Actions
     /// </summary>
     public interface IAsyncEntityAction : IEntityAction
     {
-        Awaitable ExecuteAsync(CancellationToken token);
     }
 }

@@ -4,7 +4,8 @@ namespace Obriren.Entity.Champions
 {
     /// <summary>
     /// A champion's action: a higher priority replaces a lower one waiting in the
-    /// <see cref="ChampionActionQueue"/>; an action that is not ready (cooling down) is not queued.
+    /// <see cref="ChampionActionQueue"/>; the champions drop a request for an action that is not
+    /// ready (cooling down).
     /// </summary>
     public interface IChampionAction : IEntityAction
     {

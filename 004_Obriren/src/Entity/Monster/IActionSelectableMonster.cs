@@ -7,8 +7,5 @@ namespace Obriren.Entity.Monster
     /// </summary>
     public interface IActionSelectableMonster<TMonster> : IMonster where TMonster : MonoBehaviour, IMonster
     {
-        IMonsterActionSelector<TMonster> ActionSelector { get; }
-
-        int Phase { get; set; }
     }
 }

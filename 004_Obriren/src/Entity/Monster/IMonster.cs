@@ -45,6 +45,5 @@ namespace Obriren.Entity.Monster
     public interface IMonster<TProfile> : IMonster
         where TProfile : MonsterProfile
     {
-        new TProfile Profile { get; }
     }
 }

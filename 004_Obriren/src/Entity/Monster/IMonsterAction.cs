@@ -4,7 +4,8 @@ namespace Obriren.Entity.Monster
 {
     /// <summary>
     /// A monster action that runs until it finishes or is replaced. Prepare starts it and Finish
-    /// stops it; a running action is only replaced by one of equal or higher priority.
+    /// stops it; SafeUpdateAction replaces a running action only with one of equal or higher
+    /// priority.
     /// </summary>
     public interface IMonsterAction : IEntityAction
     {

@@ -6,17 +6,5 @@ namespace Obriren.Entity.Monster
     public interface IMonsterActionManager
     {
         IMonsterAction CurrentAction { get; }
-
-        IMonsterAction GetAction(string actionName);
-
-        /// <summary>
-        /// Swaps in the action unless the running one has a higher priority.
-        /// </summary>
-        bool SafeUpdateAction(IMonsterAction action);
-
-        /// <summary>
-        /// Swaps in the action whatever the priority of the running one.
-        /// </summary>
-        bool InterruptUpdateAction(IMonsterAction action);
     }
 }

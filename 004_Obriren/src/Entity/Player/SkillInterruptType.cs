@@ -1,9 +1,9 @@
 namespace Obriren.Entity.Player
 {
     /// <summary>
-    /// What a running animation lets through (set by the animation event relays): None blocks
-    /// every queued state, AnyMove lets everything run, SkillOnly skills but no movement,
-    /// DodgeOnly only the dash.
+    /// What a running animation lets through (set by animation events): None blocks every queued
+    /// state, AnyMove lets everything run, SkillOnly and DodgeOnly hold back movement and basic
+    /// attacks (under DodgeOnly the Pink champion runs only the dash).
     /// </summary>
     public enum SkillInterruptType
     {
