@@ -23,7 +23,7 @@ namespace Obriren.Tests.Support
         public StringWriter Output { get; } = new StringWriter();
         public List<string> Logs { get; } = new List<string>();
 
-        private HostRun(Action<string> preparePrefs)
+        private HostRun()
         {
             Engine.Reset();
             _prefsDir = Path.Combine(Path.GetTempPath(), "obriren-tests-" + Guid.NewGuid().ToString("N"));
@@ -36,7 +36,7 @@ namespace Obriren.Tests.Support
         /// <summary>Starts the host on a scene; prepare runs first, e.g. to save PlayerPrefs.</summary>
         public static HostRun Start(string scene, Action prepare = null)
         {
-            var run = new HostRun(null);
+            var run = new HostRun();
             prepare?.Invoke();
             Assert.True(run.Host.Start(scene), $"scene {scene} not built");
             return run;
