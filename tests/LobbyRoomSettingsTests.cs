@@ -25,20 +25,6 @@ namespace Obriren.Tests
     /// <summary>Lobby (G4), room (G5), settings (G6) and the error dialogs (G19), from the host's "game" scene.</summary>
     public class LobbyRoomSettingsTests
     {
-        /// <summary>A fresh application run (StartScene.HasRunOnce, static, reset) with a saved nickname, in English unless told.</summary>
-        private static HostRun StartGame(int locale = 1)
-        {
-            typeof(StartScene).GetField("HasRunOnce", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            return HostRun.Start("game", () =>
-            {
-                PlayerPrefs.SetString("Nickname", "Hero");
-                PlayerPrefs.SetInt("Locale", locale);
-            });
-        }
-
-        /// <summary>Intro over, a key makes the start menu live.</summary>
-        private static void ToMenu(HostRun run) => run.Do("wait 7", "tap enter", "wait 1");
-
         private static ISession Session => SessionConnector.Instance.GetCurrentSession();
 
         private static T Child<T>(string name) where T : Component =>
@@ -47,8 +33,8 @@ namespace Obriren.Tests
         [Fact]
         public void Lobby_EscClosesPanelThenPopup_WrongCodeShowsTheError_RefreshListsOpenRooms_AndAListedRoomIsJoined()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             var open = ServicesHost.CreateRemoteSession("OpenRoom", 3, hostPlayerProperties: new Dictionary<string, string> { ["Nickname"] = "Alice", ["IsHost"] = "True" });
             ServicesHost.CreateRemoteSession("SecretRoom", isPrivate: true);
             ServicesHost.CreateRemoteSession("StartedRoom", isLocked: true);
@@ -84,8 +70,8 @@ namespace Obriren.Tests
         [Fact]
         public void Lobby_CreateRoom_MaxPlayersStayWithin2To4_AndThePrivateFlagIsKept()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             run.Do("click MultiPlayButton", "wait 0.5", "click ShowCreateRoomPanelButton");
             Assert.Contains("text MaxPlayerCountText: '2'", run.Do("click DecreaseButton", "show"));
             Assert.Contains("text MaxPlayerCountText: '4'", run.Do("click IncreaseButton", "click IncreaseButton", "click IncreaseButton", "show"));
@@ -102,8 +88,8 @@ namespace Obriren.Tests
         [Fact]
         public void Room_ArrowsSwitchTheCharacter_LeavingAsksFirst_StartLocksTheRoomAndLoadsTheGameWithThatChampion()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             string elf = run.Do("click SinglePlayButton", "wait 1.5", "show");
             Assert.Contains("text CharacterNameText: 'Elf Swordswoman'", elf);
             Assert.Contains("text SkillInfoText: 'Swing the sword in a combo of up to four strikes.'", elf);
@@ -136,8 +122,8 @@ namespace Obriren.Tests
         [Fact]
         public void Room_LeavingConfirmed_ReturnsToTheStartMenu()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             run.Do("click SinglePlayButton", "wait 1.5", "tap escape", "wait 0.1", "click ConfirmButton", "wait 1");
             Assert.Null(Session);
             Assert.False(NetworkManager.Singleton.IsListening);
@@ -150,8 +136,8 @@ namespace Obriren.Tests
         [Fact]
         public void Settings_ScreenVolumesLanguageAndNickname_AreAppliedAndKept()
         {
-            using var run = StartGame(locale: 0);
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 0);
+            run.ToMenu();
             run.Do("click SettingButton", "wait 0.3");
 
             run.Do("click GraphicButton", "select ResolutionDropdown 1", "select WindowSizeDropdown 1");
@@ -184,15 +170,15 @@ namespace Obriren.Tests
         [Fact]
         public void Settings_InGame_GoToStart_LeavesTheGame_AndTheMenuShowsItsTextsAndOneErrorDialogAgain()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             run.Do("click SinglePlayButton", "wait 1.5", "click StartOrReadyButton", "wait 5", "tap tab", "wait 0.5", "tap escape", "wait 0.3");
             Assert.Contains("button GotoStartButton [interactable]", run.Show());
 
             run.Do("click GotoStartButton", "wait 1");
             Assert.Equal("Start", Engine.CurrentSceneName);
             Assert.Null(Session);
-            ToMenu(run);
+            run.ToMenu();
             Assert.Contains("text MultiPlayButtonText: 'Multiplayer'", run.Show());
 
             run.Do("click MultiPlayButton", "wait 0.5", "click ShowJoinRoomPanelButton", "type JoinCodeInputField WRONG1", "click JoinRoomButton", "wait 0.5");
@@ -202,8 +188,8 @@ namespace Obriren.Tests
         [Fact]
         public void Errors_HighRoundTripWarnsOnce_TransportFailureShowsItsDialogAndQuits()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             run.Do("click SinglePlayButton", "wait 1.5");
             int warnings = 0;
             SessionConnector.Instance.OnHighLatency += () => warnings++;
@@ -228,8 +214,8 @@ namespace Obriren.Tests
         [Fact]
         public void Errors_EachFailureKind_MapsToItsExceptionType_AndItsLocalizedDialog()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             var table = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(
                 File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources/Localization/EN.json")))["exception-handler"];
             var handleError = typeof(SessionConnector).GetMethod("HandleError", BindingFlags.NonPublic | BindingFlags.Instance);

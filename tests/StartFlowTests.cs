@@ -1,4 +1,3 @@
-using System.Reflection;
 using FMODUnity;
 using Obriren.Network;
 using Obriren.Tests.Support;
@@ -13,24 +12,10 @@ namespace Obriren.Tests
     /// <summary>The game's start (host scene "game"): intro, sign-in and nickname, single play, localization.</summary>
     public class StartFlowTests
     {
-        /// <summary>Runs the host's Start scene as a fresh application run: StartScene.HasRunOnce (static) is reset.</summary>
-        private static HostRun StartGame(string nickname = "Hero", int? locale = null)
-        {
-            typeof(StartScene).GetField("HasRunOnce", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            return HostRun.Start("game", () =>
-            {
-                if (nickname != null) PlayerPrefs.SetString("Nickname", nickname);
-                if (locale != null) PlayerPrefs.SetInt("Locale", locale.Value);
-            });
-        }
-
-        /// <summary>Logo and intro are over (7 s), a key opens the menu.</summary>
-        private static void ToMenu(HostRun run) => run.Do("wait 7", "tap space", "wait 1");
-
         [Fact]
         public void Intro_LogoThenStartPopup_AnyKeyMakesTheMenuLive()
         {
-            using var run = StartGame();
+            using var run = HostRun.StartGame();
             Assert.Contains("canvas UiLogoPopup", run.Do("wait 1", "show"));
 
             string intro = run.Do("wait 6", "show");
@@ -49,7 +34,7 @@ namespace Obriren.Tests
         [Fact]
         public void FirstStart_SignsInAnonymously_AsksTheNickname_AndKeepsIt()
         {
-            using var run = StartGame(nickname: null);
+            using var run = HostRun.StartGame(nickname: null);
             string asked = run.Do("wait 7", "show");
             Assert.True(AuthenticationService.Instance.IsSignedIn);
             Assert.Contains($"익명 로그인 성공! Player ID: {AuthenticationService.Instance.PlayerId}", run.Logs);
@@ -65,7 +50,7 @@ namespace Obriren.Tests
         [Fact]
         public void Nickname_EmptyIsRefused()
         {
-            using var run = StartGame(nickname: null);
+            using var run = HostRun.StartGame(nickname: null);
             string refused = run.Do("wait 7", "type NicknameInputField ", "click ConfirmButton", "wait 1", "show");
             Assert.Contains("canvas UiSetNicknamePopup", refused);
             Assert.False(PlayerPrefs.HasKey("Nickname"));
@@ -75,8 +60,8 @@ namespace Obriren.Tests
         [Fact]
         public void SecondStart_SinglePlay_OpensTheRoomWithItsCode_AsHost()
         {
-            using var run = StartGame();
-            ToMenu(run);
+            using var run = HostRun.StartGame();
+            run.ToMenu();
             Assert.DoesNotContain("UiSetNicknamePopup", run.Show());
             Assert.Equal("Hero", AuthenticationService.Instance.PlayerName);
 
@@ -95,8 +80,8 @@ namespace Obriren.Tests
         [Fact]
         public void SavedLocale_ShowsTheMenuInThatLanguage()
         {
-            using var run = StartGame(locale: 1);
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             string menu = run.Show();
             Assert.Contains("text SinglePlayButtonText: 'Single Play'", menu);
             Assert.Contains("text MultiPlayButtonText: 'Multiplayer'", menu);
@@ -106,8 +91,8 @@ namespace Obriren.Tests
         [Fact]
         public void SessionCreationFailing_ShowsTheErrorDialog_InTheSavedLanguage()
         {
-            using var run = StartGame(locale: 1);
-            ToMenu(run);
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
             var other = MultiplayerService.Instance.CreateSessionAsync(new SessionOptions { Name = "Elsewhere", MaxPlayers = 2 });
             run.Do("wait 0.1");
             Assert.True(other.IsCompletedSuccessfully);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Obriren.Host;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -41,6 +42,23 @@ namespace Obriren.Tests.Support
             Assert.True(run.Host.Start(scene), $"scene {scene} not built");
             return run;
         }
+
+        /// <summary>
+        /// The host's "game" scene as a fresh application run: StartScene.HasRunOnce (static) reset,
+        /// Nickname and Locale saved where given.
+        /// </summary>
+        public static HostRun StartGame(string nickname = "Hero", int? locale = null)
+        {
+            typeof(StartScene).GetField("HasRunOnce", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            return Start("game", () =>
+            {
+                if (nickname != null) PlayerPrefs.SetString("Nickname", nickname);
+                if (locale != null) PlayerPrefs.SetInt("Locale", locale.Value);
+            });
+        }
+
+        /// <summary>Logo and intro are over (7 s), any key opens the menu.</summary>
+        public void ToMenu() => Do("wait 7", "tap enter", "wait 1");
 
         /// <summary>Runs typed commands; returns what they printed.</summary>
         public string Do(params string[] commands)
