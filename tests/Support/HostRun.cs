@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Obriren.Host;
 using UnityEngine;
-using UnityEngine.StandIn;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -12,26 +10,16 @@ using Xunit;
 namespace Obriren.Tests.Support
 {
     /// <summary>
-    /// One run of the host on a fresh engine, with its own PlayerPrefs folder; commands as typed,
-    /// output and Debug logs collected.
+    /// One run of the host on a fresh engine (a Scene: its own PlayerPrefs folder, Debug logs
+    /// collected); commands as typed, their output collected.
     /// </summary>
-    public sealed class HostRun : IDisposable
+    public sealed class HostRun : Scene
     {
-        private readonly string _prefsDir;
-        private readonly Action<LogType, string> _onLog;
-
         public GameHost Host { get; } = new GameHost();
         public StringWriter Output { get; } = new StringWriter();
-        public List<string> Logs { get; } = new List<string>();
 
         private HostRun()
         {
-            Engine.Reset();
-            _prefsDir = Path.Combine(Path.GetTempPath(), "obriren-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_prefsDir);
-            Environment.SetEnvironmentVariable("OBRIREN_PREFS_DIR", _prefsDir);
-            _onLog = (type, text) => Logs.Add(text);
-            Debug.LogReceived += _onLog;
         }
 
         /// <summary>Starts the host on a scene; prepare runs first, e.g. to save PlayerPrefs.</summary>
@@ -70,12 +58,5 @@ namespace Obriren.Tests.Support
         }
 
         public string Show() => Do("show");
-
-        public void Dispose()
-        {
-            Debug.LogReceived -= _onLog;
-            Engine.Reset();
-            try { Directory.Delete(_prefsDir, true); } catch (IOException) { }
-        }
     }
 }
