@@ -105,6 +105,24 @@ namespace Obriren.Tests
         }
 
         [Fact]
+        public void AHit_PlaysTheHitReactionOnceADodgeHasEnded_ButNotInsideTheTacklesSuperArmor()
+        {
+            using var run = StartPink();
+            var pink = Pink();
+            run.Do("tap space", "wait 0.6");
+            Strike(pink.transform.position, 10);
+            run.Do("wait 0.1");
+            Assert.Equal((PinkChampionState.Hit, 140f), (pink.CurrentState, pink.HealthPoint.Value));
+            Assert.True(pink.GetComponentInChildren<Animator>().GetCurrentAnimatorStateInfo(0).IsName("hit"));
+
+            run.Do("wait 1", "tap leftButton", "wait 0.1", "tap rightButton", "wait 0.6");
+            Assert.Equal(PinkChampionState.JusticeTackle, pink.CurrentState);
+            Strike(pink.transform.position, 10);
+            run.Do("wait 0.1");
+            Assert.Equal((PinkChampionState.JusticeTackle, 138f), (pink.CurrentState, pink.HealthPoint.Value)); // x0.2 in the tackle
+        }
+
+        [Fact]
         public void ThePool_CountsAKilledSummonOutAfterItsDeath_AndDespawnsEverySummonWhenTheChampionIsDown()
         {
             using var run = StartPink();

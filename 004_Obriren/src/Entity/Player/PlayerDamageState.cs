@@ -10,7 +10,7 @@ namespace Obriren.Entity.Player
         public static readonly PlayerDamageState Invincible = new PlayerDamageState();
         public static readonly PlayerDamageState SuperArmor = new PlayerDamageState();
         public static readonly PlayerDamageState Invulnerable = new PlayerDamageState();
-        public static readonly PlayerDamageState Normal = new PlayerDamageState();
+        public static readonly PlayerDamageState Normal = None;
 
         private PlayerDamageState()
         {
