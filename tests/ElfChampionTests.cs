@@ -86,10 +86,12 @@ namespace Obriren.Tests
             string parry = run.Do("wait 0.1", "show");
             Assert.Equal((ElfChampionState.Parry, health), (elf.CurrentState, elf.HealthPoint.Value));
             Assert.Contains("fill MouseRSkillCooldownImage: 0", parry); // a parry makes the guard ready again
+            Assert.Contains("parry_vfx", parry);
 
             run.Do("release rightButton", "tap leftButton", "wait 0.1");
             Assert.Equal(ElfChampionState.Counter, elf.CurrentState);
             Assert.All(zombies, z => Assert.Equal(20, z.HealthPoint)); // 1.5 x attack 20
+            Assert.DoesNotContain("parry_vfx", run.Do("wait 0.4", "show"));
         }
 
         [Fact]
@@ -127,7 +129,8 @@ namespace Obriren.Tests
             var elf = Elf();
 
             // The Shift slash opens its window for skills only at 0.42 s, and for everything at 0.58 s.
-            run.Do("tap leftShift", "wait 0.45", "press d", "tap leftButton", "wait 0.05");
+            Assert.Contains("hasagi_vfx(Clone)", run.Do("tap leftShift", "wait 0.3", "show"));
+            run.Do("wait 0.1", "press d", "tap leftButton", "wait 0.05");
             Assert.Equal(ElfChampionState.Shift, elf.CurrentState);
             run.Do("release d", "tap space", "wait 0.05");
             Assert.Equal(ElfChampionState.Dash, elf.CurrentState);
@@ -136,6 +139,7 @@ namespace Obriren.Tests
             string queued = run.Do("wait 0.5", "press leftShift", "press leftButton", "wait 0.05", "release leftShift", "release leftButton", "show");
             Assert.Equal((ElfChampionState.BasicAttack, 1), (elf.CurrentState, elf.AttackStack));
             Assert.Contains("text ShiftSkillCooldownText: '1.7'", queued);
+            Assert.DoesNotContain("hasagi_vfx", queued); // the effect's clip has ended: DestroyEffect removed it
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Animator: one layer of states (the controller's clips); each frame after Update
 // it takes a pending trigger's transition, advances the state time, fires the clip's animation events
-// on its GameObject and, at the end of a non-looping clip, returns to the default state.
+// on its GameObject and, at the end of a non-looping clip, returns to the default state (entering it again
+// when the clip exits).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -188,7 +189,7 @@ namespace UnityEngine
                 if ((e.time > a || (inclusive && e.time >= a)) && e.time <= end && !Fire(clip, e, version)) return;
             }
             if (b < len) return;
-            if (clip.name != _controller.DefaultState) Enter(_controller.Find(_controller.DefaultState), 0f);
+            if (clip.name != _controller.DefaultState || _controller.Exits.Contains(clip.name)) Enter(_controller.Find(_controller.DefaultState), 0f);
             else _time = len;
         }
 

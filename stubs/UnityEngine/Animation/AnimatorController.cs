@@ -1,5 +1,5 @@
 // Stand-in for Unity's animator controller asset, read from a `.controller` file (JSON: default state,
-// clips with length, loop, frame rate and events, trigger -> state transitions), its AnimationClips,
+// clips with length, loop, frame rate, events and an exit at the clip's end, trigger -> state transitions), its AnimationClips,
 // AnimationEvents, StateMachineBehaviours and the AnimatorStateInfo an Animator reports.
 using System;
 using System.Collections.Generic;
@@ -16,6 +16,8 @@ namespace UnityEngine
         internal readonly List<(string trigger, string from, string to)> Transitions = new();
         /// <summary>StateMachineBehaviour types a state runs (a clip's optional "behaviours": [type names]).</summary>
         internal readonly Dictionary<string, List<Type>> Behaviours = new();
+        /// <summary>States that leave at their clip's end even when default, as an exit-time transition to Exit (a clip's "exit": true).</summary>
+        internal readonly HashSet<string> Exits = new();
 
         public AnimationClip[] animationClips => Clips.ToArray();
 
@@ -24,7 +26,7 @@ namespace UnityEngine
 
         /// <summary>
         /// `{ "default", "clips": [ { "name", "length", "loop", "frameRate"?, "events": [ { "time", "function",
-        /// "string"|"float"|"int" } ], "behaviours"?: [ "TypeName" ] } ], "transitions": [ { "trigger", "to", "from"? } ] }`.
+        /// "string"|"float"|"int" } ], "behaviours"?: [ "TypeName" ], "exit"?: true } ], "transitions": [ { "trigger", "to", "from"? } ] }`.
         /// </summary>
         public static Object FromStandInFile(string resourcePath, string text)
         {
@@ -56,6 +58,7 @@ namespace UnityEngine
                     if (!c.Behaviours.TryGetValue(clip.name, out var list)) c.Behaviours[clip.name] = list = new List<Type>();
                     list.Add(type);
                 }
+                if ((bool?)cj["exit"] ?? false) c.Exits.Add(clip.name);
                 c.Clips.Add(clip);
             }
             c.DefaultState = (string)json["default"] ?? c.Clips.FirstOrDefault()?.name;
