@@ -1,8 +1,9 @@
 // The world part of "show": the game objects that matter, read from the project's public state:
 // champions and monsters with position, health and what they are doing (champions also with their
 // other stats and item slots, and their summon pool's count; summons with their owner), items
-// lying in the world, portals and chests, world-space UI lying in the world (the item tooltip), and
-// the camera that is live.
+// lying in the world, portals and chests, world-space UI lying in the world (the item tooltip), the
+// network sample's players (the handler set with its animator state, PlayerMovement), and the camera
+// that is live.
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -33,6 +34,8 @@ namespace Obriren.Host
                 .Concat(Engine.FindObjects<Portal>(false).Select(p => $"portal at {At(p)}{(p.CanInteract ? "" : " [locked]")}"))
                 .Concat(Engine.FindObjects<ItemChest>(false).Select(c => $"chest at {At(c)}"))
                 .Concat(Engine.FindObjects<BossChest>(false).Select(c => $"boss chest at {At(c)}"))
+                .Concat(Engine.FindObjects<PlayerCombatRuntime>(false).Select(p => $"player {p.name} at {At(p)} state {State(p.GetComponent<Animator>())}"))
+                .Concat(Engine.FindObjects<Obriren.Tests.Utility.Messages.Scenes.PlayerMovement>(false).Select(p => $"player {p.name} at {At(p)}"))
                 .Concat(Engine.FindObjects<Canvas>(false).Where(c => c.renderMode == RenderMode.WorldSpace && c.transform.parent == null).Select(WorldUi))
                 .Concat(Engine.FindObjects<CinemachineCamera>(false).Where(c => c.Priority.Value > 0).OrderByDescending(c => c.Priority.Value).Take(1)
                     .Select(Camera))
@@ -97,6 +100,13 @@ namespace Obriren.Host
                 new[] { "Phase", "StaggerPoint", "GroggyPoint" }.Select(p => behaviour.GetType().GetProperty(p)?.GetValue(behaviour) is { } v
                     ? $" {p.Replace("Point", "").ToLowerInvariant()} {F(System.Convert.ToSingle(v))}" : "")) : "";
             return $"monster {behaviour.name} at {At(behaviour)} HP {health}/{m.Profile.HealthPoint}{boss} {action}";
+        }
+
+        /// <summary>The name of the animator's current state: the controller's clip it is playing.</summary>
+        private static string State(Animator a)
+        {
+            var info = a != null ? a.GetCurrentAnimatorStateInfo(0) : default;
+            return a?.runtimeAnimatorController?.animationClips.FirstOrDefault(c => info.IsName(c.name))?.name ?? "-";
         }
 
         private static string Camera(CinemachineCamera c) =>

@@ -122,8 +122,9 @@ namespace Obriren.Tests
             run.Do("tap space", "wait 0.5");
             Assert.InRange(player.transform.position.x, -3f + 3.5f, -3f + 4.5f);
 
-            run.Do("tap lmb");
-            Assert.True(player.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName("Attack"));
+            string shown = run.Do("tap lmb", "show");
+            Assert.Contains("player HandlerPlayer at (0.84, 5.2, 0) state Attack", shown);
+            Assert.Contains("player PlayerMovement at (0, 2.2, 0)", shown);
 
             run.Do("tap r", "tap r");
             Assert.Single(Engine.AllGameObjects(), g => g.name == "Ultimate(Clone)");
