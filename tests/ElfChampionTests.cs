@@ -32,9 +32,7 @@ namespace Obriren.Tests
         private static ElfChampion Elf() => Object.FindAnyObjectByType<ElfChampion>();
 
         /// <summary>A monster's attack at a point, on the bus the resolver listens to.</summary>
-        private static void Strike(Vector3 position, float damage) =>
-            GlobalDataBus<AttackData>.Send(new AttackData(999, 0, AttackDataResolver.CircleRangeAttack, position, 0f, damage,
-                new Vector2(1f, 1f), AttackDataType.Single, AttackTargets.Champion, 0f, 0.1f));
+        private static void Strike(Vector3 position, float damage) => Actors.Strike(position, damage, AttackTargets.Champion);
 
         /// <summary>A value written on its owner's machine, as it reaches this one.</summary>
         private static void Arrive<T>(NetworkVariable<T> variable, T value)

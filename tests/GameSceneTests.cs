@@ -7,6 +7,7 @@ using Obriren.Host;
 using Obriren.Tests.Support;
 using UnityEngine;
 using Xunit;
+using static Obriren.Tests.Support.Actors;
 
 namespace Obriren.Tests
 {
@@ -20,11 +21,6 @@ namespace Obriren.Tests
             run.Do("wait 2.5", "tap tab", "mouse 1920 540", "press d", "wait 3.4", "release d", "tap f", "wait 0.5");
 
         private static BasicZombie[] Zombies() => Object.FindObjectsByType<BasicZombie>(FindObjectsSortMode.None);
-
-        /// <summary>An attack of another entity as it reaches every peer: on the bus the resolver listens to.</summary>
-        private static void Strike(Vector3 position, float damage, AttackTargets targets, float size = 1f) =>
-            GlobalDataBus<AttackData>.Send(new AttackData(999, 0, AttackDataResolver.CircleRangeAttack, position, 0f, damage,
-                new Vector2(size, size), AttackDataType.Single, targets, 0f, 0.1f));
 
         [Fact]
         public void TheChosenChampion_SpawnsWithItsProfileStats_AndTheHudShowsItsHealth()

@@ -24,9 +24,7 @@ namespace Obriren.Tests
             run.Do("wait 2.5", "tap tab", "mouse 1920 540", "press d", "wait 1.4", "release d", "press w", "wait 0.2", "release w", "wait 0.2");
 
         /// <summary>An attack of another entity as it reaches every peer: on the bus the resolver listens to.</summary>
-        private static void Strike(Vector3 position, float damage, AttackTargets targets) =>
-            GlobalDataBus<AttackData>.Send(new AttackData(999, 0, AttackDataResolver.CircleRangeAttack, position, 0f, damage,
-                new Vector2(0.5f, 0.5f), AttackDataType.Single, targets, 0f, 0.1f));
+        private static void Strike(Vector3 position, float damage, AttackTargets targets) => Actors.Strike(position, damage, targets, 0.5f);
 
         private static ElfChampion Champion() => Object.FindAnyObjectByType<ElfChampion>();
 

@@ -29,8 +29,7 @@ namespace Obriren.Tests
 
         /// <summary>An attack of another entity as it reaches every peer: on the bus the resolver listens to.</summary>
         private static void Strike(Vector3 position, float damage, float knockback = 0f) =>
-            GlobalDataBus<AttackData>.Send(new AttackData(999, 0, AttackDataResolver.CircleRangeAttack, position, 0f, damage,
-                new Vector2(0.5f, 0.5f), AttackDataType.Single, AttackTargets.Monster, 0f, 0.1f, knockback: knockback));
+            Actors.Strike(position, damage, AttackTargets.Monster, 0.5f, knockback);
 
         private static void Strike(Component monster, float damage) => Strike(monster.transform.position, damage);
 

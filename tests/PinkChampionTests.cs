@@ -26,9 +26,7 @@ namespace Obriren.Tests
         private static BaseSummon[] Summons() => Object.FindObjectsByType<BaseSummon>(FindObjectsSortMode.None);
 
         /// <summary>A monster's attack at a point, on the bus the resolver listens to.</summary>
-        private static void Strike(Vector3 position, float damage) =>
-            GlobalDataBus<AttackData>.Send(new AttackData(999, 0, AttackDataResolver.CircleRangeAttack, position, 0f, damage,
-                new Vector2(1f, 1f), AttackDataType.Single, AttackTargets.Champion, 0f, 0.1f));
+        private static void Strike(Vector3 position, float damage) => Actors.Strike(position, damage, AttackTargets.Champion);
 
         /// <summary>The damage of the attacks Pink sends while the commands run.</summary>
         private static List<float> Sent(HostRun run, params string[] commands)

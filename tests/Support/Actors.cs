@@ -1,3 +1,4 @@
+using Obriren.Entity;
 using Obriren.Entity.Monster.Implementations;
 using Obriren.Items;
 using Obriren.Localization;
@@ -11,6 +12,11 @@ namespace Obriren.Tests.Support
     /// <summary>The project's actors from their prefabs, spawned by the host.</summary>
     public static class Actors
     {
+        /// <summary>An attack of another entity as it reaches every peer: a circle on the bus the resolver listens to.</summary>
+        public static void Strike(Vector3 position, float damage, AttackTargets targets, float size = 1f, float knockback = 0f) =>
+            GlobalDataBus<AttackData>.Send(new AttackData(999, 0, AttackDataResolver.CircleRangeAttack, position, 0f, damage,
+                new Vector2(size, size), AttackDataType.Single, targets, 0f, 0.1f, knockback: knockback));
+
         public static ItemLoader LoadItems(Language language = Language.EN)
         {
             var loader = Object.Instantiate(Resources.Load<GameObject>("Items/ItemLoader")).GetComponent<ItemLoader>();
