@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Obriren.Entity;
 using Obriren.Entity.Monster.Implementations;
 using Obriren.Entity.Player;
 using Obriren.Host;
+using Obriren.Network;
+using Obriren.Network.RPC;
 using Obriren.Tests.Support;
 using UnityEngine;
 using Xunit;
@@ -115,6 +118,23 @@ namespace Obriren.Tests
         }
 
         [Fact]
+        public void AnEntryStage_ClearsOnce_WhenItsMonstersDieLater()
+        {
+            using var run = HostRun.Start("SampleScene");
+            var stage = Scene.Build("EntryStage2", go => Scene.Set(Scene.Set(go.AddComponent<StageManager>(), "_isEnterStage", true), "_monsterSpawnPoints",
+                new List<MonsterSpawnPoint> { new MonsterSpawnPoint { SpawnTransform = go.transform, MonsterPrefab = Resources.Load<GameObject>("Prefab/Monster/BasicZombie") } }))
+                .GetComponent<StageManager>();
+            run.Do("wait 0.1");
+            stage.SpawnMonster();
+            Assert.Equal(2, run.Logs.Count(l => l == StageClear)); // the scene's entry stage and this one
+
+            Strike(Zombies().Single().transform.position, 100, AttackTargets.Monster, 0.5f);
+            run.Do("wait 3");
+            Assert.Empty(Zombies());
+            Assert.Equal(2, run.Logs.Count(l => l == StageClear));
+        }
+
+        [Fact]
         public void TheGameIsOver_OnlyWhenEveryPlayerIsDown()
         {
             using var run = HostRun.Start("SampleScene", () => GameSceneBuilder.RemotePlayers = 1);
@@ -132,6 +152,27 @@ namespace Obriren.Tests
             var remote = Object.FindAnyObjectByType<PinkChampion>();
             typeof(Entity.Champions.BaseChampion).GetMethod("RaiseOnStun", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(remote, null);
             Assert.Contains("text MessageText: '모든 플레이어가 사망했습니다 게임오버!'", run.Do("wait 0.1", "show"));
+        }
+
+        [Fact]
+        public void APlayerLeaving_IsHeardByAListenerThatCameAfterTheSessionBegan()
+        {
+            using var run = HostRun.Start("SampleScene", () => GameSceneBuilder.RemotePlayers = 1);
+            var session = SessionConnector.Instance.GetCurrentSession();
+            string remote = session.Players.Single(p => p.Id != session.CurrentPlayer.Id).Id;
+            string left = null;
+            SessionConnector.Instance.OnLeftPlayer += id => left = id;
+            run.Do("remote leave Remote1", "wait 0.1");
+            Assert.Equal(remote, left);
+        }
+
+        [Fact]
+        public void TheRpcCommunicator_SendsAgain_OnceASendHasEnded()
+        {
+            using var run = HostRun.Start("SampleScene");
+            using var communicator = RpcCommunicator<int>.Create();
+            Assert.True(communicator.SendMessage(1).IsCompletedSuccessfully);
+            Assert.True(communicator.SendMessage(2).IsCompletedSuccessfully);
         }
     }
 }

@@ -212,6 +212,22 @@ namespace Obriren.Tests
         }
 
         [Fact]
+        public void Errors_HighRoundTripToTheRoomsHost_WarnsAJoinedClient()
+        {
+            using var run = HostRun.StartGame(locale: 1);
+            run.ToMenu();
+            ServicesHost.CreateRemoteSession("OpenRoom", hostPlayerProperties: new Dictionary<string, string> { ["Nickname"] = "Alice", ["IsHost"] = "True" });
+            run.Do("click MultiPlayButton", "wait 0.5", "click RefreshButton", "wait 0.5", "click UiRoomListButton(Clone)", "wait 1.5");
+            Assert.True(NetworkManager.Singleton.IsClient && !NetworkManager.Singleton.IsServer);
+            int warnings = 0;
+            SessionConnector.Instance.OnHighLatency += () => warnings++;
+
+            TransportHost.Rtt = 350;
+            run.Do("wait 1.1");
+            Assert.True(warnings >= 1);
+        }
+
+        [Fact]
         public void Errors_EachFailureKind_MapsToItsExceptionType_AndItsLocalizedDialog()
         {
             using var run = HostRun.StartGame(locale: 1);

@@ -1,5 +1,6 @@
 // Stand-in for Netcode's NetworkTransport and Unity Transport (UTP): connection and relay settings
-// kept; the round-trip time is the value the stand-in's TransportHost is given (0 by default).
+// kept; the round-trip time is the value the stand-in's TransportHost is given (0 by default), which
+// a client has only on its connection to the server.
 using System;
 using Unity.Netcode.StandIn;
 using Unity.Networking.Transport.Relay;
@@ -38,7 +39,8 @@ namespace Unity.Netcode.Transports.UTP
 
         public void SetRelayServerData(RelayServerData serverData) => RelayServerData = serverData;
 
-        public override ulong GetCurrentRtt(ulong clientId) => TransportHost.Rtt;
+        public override ulong GetCurrentRtt(ulong clientId) =>
+            NetworkManager.Singleton.IsServer || clientId == NetworkManager.ServerClientId ? TransportHost.Rtt : 0;
     }
 }
 

@@ -294,9 +294,10 @@ namespace Obriren.Network
         /// </summary>
         private void CheckAllPlayersSpawned()
         {
-            if(_session == null) return;
+            if(_session == null || _allPlayersSpawned) return;
             if (_loadPlayerCount >= _session.Players.Count)
             {
+                _allPlayersSpawned = true;
                 foreach (var pair in _idChampionPairs)
                 {
                     pair.Value.SpawnAsPlayerObject(pair.Key);
@@ -313,11 +314,10 @@ namespace Obriren.Network
                 var champion = pair.Value.GetComponent<BaseChampion>();
                 if (champion != null)
                 {
-                    // Stops the whole loop at the first champion with madness 100 or more, so the
-                    // champions after it in the dictionary are not revived.
+                    // A champion with madness 100 or more is skipped; the others are still revived.
                     if (champion.MadnessPoint.Value >= 100)
                     {
-                        return;
+                        continue;
                     }
                     champion.ReviveRpc();
                 }
@@ -384,7 +384,7 @@ namespace Obriren.Network
 
             // 2) 팝업 확인 시 처리할 람다
             bool handled = false;
-            popup.OnConfirmed += () =>
+            popup.OnConfirmed += async () =>
             {
                 if (handled) return;
                 handled = true;
@@ -393,7 +393,7 @@ namespace Obriren.Network
                 PrepareForSceneTransition();
                 
                 // 자기 자신이 퇴장하고 게임 종료
-                HandleEndGameAsync();
+                await HandleEndGameAsync();
             };
         }
         
@@ -413,13 +413,13 @@ namespace Obriren.Network
 
             // 팝업 확인 시 처리할 람다
             bool handled = false;
-            popup.OnConfirmed += () =>
+            popup.OnConfirmed += async () =>
             {
                 if (handled) return;
                 handled = true;
 
                 // 자기 자신이 퇴장하고 게임 종료
-                HandleEndGameAsync();
+                await HandleEndGameAsync();
             };
         }
         

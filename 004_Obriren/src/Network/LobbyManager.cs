@@ -332,6 +332,7 @@ namespace Obriren.Network
                     }
                 }
             }
+            _heartbeatCoroutine = null;
         }
         
         /// <summary>
@@ -351,20 +352,24 @@ namespace Obriren.Network
                     Task<Lobby> pollTask = LobbyService.Instance.GetLobbyAsync(_currentLobby.Id);
                     yield return new WaitUntil(() => pollTask.IsCompleted);
                     
-                    // A single failed poll drops all local lobby state and stops both loops, yet
-                    // raises no OnLobbyLeft.
+                    // A failed poll is reported and the next pass tries again; the lobby state is
+                    // kept, since the player is still in the lobby on the service.
                     if (pollTask.Exception != null)
                     {
                         System.Exception ex = pollTask.Exception.InnerException ?? pollTask.Exception;
                         Debug.LogError($"로비 폴링 실패: {ex.Message}");
                         OnLobbyError?.Invoke(ex);
-                        CleanupLobby();
-                        yield break;
+                        continue;
                     }
                     
                     // Replaces the cached lobby with a fresh snapshot, so references from earlier
                     // OnLobbyUpdated calls go stale.
                     _currentLobby = pollTask.Result;
+                    // A player who took over host rights starts the heartbeat the lobby needs.
+                    if (IsHost && _heartbeatCoroutine == null)
+                    {
+                        StartHeartbeat();
+                    }
                     OnLobbyUpdated?.Invoke(_currentLobby);
                 }
             }

@@ -62,8 +62,6 @@ namespace Obriren.Network
             }
             else
             {
-                // Destroying the duplicate also runs its OnDestroy, which calls DisconnectRelay
-                // and shuts down the shared NetworkManager.
                 Destroy(gameObject);
             }
         }
@@ -155,10 +153,10 @@ namespace Obriren.Network
                 
                 // 기존 클라이언트 시작 로직과 동일
                 bool clientStarted = NetworkManager.Singleton.StartClient();
-                // A thrown start failure leaves _clientAllocation set, so IsConnected reports true
-                // until DisconnectRelay runs.
+                // A start failure clears _clientAllocation, so IsConnected does not report true.
                 if (!clientStarted)
                 {
+                    _clientAllocation = null;
                     throw new Exception("NetworkManager 클라이언트 시작 실패");
                 }
                 
@@ -232,12 +230,12 @@ namespace Obriren.Network
         }
 
         /// <summary>
-        /// Runs on scene unload, duplicate destruction or quit, always tearing down the networking
-        /// session.
+        /// Runs on scene unload, duplicate destruction or quit; only the singleton tears down the
+        /// networking session.
         /// </summary>
         private void OnDestroy()
         {
-            DisconnectRelay();
+            if (Instance == this) DisconnectRelay();
         }
     }
 }

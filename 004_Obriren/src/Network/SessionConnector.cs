@@ -123,10 +123,9 @@ namespace Obriren.Network
                 // 클라이언트만 체크
                 if (NetworkManager.Singleton.IsClient)
                 {
-                    ulong localId = NetworkManager.Singleton.LocalClientId;
                     // The RTT is read in milliseconds, so with a threshold of 300 a 350 ms round
                     // trip raises the warning once per check interval.
-                    float rtt = utp.GetCurrentRtt(localId);
+                    float rtt = utp.GetCurrentRtt(NetworkManager.ServerClientId);
 
                     if (rtt > _highPingThreshold)
                     {
@@ -447,9 +446,7 @@ namespace Obriren.Network
         {
             _currentSession.Changed += HandleSessionPropertyChanged;
             _currentSession.SessionHostChanged += HostChanged;
-            // OnLeftPlayer is added as a delegate to PlayerHasLeft, so listeners subscribed later
-            // are not included; the chain stored at this moment is what gets attached.
-            _currentSession.PlayerHasLeft += OnLeftPlayer;
+            _currentSession.PlayerHasLeft += HandlePlayerHasLeft;
             NetworkManager.Singleton.OnTransportFailure += HandleTransportFailure;
         }
 
@@ -457,7 +454,7 @@ namespace Obriren.Network
         {
             _currentSession.Changed -= HandleSessionPropertyChanged;
             _currentSession.SessionHostChanged -= HostChanged;
-            _currentSession.PlayerHasLeft -= OnLeftPlayer;
+            _currentSession.PlayerHasLeft -= HandlePlayerHasLeft;
 
             // NetworkManager.Singleton이 null인지 확인 후 해제
             if (NetworkManager.Singleton != null)
@@ -469,6 +466,11 @@ namespace Obriren.Network
         private void HandleSessionPropertyChanged()
         {
             OnCustomPropertyChanged?.Invoke(_currentSession);
+        }
+
+        private void HandlePlayerHasLeft(string playerId)
+        {
+            OnLeftPlayer?.Invoke(playerId);
         }
 
         private async void HostChanged(string hostId)

@@ -40,6 +40,7 @@ namespace Obriren.Network
         private NetworkManager _networkManager;
         private bool _onlyOnce = false;
         private bool _isSpawned = false;
+        private bool _isCleared = false;
         private void Start()
         {
             // NetworkManager의 싱글톤 인스턴스를 가져옴
@@ -88,9 +89,11 @@ namespace Obriren.Network
         }
         void CheckAllMonsterDespawn()
         {
-            // An entry stage clears whenever this is checked, whatever monsters remain.
-            if (_spawnedMonsters.Count == 0 || _isEnterStage)
+            // An entry stage clears at its first check, whatever monsters remain; a stage clears
+            // only once.
+            if (!_isCleared && (_spawnedMonsters.Count == 0 || _isEnterStage))
             {
+                _isCleared = true;
                 ClearMap();
             }
         }

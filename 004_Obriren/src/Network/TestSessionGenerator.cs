@@ -34,6 +34,7 @@ namespace Obriren.Network
 
             // ReSharper disable once Unity.ClientNotConnectedTransportRuntimeCall
             _networkManager.Shutdown();
+            _isConnected = false;
         }
 
         private void OnGUI()

@@ -19,7 +19,7 @@ namespace Obriren.Network.RPC
         private readonly ulong _clientId;
 
         /// <summary>
-        /// Holds one pending completion per client id; while any entry remains, another send is
+        /// Holds one pending completion per client id while a send runs; meanwhile another send is
         /// refused.
         /// </summary>
         private readonly ConcurrentDictionary<ulong, TaskCompletionSource<TCode>> _awaiters = new();
@@ -78,6 +78,7 @@ namespace Obriren.Network.RPC
             var timeoutTask = Task.Delay(timeoutMs);
 
             var result = await Task.WhenAny(allReceived, timeoutTask);
+            _awaiters.Clear();
             if (result == timeoutTask)
             {
                 // With the 10000 ms default, one silent client makes the whole send fail after ten

@@ -29,13 +29,13 @@ namespace Obriren.Network.RPC {
             popup.SetMessage(message);
 
             var handled = false;
-            popup.OnConfirmed += () => {
+            popup.OnConfirmed += async () => {
                 if (handled) {
                     return;
                 }
 
                 handled = true;
-                HandleEndGameAsync();
+                await HandleEndGameAsync();
             };
         }
 

@@ -32,7 +32,7 @@ namespace Obriren.Entity.Player.Inventory
             ApplyAll();
         }
 
-        [ServerRpc(RequireOwnership = false)]
+        [ServerRpc]
         public void AcquireItemServerRpc(ushort id)
         {
             if (ItemIds.Contains(id)) return;
