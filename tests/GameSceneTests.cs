@@ -121,9 +121,12 @@ namespace Obriren.Tests
         public void AnEntryStage_ClearsOnce_WhenItsMonstersDieLater()
         {
             using var run = HostRun.Start("SampleScene");
-            var stage = Scene.Build("EntryStage2", go => Scene.Set(Scene.Set(go.AddComponent<StageManager>(), "_isEnterStage", true), "_monsterSpawnPoints",
-                new List<MonsterSpawnPoint> { new MonsterSpawnPoint { SpawnTransform = go.transform, MonsterPrefab = Resources.Load<GameObject>("Prefab/Monster/BasicZombie") } }))
-                .GetComponent<StageManager>();
+            var stage = Scene.Build("ZombieEntryStage", go => go.AddComponent<StageManager>()).GetComponent<StageManager>();
+            Scene.Set(stage, "_isEnterStage", true);
+            Scene.Set(stage, "_monsterSpawnPoints", new List<MonsterSpawnPoint>
+            {
+                new MonsterSpawnPoint { SpawnTransform = stage.transform, MonsterPrefab = Resources.Load<GameObject>("Prefab/Monster/BasicZombie") },
+            });
             run.Do("wait 0.1");
             stage.SpawnMonster();
             Assert.Equal(2, run.Logs.Count(l => l == StageClear)); // the scene's entry stage and this one
