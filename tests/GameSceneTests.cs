@@ -8,6 +8,7 @@ using Obriren.Host;
 using Obriren.Network;
 using Obriren.Network.RPC;
 using Obriren.Tests.Support;
+using Unity.Cinemachine;
 using UnityEngine;
 using Xunit;
 using static Obriren.Tests.Support.Actors;
@@ -55,6 +56,15 @@ namespace Obriren.Tests
             Assert.Contains("camera MonsterStage/StageCamera (priority 10) follows ElfChampion(Clone)", monsters);
             Assert.Contains("-- playing: event:/BGM/Battle", monsters);
             Assert.Equal(2, Zombies().Length);
+        }
+
+        [Fact]
+        public void TheShakeAtTheSceneStart_EndsAfterAMoment()
+        {
+            using var run = HostRun.Start("SampleScene");
+            run.Do("wait 1");
+            var noise = Scene.Get<CinemachineBasicMultiChannelPerlin>(Object.FindAnyObjectByType<CameraController>(), "noise");
+            Assert.Equal((0f, 0f), (noise.AmplitudeGain, noise.FrequencyGain));
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using Obriren.Utility.Messages;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -56,6 +57,63 @@ namespace Obriren.Tests
             var button = popup.transform.Find("ConfirmButton").gameObject;
             ExecuteEvents.Execute(button, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
             Assert.Equal(1, confirmed);
+        }
+
+        [Fact]
+        public void EventHandler_ReleasedWhileNotInteractable_StopsThePressedCallback()
+        {
+            var handler = Build("Button", go => go.AddComponent<UiEventHandler>()).GetComponent<UiEventHandler>();
+            int pressed = 0;
+            handler.OnPointerPressedHandler = () => pressed++;
+            var data = new PointerEventData(EventSystem.current);
+
+            ExecuteEvents.Execute(handler.gameObject, data, ExecuteEvents.pointerDownHandler);
+            Engine.Step();
+            handler.SetInteractable(false);
+            ExecuteEvents.Execute(handler.gameObject, data, ExecuteEvents.pointerUpHandler);
+            int held = pressed;
+            Engine.Run(0.5f);
+            handler.SetInteractable(true);
+            Engine.Run(0.5f);
+            Assert.Equal(held, pressed);
+        }
+
+        [Fact]
+        public void MadnessPopup_EachConfirmFlipsTheLayers_SoTheSecondRestoresTheirOrder()
+        {
+            Build("UiManager", go => go.AddComponent<UiManager>());
+            Build("InputManager", go =>
+            {
+                Set(go.AddComponent<PlayerInput>(), "m_Actions", Resources.Load<InputActionAsset>("Input/InputSystem_Actions"));
+                go.AddComponent<InputManager>();
+            });
+            var layers = UiManager.Instance.ShowPopupUI<UiMadnessPopup>().transform.Find("Layers");
+            Engine.Step(); // Start runs Init
+            string Order() => layers.GetChild(0).name + "," + layers.GetChild(1).name;
+
+            InputHost.Press("enter");
+            Engine.Step();
+            InputHost.Release("enter");
+            Engine.Step();
+            Assert.Equal("FrontLayer,BackLayer", Order());
+            InputHost.Press("enter");
+            Engine.Step();
+            Assert.Equal("BackLayer,FrontLayer", Order());
+        }
+
+        [Fact]
+        public void InputManager_ASecondOne_GoesWithItsGameObjectAndPlayerInput()
+        {
+            GameObject Input() => Build("InputManager", go =>
+            {
+                Set(go.AddComponent<PlayerInput>(), "m_Actions", Resources.Load<InputActionAsset>("Input/InputSystem_Actions"));
+                go.AddComponent<InputManager>();
+            });
+            var first = Input();
+            var second = Input();
+            Engine.Step();
+            Assert.True(second == null);
+            Assert.Same(first.GetComponent<PlayerInput>(), Assert.Single(Object.FindObjectsByType<PlayerInput>(FindObjectsSortMode.None)));
         }
 
         [Fact]

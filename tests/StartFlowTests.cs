@@ -104,7 +104,20 @@ namespace Obriren.Tests
             Assert.DoesNotContain("UiLoadingMessagePopup", dialog);
             Assert.DoesNotContain("UiRoomPopup", dialog);
 
-            Assert.DoesNotContain("UiDialoguePopup", run.Do("click ConfirmButton", "wait 0.1", "show"));
+            string menu = run.Do("click ConfirmButton", "wait 0.1", "show");
+            Assert.DoesNotContain("UiDialoguePopup", menu);
+            Assert.Contains("button SinglePlayButton [interactable]", menu);
+        }
+
+        [Fact]
+        public void SavedNicknameRefusedByTheService_IsLogged_AndSinglePlayStillOpensTheRoom()
+        {
+            using var run = HostRun.StartGame(nickname: "Big Hero");
+            run.ToMenu();
+            Assert.Contains(run.Logs, l => l.StartsWith("Failed to sign in: "));
+            string room = run.Do("click SinglePlayButton", "wait 1", "show");
+            Assert.Contains("canvas UiRoomPopup", room);
+            Assert.DoesNotContain("UiLoadingMessagePopup", room);
         }
     }
 }

@@ -28,8 +28,10 @@ public class CameraController : MonoBehaviour
 
     private void Start()
     {
-        // Starts a shake at amplitude 5, frequency 1 as soon as the scene begins.
+        // Starts a shake at amplitude 5, frequency 1 as soon as the scene begins, and stops it
+        // half a second later.
         ShakeCamera(5f, 1f);
+        Invoke(nameof(StopCameraShake), 0.5f);
     }
 
     /// <summary>

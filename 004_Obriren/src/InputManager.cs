@@ -17,9 +17,9 @@ namespace Obriren
 			}
 			else
 			{
-				// This destroys only the component, not the GameObject, and execution goes on, so
-				// PlayerInput and the map switch below still run on the duplicate.
-				Destroy(this);
+				// The duplicate goes with its GameObject and PlayerInput, and nothing below runs on it.
+				Destroy(gameObject);
+				return;
 			}
 
 			// Requires a PlayerInput on the same GameObject, or ChangeDefaultMap fails.

@@ -17,7 +17,7 @@ namespace Obriren
 			Application.targetFrameRate = 60;
 
 			// 채택한 targetFrameRate의 값을 따르도록 설정함.
-			QualitySettings.vSyncCount = 1;
+			QualitySettings.vSyncCount = 0;
 		}
 
 		void Start()

@@ -46,7 +46,7 @@ namespace Obriren.UI
         /// </summary>
         private void Update()
         {
-            if(_pressed)
+            if(_pressed && _interactable)
             {
                 OnPointerPressedHandler?.Invoke();
             }
@@ -68,9 +68,10 @@ namespace Obriren.UI
 
         public void OnPointerUp(PointerEventData eventData)
         {
+            // The press ends even while not interactable, so a release then is not lost.
+            _pressed = false;
             if(!_interactable) return;
             
-            _pressed = false;
             OnPointerUpHandler?.Invoke();
         }
 

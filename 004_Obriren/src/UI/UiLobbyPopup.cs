@@ -285,6 +285,7 @@ namespace Obriren.UI
             }
             catch (Exception ex)
             {
+                CloseLoadingPopup();
                 SetInteractableButtons(true);
                 Debug.LogError("Failed to create lobby: " + ex.Message);
             }
@@ -323,6 +324,7 @@ namespace Obriren.UI
             }
             catch (Exception ex)
             {
+                CloseLoadingPopup();
                 SetInteractableButtons(true);
                 Debug.LogError("Failed to join lobby: " + ex.Message);
             }
@@ -417,6 +419,7 @@ namespace Obriren.UI
             catch (Exception ex)
             {
                 SetInteractableButtons(true);
+                Debug.LogError("Failed to refresh lobby list: " + ex.Message);
             }
             finally
             {
@@ -446,6 +449,7 @@ namespace Obriren.UI
             }
             catch (Exception ex)
             {
+                CloseLoadingPopup();
                 SetInteractableButtons(true);
                 Debug.LogError("Failed to join lobby by ID: " + ex.Message);
             }

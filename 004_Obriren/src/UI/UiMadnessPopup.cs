@@ -110,10 +110,11 @@ namespace Obriren.UI
 
             if (_isReversed)
             {
-                // Writing indices in captured order puts each child back at its captured position.
+                // The captured order is the reversed one, so writing it back to front restores the
+                // original order: C,B,A becomes A,B,C.
                 for (int i = 0; i < count; i++)
                 {
-                    children[i].SetSiblingIndex(i);
+                    children[count - 1 - i].SetSiblingIndex(i);
                 }
             }
             else

@@ -151,20 +151,28 @@ namespace Obriren.UI
                 GetButton(item).gameObject.BindEvent(() => PlayOnClickBasicSound());
             }
         
-            await AuthenticationManager.Instance.InitializeUnityServices();
-            await AuthenticationManager.Instance.SignInAnonymously();
-        
-            string nickname = PlayerPrefs.GetString("Nickname");
-            // With no saved nickname, the player is asked for one; otherwise the stored name is
-            // sent to the authentication service.
-            if (nickname.IsNullOrEmpty())
+            // This task is not awaited by Init, so a failure here is logged and the intro goes on.
+            try
             {
-                UiManager.Instance.ShowPopupUI<UiSetNicknamePopup>();
+                await AuthenticationManager.Instance.InitializeUnityServices();
+                await AuthenticationManager.Instance.SignInAnonymously();
+            
+                string nickname = PlayerPrefs.GetString("Nickname");
+                // With no saved nickname, the player is asked for one; otherwise the stored name is
+                // sent to the authentication service.
+                if (nickname.IsNullOrEmpty())
+                {
+                    UiManager.Instance.ShowPopupUI<UiSetNicknamePopup>();
+                }
+                else
+                {
+                    // 이미 저장된 닉네임이 있다면 적용
+                    await AuthenticationManager.Instance.SetNickname(nickname);
+                }
             }
-            else
+            catch (System.Exception e)
             {
-                // 이미 저장된 닉네임이 있다면 적용
-                await AuthenticationManager.Instance.SetNickname(nickname);
+                Debug.LogError("Failed to sign in: " + e.Message);
             }
         
             // Subscribes only after sign-in and the nickname step, so a session event cannot reach
@@ -310,7 +318,7 @@ namespace Obriren.UI
         private async void OnClickedSinglePlayButton()
         {
             // Buttons are disabled during session creation to stop a second request, and turned
-            // back on only if creation throws.
+            // back on if creation fails or throws.
             SetAllButtonsInteractable(false);
             try
             {
@@ -320,10 +328,14 @@ namespace Obriren.UI
 
                 // A single-player game is a hosted session named "SinglePlay" with one slot; the
                 // final argument is passed as false.
-                await SessionConnector.Instance.CreateHostSessionAsync("SinglePlay", 1, false);
+                if (!await SessionConnector.Instance.CreateHostSessionAsync("SinglePlay", 1, false))
+                {
+                    SetAllButtonsInteractable(true);
+                }
             }
             catch (System.Exception e)
             {
+                UiManager.Instance.ClosePopupUI(_loadingPopup);
                 SetAllButtonsInteractable(true);
                 Debug.LogError("Failed to create lobby: " + e.Message);
             }
