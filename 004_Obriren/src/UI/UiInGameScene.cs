@@ -499,11 +499,13 @@ namespace Obriren.UI
                 UpdateBossHpBar(hpRatio);
             };
 
-            // Death only hides the frame. The name and the last fill stay until SetBossHpBar is
-            // called again.
+            // Death hides the frame and unsubscribes both handlers. The name and the last fill stay
+            // until SetBossHpBar is called again.
             onDeathAction = () =>
             {
                 SetActiveBossHpBar(false);
+                boss.OnHealthPointChange -= onHealthChanged;
+                boss.OnDeath -= onDeathAction;
             };
 
             boss.OnHealthPointChange += onHealthChanged;

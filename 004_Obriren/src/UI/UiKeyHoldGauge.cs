@@ -70,16 +70,22 @@ namespace Obriren.UI
         }
         
         /// <summary>
-        /// Only Init starts the animation, so it stays stopped after the gauge is hidden and shown
-        /// again.
+        /// Once Init has started the animation, showing the gauge again restarts it.
         /// </summary>
+        private void OnEnable()
+        {
+            if (_keyAnimation != null)
+            {
+                _keyAnimation = StartCoroutine(KeyAnimation());
+            }
+        }
+
         protected override void OnDisable()
         {
             base.OnDisable();
             if (_keyAnimation != null)
             {
                 StopCoroutine(_keyAnimation);
-                _keyAnimation = null;
             }
         }
         

@@ -274,8 +274,9 @@ namespace Obriren.UI
             // sprite per selectable character (two entries for indexes 0 and 1).
             GetImage<ImageList>(ImageList.SkillInfoHeaderImage).sprite = _playerHeaderImages[_selectIndex];
             
-            GetButton<ButtonList>(ButtonList.LeftArrowButton).SetInteractable(true);
-            GetButton<ButtonList>(ButtonList.RightArrowButton).SetInteractable(true);
+            // A client that pressed Ready meanwhile keeps its arrows locked; the host is always ready.
+            GetButton<ButtonList>(ButtonList.LeftArrowButton).SetInteractable(SessionConnector.Instance.IsHost || !_isReady);
+            GetButton<ButtonList>(ButtonList.RightArrowButton).SetInteractable(SessionConnector.Instance.IsHost || !_isReady);
         }
 
         private async Task OnClickedStartOrReadyButton()

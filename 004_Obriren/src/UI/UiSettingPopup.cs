@@ -93,7 +93,7 @@ namespace Obriren.UI
             GetButton(ButtonList.GraphicButton).BindEvent(() => EnableGameObject(GameObjectList.GraphicOption));
             GetButton(ButtonList.SoundButton).BindEvent(() => EnableGameObject(GameObjectList.SoundOption));
             GetButton(ButtonList.LanguageButton).BindEvent(() => EnableGameObject(GameObjectList.LanguageOption));
-            GetButton(ButtonList.GotoStartButton).BindEvent(() => HandleEndGameAsync());
+            GetButton(ButtonList.GotoStartButton).BindEvent(async () => await HandleEndGameAsync());
 
             GetButton(ButtonList.QuitGameButton).BindEvent(OnClickedQuitButton);
             GetButton(ButtonList.ChangeNicknameButton)
@@ -343,9 +343,10 @@ namespace Obriren.UI
         protected override void OnDisable()
         {
             base.OnDisable();
-            // This call runs before the null check below, so it still needs InputManager.Instance
-            // to exist.
-            InputManager.Instance.ChangeDefaultMap(InputDefaultMap.Player);
+            if (InputManager.Instance != null)
+            {
+                InputManager.Instance.ChangeDefaultMap(InputDefaultMap.Player);
+            }
 
             if (InputManager.Instance != null && InputManager.Instance.PlayerInput != null && _closeUIAction != null)
             {

@@ -182,9 +182,10 @@ namespace Obriren.UI
 
         private void PlayMainAnimation()
         {
-            // Stops the blinking coroutine so its fades no longer fight the fade-out tween on the
-            // same CanvasGroup.
+            // Stops the blinking coroutine and kills its running fade, so they no longer fight the
+            // fade-out tween on the same CanvasGroup.
             StopAllCoroutines();
+            GetText(TextList.PressAnyKeyText).GetComponent<CanvasGroup>().DOKill();
             
             Sequence seq = DOTween.Sequence();
             seq.Append(GetText(TextList.PressAnyKeyText).GetComponent<CanvasGroup>().DOFade(0, 0.3f));
