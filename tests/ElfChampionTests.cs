@@ -161,5 +161,22 @@ namespace Obriren.Tests
             Assert.Contains("champion PinkChampion(Clone) (client 1) at (108, -49.85, 11) HP 75/150", revived);
             Assert.Equal(PinkChampionState.Idle, ally.CurrentState);
         }
+
+        [Fact]
+        public void TheReviveGauge_StopsWhenTheReviverWalksOutOfRangeWithInteractHeld()
+        {
+            using var run = HostRun.Start("SampleScene", () => GameSceneBuilder.RemotePlayers = 1);
+            run.Do("wait 2.5", "tap tab");
+            var ally = Object.FindAnyObjectByType<PinkChampion>();
+            Arrive(ally.MaxHealthPoint, 150f);
+            Arrive(ally.HealthPoint, 0f);
+            Arrive((NetworkVariable<PinkChampionState>)typeof(PinkChampion).GetField("_currentState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ally),
+                PinkChampionState.Stun);
+
+            run.Do("press s", "wait 0.3", "release s", "press f", "wait 1", "press d", "wait 1", "release d");
+            string away = run.Do("wait 3.5", "release f", "show");
+            Assert.Contains("HP 0/150", away);
+            Assert.Equal(PinkChampionState.Stun, ally.CurrentState);
+        }
     }
 }

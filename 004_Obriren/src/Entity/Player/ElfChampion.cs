@@ -1448,9 +1448,20 @@ namespace Obriren.Entity.Player
 
         #endregion
 
+        /// <summary>
+        /// A reviver that walks out of range hides the prompt without a release reaching this
+        /// champion, so hiding it stops the revive gauge as a release does.
+        /// </summary>
         public void SetInteractionUiVisible(bool isVisible)
         {
             _playerCanvas.SetInteractionActive(isVisible);
+
+            if (!isVisible && _reviveCorotine != null)
+            {
+                StopCoroutine(_reviveCorotine);
+                _reviveCorotine = null;
+                _playerCanvas.SetInteractionFillAmount(0f);
+            }
         }
 
         /// <summary>
@@ -1487,6 +1498,7 @@ namespace Obriren.Entity.Player
             }
 
             _playerCanvas.SetInteractionFillAmount(1);
+            _reviveCorotine = null;
 
             SetInteractionUiVisible(false);
 

@@ -1314,9 +1314,20 @@ namespace Obriren.Entity.Player
 
         #region IInteraction
 
+        /// <summary>
+        /// A reviver that walks out of range hides the prompt without a release reaching this
+        /// champion, so hiding it stops the revive gauge as a release does.
+        /// </summary>
         public void SetInteractionUiVisible(bool isVisible)
         {
             _playerCanvas.SetInteractionActive(isVisible);
+
+            if (!isVisible && _reviveCorotine != null)
+            {
+                StopCoroutine(_reviveCorotine);
+                _reviveCorotine = null;
+                _playerCanvas.SetInteractionFillAmount(0f);
+            }
         }
 
         /// <summary>
@@ -1333,7 +1344,8 @@ namespace Obriren.Entity.Player
             if (ctx.canceled)
             {
                 Debug.Log("TryInteraction Canceled 호출");
-                StopCoroutine(_reviveCorotine);
+                if (_reviveCorotine != null)
+                    StopCoroutine(_reviveCorotine);
                 _reviveCorotine = null;
                 _playerCanvas.SetInteractionFillAmount(0f);
             }
@@ -1354,6 +1366,7 @@ namespace Obriren.Entity.Player
             }
 
             _playerCanvas.SetInteractionFillAmount(1f);
+            _reviveCorotine = null;
             SetInteractionUiVisible(false);
             ReviveRpc();
         }
