@@ -72,5 +72,23 @@ namespace Obriren.Tests
             Assert.Equal(70f, champion.HealthPoint.Value);
             Assert.Empty(Exceptions);
         }
+
+        [Fact]
+        public void LastStand_SetAgainBeforeItsDurationEnds_LastsTheNewDuration()
+        {
+            StartHost();
+            var champion = Actors.SpawnTestChampion();
+            Engine.Step(); // Start: HP 100/100, attack 10
+            champion.HealthPoint.Value = 40f;
+
+            champion.SetLastStandEffect(10f, 2f);
+            Engine.Run(1f);
+            champion.SetLastStandEffect(10f, 2f);
+            Engine.Run(1.5f); // past the first duration, within the second
+            Assert.Equal(20f, champion.PhysicalAttackPoint.Value);
+            Engine.Run(1f);
+            Assert.Equal(10f, champion.PhysicalAttackPoint.Value);
+            Assert.Empty(Exceptions);
+        }
     }
 }

@@ -174,6 +174,7 @@ namespace Obriren.Entity.Champions
 
         // 최후의 저항 관련
         private LastStandEffect _lastStandEffect;
+        private Coroutine _lastStandCoroutine;
         private bool _wasHealthBelowHalf = false;
 
         private class LastStandEffect
@@ -445,7 +446,12 @@ namespace Obriren.Entity.Champions
                 ActivateLastStand();
             }
 
-            StartCoroutine(LastStandDurationCoroutine(duration));
+            if (_lastStandCoroutine != null)
+            {
+                StopCoroutine(_lastStandCoroutine);
+            }
+
+            _lastStandCoroutine = StartCoroutine(LastStandDurationCoroutine(duration));
         }
 
         /// <summary>
