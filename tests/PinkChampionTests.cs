@@ -77,6 +77,29 @@ namespace Obriren.Tests
         }
 
         [Fact]
+        public void ADeathKnight_AttacksAMonsterBehindIt_FacingTheMonster()
+        {
+            using var run = StartPink();
+            run.Do("tap leftShift", "wait 3");
+            var pink = Pink();
+            var knight = Summons().Single();
+            Assert.False(knight.SpriteRenderer.flipX); // it faces right
+            var rotations = new List<float>();
+            GlobalDataBus<AttackData>.OnDataReceiveHandler listen = a => { if (a.EntityId == pink.NetworkObjectId) rotations.Add(a.Rotation); };
+            GlobalDataBus<AttackData>.OnDataReceive += listen;
+            try
+            {
+                Actors.SpawnZombie(knight.transform.position + Vector3.left * 0.8f);
+                run.Do("wait 0.5");
+            }
+            finally
+            {
+                GlobalDataBus<AttackData>.OnDataReceive -= listen;
+            }
+            Assert.Equal(180f, rotations.First());
+        }
+
+        [Fact]
         public void TheUltimate_TurnsSummonsIntoAShield_LastsLongerForEach_AndEndsWithItsFinish()
         {
             using var run = StartPink();

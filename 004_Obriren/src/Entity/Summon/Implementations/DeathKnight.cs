@@ -201,7 +201,7 @@ namespace Obriren.Entity.Summon.Implementations
                     // create attack data
                     Vector3 localCenter = _entity.transform.position;
                     float attackPoint = _entity.AttackPoint;
-                    float rotation = _entity.SpriteRenderer.flipX ? 180f : 0f;
+                    float rotation = _entity.RotateSpriteForward(dir) ? 180f : 0f;
 
                     _entity.SynchronizeSpriteFlip(_entity.RotateSpriteForward(dir));
 
