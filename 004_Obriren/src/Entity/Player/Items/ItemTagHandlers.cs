@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Obriren.Entity.Champions;
 using Obriren.Entity.Items;
 using Obriren.Items;
@@ -90,6 +91,8 @@ namespace Obriren.Entity.Player.Items
             ));
 
             // [6] RevivalItem - 부활
+            // Revivals still waiting for a death, one per item applied, so removing an item withdraws its own.
+            var pendingRevivals = new List<(Item item, System.Action revive)>();
             controller.AddHandler((ushort)ItemTag.RevivalItem, new ItemTagHandler<TNetworkEntity>(
                 onStateChanged: (entity, collection, item, tag, isRemoving) =>
                 {
@@ -105,10 +108,21 @@ namespace Obriren.Entity.Player.Items
                                 champion.HealthPoint.Value = reviveHP;
                                 Debug.Log($"[Revival] {revivalPercent}% HP로 부활!");
                                 champion.OnDeath -= onDeathHandler; // 1회만
+                                pendingRevivals.RemoveAll(p => p.revive == onDeathHandler);
                             }
 
+                            pendingRevivals.Add((item, onDeathHandler));
                             champion.OnDeath += onDeathHandler;
                             Debug.Log("[Revival] 부활 준비 완료");
+                        }
+                    }
+                    else if (isRemoving && entity is BaseChampion champion)
+                    {
+                        var index = pendingRevivals.FindLastIndex(p => p.item.Equals(item));
+                        if (index >= 0)
+                        {
+                            champion.OnDeath -= pendingRevivals[index].revive;
+                            pendingRevivals.RemoveAt(index);
                         }
                     }
                 }
