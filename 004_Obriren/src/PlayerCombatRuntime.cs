@@ -17,8 +17,8 @@ public class PlayerCombatRuntime : MonoBehaviour
     public event Action OnWeaponApplied;
 
     /// <summary>
-    /// Applies the current WeaponId once, because OnValueChanged does not fire for the initial
-    /// value.
+    /// Applies the current WeaponId at once, because OnValueChanged does not fire for the initial
+    /// value; Start applies it again once a client has the replicated value.
     /// </summary>
     void Awake()
     {
@@ -33,6 +33,15 @@ public class PlayerCombatRuntime : MonoBehaviour
         {
             Apply(_catalog.GetWeapon(id));
         };
+    }
+
+    /// <summary>
+    /// A client spawning this player receives the replicated WeaponId after Awake, and that
+    /// initial value raises no OnValueChanged.
+    /// </summary>
+    void Start()
+    {
+        Apply(_catalog.GetWeapon(_net.WeaponId.Value));
     }
 
     public void Apply(WeaponData so)
