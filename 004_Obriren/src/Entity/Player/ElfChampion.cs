@@ -1076,7 +1076,7 @@ namespace Obriren.Entity.Player
                     _hud?.UpdateShieldBar((_healthPoint.Value + GetTotalShield()) / MaxHealthPoint.Value);
                 }
             }
-            else
+            else if (SessionConnector.Instance != null)
             {
                 _hud?.AddOrUpdatePartyPlayerHpBar(SessionConnector.Instance.GetNicknameByClientId(NetworkObject.OwnerClientId),
                     _healthPoint.Value / MaxHealthPoint.Value);
@@ -1149,7 +1149,7 @@ namespace Obriren.Entity.Player
                     _playerCanvas.SetNickNameColor(Color.white);
                 }
             }
-            else
+            else if (SessionConnector.Instance != null)
             {
                 _hud?.AddOrUpdatePartyPlayerNicknameColor(SessionConnector.Instance.GetNicknameByClientId(NetworkObject.OwnerClientId),
                     (newValue >= 100) ? Color.red : Color.white);

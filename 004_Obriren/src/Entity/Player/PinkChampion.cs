@@ -35,14 +35,14 @@ namespace Obriren.Entity.Player
         private NetworkVariable<PinkChampionState> _currentState =
             new NetworkVariable<PinkChampionState>(PinkChampionState.Idle,
                 NetworkVariableReadPermission.Everyone,
-                NetworkVariableWritePermission.Server
+                NetworkVariableWritePermission.Owner
             );
 
         [SerializeField]
         private NetworkVariable<PinkChampionState> _nextState =
             new NetworkVariable<PinkChampionState>(PinkChampionState.Idle,
                 NetworkVariableReadPermission.Everyone,
-                NetworkVariableWritePermission.Server
+                NetworkVariableWritePermission.Owner
             );
 
 
@@ -997,7 +997,7 @@ namespace Obriren.Entity.Player
                     _hud?.UpdateShieldBar((_healthPoint.Value + GetTotalShield()) / MaxHealthPoint.Value);
                 }
             }
-            else
+            else if (SessionConnector.Instance != null)
             {
                 _hud?.AddOrUpdatePartyPlayerHpBar(SessionConnector.Instance.GetNicknameByClientId(NetworkObject.OwnerClientId), _healthPoint.Value / MaxHealthPoint.Value);
             }
@@ -1063,7 +1063,7 @@ namespace Obriren.Entity.Player
                     _playerCanvas.SetNickNameColor(Color.white);
                 }
             }
-            else
+            else if (SessionConnector.Instance != null)
             {
                 _hud?.AddOrUpdatePartyPlayerNicknameColor(SessionConnector.Instance.GetNicknameByClientId(NetworkObject.OwnerClientId), newValue >= 100 ? Color.red : Color.white);
             }

@@ -114,6 +114,7 @@ namespace Obriren.Entity.Summon.Implementations
             var monsterV = summon.transform.position;
             var monsters = GameObject.FindGameObjectsWithTag("Monster")
                 .Select(o => o.GetComponent<BehavioralNetworkEntityBehaviour>())
+                .Where(c => c != null)
                 .ToArray();
 
             if (monsters.Length == 0)
