@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Obriren.Entity;
 using Obriren.Entity.Actions;
 using Obriren.Samples.Network;
@@ -56,6 +58,74 @@ namespace Obriren.Tests
             Assert.Equal(30, near.HealthPoint); // doubled, once
             Assert.Equal(50, far.HealthPoint);
             Assert.Empty(Exceptions);
+        }
+
+        private sealed class SkillSynchronizer : BaseNetworkAttackSynchronizer
+        {
+            public override void UseSkill1() => InvokeSkill1UseListeners();
+            public override void UseSkill2() => InvokeSkill2UseListeners();
+            public override void UseUltimateSkill() => InvokeUltimateSkillUse();
+        }
+
+        /// <summary>Lambdas that nothing but the event references (not inlined: no local of the test holds them).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CountSkills(BaseNetworkAttackSynchronizer synchronizer, int[] calls)
+        {
+            synchronizer.OnSkill1Use += () => calls[0]++;
+            synchronizer.OnSkill2Use += () => calls[1]++;
+            synchronizer.OnUltimateSkillUse += () => calls[2]++;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CountChanges(NetworkTransformSynchronizer synchronizer, List<Vector2> changes) =>
+            synchronizer.OnTransformPositionChanged += changes.Add;
+
+        [Fact]
+        public void SkillEvents_StillReachLambdaSubscribers_AfterAGarbageCollection()
+        {
+            var synchronizer = Build("Attacker", go => go.AddComponent<SkillSynchronizer>()).GetComponent<SkillSynchronizer>();
+            var calls = new int[3];
+            CountSkills(synchronizer, calls);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            synchronizer.UseSkill1();
+            synchronizer.UseSkill2();
+            synchronizer.UseUltimateSkill();
+            Assert.Equal(new[] { 1, 1, 1 }, calls);
+        }
+
+        [Fact]
+        public void TransformChanges_StillReachAMethodGroupSubscriber_AfterAGarbageCollection()
+        {
+            StartHost();
+            var synchronizer = Spawn(Build("Mover", go =>
+            {
+                go.AddComponent<NetworkObject>();
+                go.AddComponent<NetworkTransformSynchronizer>();
+            })).GetComponent<NetworkTransformSynchronizer>();
+            var changes = new List<Vector2>();
+            CountChanges(synchronizer, changes);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            synchronizer.Rigidbody2D.linearVelocity = new Vector2(1, 0); // pushed: the owner puts its input back
+            Engine.Run(0.1f);
+            Assert.Equal(new[] { Vector2.zero }, changes);
+        }
+
+        [Fact]
+        public void Selector_DrawsItsCircleAgain_WhenEnabledAfterADisable()
+        {
+            StartHost();
+            var zombie = Actors.SpawnZombie(Vector3.zero);
+            Engine.Step();
+            var selector = zombie.GetComponent<EntitySelector>();
+            var line = zombie.GetComponent<LineRenderer>();
+            selector.Disable();
+            Assert.Equal(0, line.positionCount);
+            selector.Enable();
+            Assert.Equal(129, line.positionCount); // 128 segments, closed
+            Assert.Equal(new Vector3(0.4f, 0.01f, 0f), line.GetPosition(0));
+            Assert.DoesNotContain(Logs, l => l.Contains("out of bounds"));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Linq;
 using Obriren.Entity.Monster;
 using Obriren.Entity.Monster.Implementations;
@@ -68,6 +69,61 @@ namespace Obriren.Tests
             Engine.Run(1f); // HIT ends and hands over to IDLE
             Assert.Equal("IDLE", zombie.CurrentAction.Name);
             Assert.Empty(Exceptions);
+        }
+
+        [Fact]
+        public void MovePosition_Ends_WhenTheMonsterIsKnockedOffItsStraightPath()
+        {
+            var zombie = Zombie();
+            zombie.StopAllCoroutines(); // its own IDLE stays out of the way
+            bool ended = false;
+            IEnumerator Move()
+            {
+                yield return zombie.MovePositionAsync(new Vector3(4, 0, 0));
+                ended = true;
+            }
+            zombie.StartCoroutine(Move());
+            Engine.Run(0.5f);
+            var velocity = zombie.NetworkRigidbody.GetLinearVelocity();
+            zombie.NetworkRigidbody.SetLinearVelocity(new Vector3(0, 0, 20)); // a knockback for 0.1 s
+            Engine.Run(0.1f);
+            zombie.NetworkRigidbody.SetLinearVelocity(velocity);
+
+            Assert.True(Engine.RunUntil(() => ended, 5f));
+            Assert.Equal(Vector3.zero, zombie.NetworkRigidbody.GetLinearVelocity());
+        }
+
+        [Fact]
+        public void ScaledChase_EndsStoppedAndUnreached_WhenItsTargetIsDestroyedDuringTheStep()
+        {
+            var zombie = Zombie();
+            zombie.StopAllCoroutines(); // its own IDLE would chase as well
+            var champion = Actors.SpawnTestChampion();
+            champion.gameObject.tag = "Player";
+            champion.transform.position = new Vector3(1, 0, 0);
+            var result = new MonsterUtility.Reference<bool>();
+            zombie.StartCoroutine(zombie.ChaseAsync(1.5f, 6f, 2f, 5f, result));
+            Object.DestroyImmediate(champion.gameObject);
+            Engine.Run(0.1f);
+            Assert.False(result.Result);
+            Assert.Equal(Vector3.zero, zombie.NetworkRigidbody.GetLinearVelocity());
+        }
+
+        [Fact]
+        public void ABomb_FallsOntoItsTarget_FromAboveIt()
+        {
+            StartHost();
+            var target = new Vector3(0, -49.85f, 0);
+            var bomber = Spawn(Object.Instantiate(Resources.Load<GameObject>("Prefab/Monster/Bomber"), target + new Vector3(3, 0, 0), Quaternion.identity))
+                .GetComponent<Bomber>();
+            var bomb = Object.Instantiate(Get<BomberProjectile>(bomber, "_projectile"), target, Quaternion.identity);
+            bomb.Bind(bomber);
+            bomb.Spawn();
+            var sprite = bomb.GetComponentInChildren<SpriteRenderer>().transform;
+            Engine.Step();
+            Assert.InRange(sprite.position.y, target.y + 5.5f, target.y + 6f); // speed 6 for 1 s
+            Engine.Run(0.9f);
+            Assert.InRange(sprite.position.y, target.y, target.y + 1f);
         }
 
         [Fact]

@@ -80,6 +80,11 @@ namespace Obriren.Entity
             // Starts fully transparent; the lifecycle fades it in.
             _spriteRenderer.color = new Color(1, 0, 0, 0);
 
+            // The mesh of an earlier bind is released, as Start binds again after Spawn.
+            if (_meshFilter.sharedMesh != null)
+            {
+                Destroy(_meshFilter.sharedMesh);
+            }
             Mesh mesh = SpriteToMesh();
             _meshFilter.mesh = mesh;
             _meshCollider.sharedMesh = mesh;
@@ -157,7 +162,7 @@ namespace Obriren.Entity
             _spriteRenderer.color = defaultColor;
 
             // With no delay the hit area turns on at once at 0.3 alpha. With a delay it turns on
-            // only after the wait or fade-in ends.
+            // only after the wait or fade-in ends, and then shows at 0.3 alpha.
             if (_attackData.Delay != 0)
             {
                 if (!_attackData.ShowsDelay || !_attackData.IsVisible)
@@ -170,6 +175,7 @@ namespace Obriren.Entity
                 }
 
                 _meshCollider.enabled = true;
+                _spriteRenderer.color = new Color(1, 0, 0, displayingAlpha);
             }
             else
             {
@@ -180,6 +186,7 @@ namespace Obriren.Entity
             // The fade-out lasts Duration + 0.1 s, so the hit area stays live for that long. For
             // example, a Duration of 0.5 keeps it for 0.6 s before the object is destroyed.
             yield return _spriteRenderer.DOFade(0, _attackData.Duration + 0.1f).WaitForCompletion();
+            Destroy(_meshFilter.sharedMesh);
             Destroy(gameObject);
         }
     }

@@ -6,33 +6,32 @@ using Unity.Netcode;
 namespace Obriren.Entity
 {
     /// <summary>
-    /// Listeners are held through weak references, so this component keeps no delegate alive. A
-    /// handler whose target has been collected is skipped without being called.
+    /// Listeners are held until they unsubscribe or the object despawns, so a lambda or method
+    /// group that nothing else references keeps receiving the events.
     /// </summary>
     public abstract class BaseNetworkAttackSynchronizer : NetworkBehaviour
     {
-        private readonly List<WeakReference<Skill1Use>> _skill1UseListeners = new();
-        private readonly List<WeakReference<Skill2Use>> _skill2UseListeners = new();
-        private readonly List<WeakReference<OnUltimateSkillUse>> _ultimateSkillUseListeners = new();
+        private readonly List<Skill1Use> _skill1UseListeners = new();
+        private readonly List<Skill2Use> _skill2UseListeners = new();
+        private readonly List<OnUltimateSkillUse> _ultimateSkillUseListeners = new();
 
         public event Skill1Use OnSkill1Use
         {
-            add => _skill1UseListeners.Add(new WeakReference<Skill1Use>(value));
-            // Removes every entry equal to the handler; entries that were already collected are
-            // left in the list.
-            remove => _skill1UseListeners.RemoveAll(listener => listener.TryGetTarget(out var handler) && handler == value);
+            add => _skill1UseListeners.Add(value);
+            // Removes every entry equal to the handler.
+            remove => _skill1UseListeners.RemoveAll(handler => handler == value);
         }
 
         public event Skill2Use OnSkill2Use
         {
-            add => _skill2UseListeners.Add(new WeakReference<Skill2Use>(value));
-            remove => _skill2UseListeners.RemoveAll(listener => listener.TryGetTarget(out var handler) && handler == value);
+            add => _skill2UseListeners.Add(value);
+            remove => _skill2UseListeners.RemoveAll(handler => handler == value);
         }
 
         public event OnUltimateSkillUse OnUltimateSkillUse
         {
-            add => _ultimateSkillUseListeners.Add(new WeakReference<OnUltimateSkillUse>(value));
-            remove => _ultimateSkillUseListeners.RemoveAll(listener => listener.TryGetTarget(out var handler) && handler == value);
+            add => _ultimateSkillUseListeners.Add(value);
+            remove => _ultimateSkillUseListeners.RemoveAll(handler => handler == value);
         }
 
         [UsedImplicitly]
@@ -61,34 +60,25 @@ namespace Obriren.Entity
         /// </summary>
         protected void InvokeSkill1UseListeners()
         {
-            foreach (WeakReference<Skill1Use> listener in _skill1UseListeners)
+            foreach (Skill1Use handler in _skill1UseListeners)
             {
-                if (listener.TryGetTarget(out var handler))
-                {
-                    handler();
-                }
+                handler();
             }
         }
         
         protected void InvokeSkill2UseListeners()
         {
-            foreach (WeakReference<Skill2Use> listener in _skill2UseListeners)
+            foreach (Skill2Use handler in _skill2UseListeners)
             {
-                if (listener.TryGetTarget(out var handler))
-                {
-                    handler();
-                }
+                handler();
             }
         }
         
         protected void InvokeUltimateSkillUse()
         {
-            foreach (WeakReference<OnUltimateSkillUse> listener in _ultimateSkillUseListeners)
+            foreach (OnUltimateSkillUse handler in _ultimateSkillUseListeners)
             {
-                if (listener.TryGetTarget(out var handler))
-                {
-                    handler();
-                }
+                handler();
             }
         }
     }

@@ -77,9 +77,10 @@ namespace Obriren.Entity
 
         public virtual void Despawn()
         {
-            // Only the owner or an authority may despawn; any other caller just logs a warning and
-            // the object stays spawned.
-            if (IsOwner || HasAuthority)
+            // Only an authority (the server, or the owner in distributed authority) may despawn;
+            // any other caller, an owning client included, just logs a warning and the object
+            // stays spawned.
+            if (HasAuthority)
             {
                 NetworkObject.Despawn();
             }

@@ -43,13 +43,13 @@ namespace Obriren.Entity
 
         public void Enable()
         {
+            _lineRenderer.positionCount = RenderSegments + 1;
             Draw();
         }
 
         public void Disable()
         {
-            // Hides the circle by dropping all points; Enable redraws, but Draw does not restore
-            // positionCount, so a later Draw after Disable writes past a zero-length buffer.
+            // Hides the circle by dropping all points; Enable restores them and redraws.
             _lineRenderer.positionCount = 0;
         }
 

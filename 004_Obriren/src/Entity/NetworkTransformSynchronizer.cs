@@ -13,10 +13,10 @@ namespace Obriren.Entity
     public sealed class NetworkTransformSynchronizer : NetworkBehaviour
     {
         /// <summary>
-        /// Listeners are held weakly, so a subscriber that is otherwise unreferenced can be
-        /// collected and is then skipped without being unsubscribed.
+        /// Listeners are held until they unsubscribe or this component is destroyed, so a lambda
+        /// or method group that nothing else references keeps receiving notifications.
         /// </summary>
-        private readonly List<WeakReference<NetworkTransformChange>> _listeners = new();
+        private readonly List<NetworkTransformChange> _listeners = new();
 
         private Rigidbody2D _rigidbody;
 
@@ -25,11 +25,9 @@ namespace Obriren.Entity
 
         public event NetworkTransformChange OnTransformPositionChanged
         {
-            add => _listeners.Add(new WeakReference<NetworkTransformChange>(value));
-            // Removes by delegate equality; entries whose targets were collected are left in the
-            // list.
-            remove => _listeners.RemoveAll(listener =>
-                listener.TryGetTarget(out NetworkTransformChange @delegate) && @delegate == value);
+            add => _listeners.Add(value);
+            // Removes by delegate equality.
+            remove => _listeners.RemoveAll(@delegate => @delegate == value);
         }
 
         private void Awake()
@@ -132,13 +130,8 @@ namespace Obriren.Entity
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void InvokeListeners()
         {
-            foreach (WeakReference<NetworkTransformChange> listener in _listeners)
+            foreach (NetworkTransformChange @delegate in _listeners)
             {
-                if (!listener.TryGetTarget(out NetworkTransformChange @delegate))
-                {
-                    continue;
-                }
-
                 // Listeners receive the intended input velocity, not the body's position despite
                 // the event name.
                 @delegate.Invoke(_velocity);

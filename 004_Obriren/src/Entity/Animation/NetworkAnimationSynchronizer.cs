@@ -309,12 +309,10 @@ namespace Obriren.Entity.Animation
         {
             // Skips playback when networking has stopped, such as during shutdown.
             if (NetworkManager is null or { IsListening: false }) return;
-            if (interrupt)
-            {
-                // Every peer, not only the owner, stops its own running sequence so interrupts
-                // stay in step across clients.
-                if (_previousCoroutine != null) StopCoroutine(_previousCoroutine);
-            }
+            // Every peer, not only the owner, stops its own running sequence, so interrupts stay
+            // in step across clients and a peer still playing the previous sequence when a
+            // non-interrupting start arrives does not run both.
+            if (_previousCoroutine != null) StopCoroutine(_previousCoroutine);
             Debug.LogFormat("Animation RPC received");
             // Stored so a later interrupt or a non-interrupting start can stop or wait on this
             // sequence.
@@ -345,9 +343,12 @@ namespace Obriren.Entity.Animation
         {
             try
             {
-                // Throws KeyNotFoundException for a hash with no clip, which ends the whole
-                // sequence before idle is set.
-                var clip = _clips![stateHash];
+                // A hash with no clip is reported and skipped, so the sequence still ends idle.
+                if (!_clips!.TryGetValue(stateHash, out var clip))
+                {
+                    Debug.LogErrorFormat("No animation clip for state hash {0}", stateHash);
+                    yield break;
+                }
                 Debug.LogFormat("Start animation: {0}", clip.name);
                 _clip = clip;
                 // Plays by clip name, so the Animator state must share the clip's name.

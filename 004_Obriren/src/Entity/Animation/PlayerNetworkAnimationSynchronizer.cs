@@ -58,7 +58,8 @@ namespace Obriren.Entity.Animation
         void SynchronizeRestartAnimationHashRpc(int stateHash, bool interrupt)
         {
             if (NetworkManager is null or { IsListening: false }) return;
-            if (interrupt && _previousCoroutine != null) StopCoroutine(_previousCoroutine);
+            // As in the base sequence, any running sequence is stopped, interrupting or not.
+            if (_previousCoroutine != null) StopCoroutine(_previousCoroutine);
             _previousCoroutine = StartCoroutine(RestartAnimationInternalAsync(stateHash));
         }
 
@@ -71,10 +72,17 @@ namespace Obriren.Entity.Animation
         {
             try
             {
-                var clip = _clips[stateHash];
-                _clip = clip;
-                _animator.Play(clip.name, 0, 0f);
-                yield return new WaitForSeconds(clip.length);
+                // A hash with no clip is reported and plays nothing, so the sequence still ends idle.
+                if (!_clips.TryGetValue(stateHash, out var clip))
+                {
+                    Debug.LogErrorFormat("No animation clip for state hash {0}", stateHash);
+                }
+                else
+                {
+                    _clip = clip;
+                    _animator.Play(clip.name, 0, 0f);
+                    yield return new WaitForSeconds(clip.length);
+                }
             }
             finally
             {

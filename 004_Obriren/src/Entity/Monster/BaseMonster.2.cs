@@ -147,14 +147,10 @@ namespace Obriren.Entity.Monster
 
         public override void Despawn()
         {
-            if (IsServer)
+            // Starts no second DEATH action when DEATH is already running, for example when
+            // despawn follows a kill; the health bar handler is unsubscribed either way.
+            if (IsServer && CurrentAction is not {Name: "DEATH"})
             {
-                // Stops a second DEATH action from being started when DEATH is already running,
-                // for example when despawn follows a kill.
-                if (CurrentAction is {Name: "DEATH"})
-                {
-                    return;
-                }
                 SafeUpdateAction(GetAction("DEATH"));
             }
             OnHealthPointChange -= OnHealthPointChanged;
@@ -408,15 +404,17 @@ namespace Obriren.Entity.Monster
         public IEnumerator MovePositionAsync(Vector3 position)
         {
             var transform = this.transform;
-            // Moves in a straight line at fixed speed until it is within 1 unit of the target. If
-            // the path is blocked or knocked aside it never arrives, and the loop keeps waiting.
+            // Moves in a straight line at fixed speed until it is within 1 unit of the target, or
+            // until the straight path's travel time has passed, so a monster that is blocked or
+            // knocked aside stops where it is instead of waiting forever.
             var velocity = (position - transform.position).normalized * MoveSpeed;
             if (velocity.x != 0.0f)
             {
                 SynchronizeSpriteFlip(RotateSpriteForward(velocity));
             }
             NetworkRigidbody.SetLinearVelocity(velocity);
-            while (Mathf.Abs(Vector3.Distance(transform.position, position)) > 1.0f)
+            var arrivalTime = Time.time + Vector3.Distance(transform.position, position) / MoveSpeed;
+            while (Mathf.Abs(Vector3.Distance(transform.position, position)) > 1.0f && Time.time < arrivalTime)
             {
                 yield return new WaitForFixedUpdate();
             }

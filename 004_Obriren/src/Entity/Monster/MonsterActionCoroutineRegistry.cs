@@ -26,8 +26,8 @@ namespace Obriren.Entity.Monster {
  
         /// <summary>
         /// Replaces the previous contents instead of appending. Slots past the new count are
-        /// cleared. If more coroutines are passed than the capacity, the extras are not kept, but
-        /// the count still covers them.
+        /// cleared. If more coroutines are passed than the capacity, the extras are not kept and
+        /// the count stops at the capacity.
         /// </summary>
         public void Register(Coroutine[] coroutines) {
             for (var i = 0; i < _coroutines.Length; i++) {
@@ -37,7 +37,7 @@ namespace Obriren.Entity.Monster {
                 }
             }
             
-            _count = coroutines.Length;
+            _count = Mathf.Min(coroutines.Length, _coroutines.Length);
         }
  
         /// <summary>

@@ -197,7 +197,7 @@ namespace Obriren.Entity.Monster.Implementations
                 HealthPoint -= (int)Mathf.Ceil(attackData.Damage);
                 
                 // Stop recovering staggard points
-                if(CurrentAction.Name != "GROGGY")
+                if(CurrentAction.Name != "GROGGY" && attackData.Damage * attackData.StaggerCoefficient > 0)
                 {
                     // Both recovery timers are stopped before the gauges drop. The change handlers
                     // below then restart them, so each hit resets the full wait.
@@ -207,9 +207,9 @@ namespace Obriren.Entity.Monster.Implementations
                     if(_staggerRecoveryCoroutine is not null)
                         StopCoroutine(_staggerRecoveryCoroutine);
                     
-                    // Damage 20 with StaggerCoefficient 0.5 removes 10 from both gauges. A
-                    // coefficient of 0 leaves them untouched, and the change handlers then start
-                    // no recovery.
+                    // Damage 20 with StaggerCoefficient 0.5 removes 10 from both gauges. A hit
+                    // with a coefficient of 0 skips this block, so the gauges and their running
+                    // timers are left untouched.
                     GroggyPoint -= attackData.Damage * attackData.StaggerCoefficient;
                     StaggerPoint -= attackData.Damage * attackData.StaggerCoefficient;
                 }

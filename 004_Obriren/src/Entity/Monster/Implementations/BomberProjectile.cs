@@ -42,9 +42,9 @@ namespace Obriren.Entity.Monster.Implementations
             
             var fallingCoroutine = StartCoroutine(MoveSprite());
 
-            // Start height equals speed times duration, e.g. speed 4 and duration 1.5 give y = 6;
-            // the fall ends at the impact point.
-            spritePosition.y = _fallingSpeed * _fallingDuration;
+            // Start height is speed times duration above the impact point, e.g. speed 4 and
+            // duration 1.5 give 6 above it; the fall ends at the impact point.
+            spritePosition.y += _fallingSpeed * _fallingDuration;
             
             var time = 0.0f;
 

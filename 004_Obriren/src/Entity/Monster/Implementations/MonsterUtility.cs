@@ -61,9 +61,9 @@ namespace Obriren.Entity.Monster.Implementations
                 
                 yield return new WaitForFixedUpdate();
 
-                // The target may be destroyed during the wait; this exit leaves result unset and
-                // velocity as last set.
-                if (targetChampion == null) yield break;
+                // The target may be destroyed during the wait; the nearest champion is then looked
+                // up again.
+                if (targetChampion == null) continue;
                 
                 var dirVector = targetChampion.transform.position - monster.transform.position;
                 if (dirVector.magnitude < attackRange) 
@@ -103,7 +103,8 @@ namespace Obriren.Entity.Monster.Implementations
                 
                 yield return new WaitForFixedUpdate();
                 
-                // Unlike the overload above, there is no check that the target survived the wait.
+                // As in the overload above, a target destroyed during the wait is looked up again.
+                if (targetChampion == null) continue;
                 var dirVector = targetChampion.transform.position - monster.transform.position;
                 if (dirVector.magnitude < attackRange) 
                 {
