@@ -99,7 +99,7 @@ namespace Obriren.Tests
             // The amulet is now the nearest item (the potion lies 0.11 away): G breaks it.
             run.Do("tap g", "wait 0.1");
             Assert.Contains("[PlayerItemInteraction] 아이템 제거 완료: 심장 부적", run.Logs);
-            Assert.Equal(new[] { "1", "1" }, Dropped().Select(i => i.Item.Id));
+            Assert.Equal(new[] { "1", "1" }, Dropped().Where(i => i.transform.position.y < -40).Select(i => i.Item.Id)); // on the dungeon's floor
         }
 
         [Fact]
@@ -227,6 +227,18 @@ namespace Obriren.Tests
             Assert.Equal(50, champion.HealthPoint.Value);
             Hit(run, champion, 100);
             Assert.Equal(ElfChampionState.Stun, champion.CurrentState);
+        }
+
+        [Fact]
+        public void TheSpawner_SpawnsItsStartingItems_ThoughTheHostConnectedBeforeItStarted()
+        {
+            var (run, _, _) = StartWithChampion();
+            using var __ = run;
+            var spawner = NetworkItemEntitySpawnerExtended.Instance.transform.position;
+            // One consumable and two equipment items, 2 right of the spawner on a circle of radius 3.
+            var starting = Dropped().Where(i => Vector3.Distance(i.transform.position, spawner + new Vector3(2, 0, 0)) <= 3.01f).ToList();
+            Assert.Equal(3, starting.Count);
+            Assert.Single(starting, i => i.Item.IsConsumable());
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Obriren.Entity.Items;
 using Obriren.Items;
@@ -61,6 +62,18 @@ namespace Obriren.Tests
             Assert.Equal(ItemRarity.Legendary, crown.GetRarity());
         }
 
+        [Fact]
+        public void TagSpecs_WithTheSameTagAndEqualArguments_AreEqual()
+        {
+            var tag = Actors.LoadItems()["1"].Specs.Last().Tag;
+            var spec = new ItemTagSpec(tag, new[] { "30" });
+            var same = new ItemTagSpec(tag, new[] { "30" });
+
+            Assert.Equal(spec, same);
+            Assert.Equal(spec.GetHashCode(), same.GetHashCode());
+            Assert.NotEqual(spec, new ItemTagSpec(tag, new[] { "40" }));
+        }
+
         private static PlayerItemCollectionExtended SpawnPlayerWithItems()
         {
             StartHost();
@@ -101,6 +114,21 @@ namespace Obriren.Tests
         }
 
         [Fact]
+        public void Collection_ClearsASlot_SetToNoItem()
+        {
+            var loader = Actors.LoadItems();
+            var items = SpawnPlayerWithItems();
+            var removed = new List<string>();
+            items.OnItemRemovedFromSlot += (item, slot) => removed.Add($"-{item.Id}@{slot}");
+            items.AddItem(loader["8"], 14);
+
+            Assert.True(items.SetItemInSlot(1, null));
+            Assert.Null(items.GetItem(1));
+            Assert.Equal(new[] { "-8@1" }, removed);
+            Assert.Equal(0, Get<NetworkList<ushort>>(items, "_slotItemIds")[1]);
+        }
+
+        [Fact]
         public void Collection_FollowsTheSyncedSlotList_WrittenByAnotherPeer()
         {
             Actors.LoadItems();
@@ -116,6 +144,36 @@ namespace Obriren.Tests
 
             Assert.Equal(new[] { "+9@2", "-9@2", "+10@2", "-10@2" }, heard);
             Assert.Null(items.GetItem(2));
+        }
+
+        [Fact]
+        public void ItemList_KeepsTellingItsListeners_AfterAGarbageCollection()
+        {
+            var loader = Actors.LoadItems();
+            StartHost();
+            var items = Spawn(Build("Player", go =>
+            {
+                go.AddComponent<NetworkObject>();
+                go.AddComponent<PlayerItemCollection>();
+            })).GetComponent<PlayerItemCollection>();
+            Engine.Step();
+            var heard = new List<string>();
+            Listen(items, heard);
+
+            System.GC.Collect();
+            System.GC.WaitForPendingFinalizers();
+            items.AddItem(loader["8"]);
+            items.RemoveItem(loader["8"]);
+
+            Assert.Equal(new[] { "+8", "-8" }, heard);
+
+            // Subscribes in a frame of its own, so no local of the test keeps the handlers alive.
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            static void Listen(PlayerItemCollection items, List<string> heard)
+            {
+                items.OnItemAdd += item => heard.Add("+" + item.Id);
+                items.OnItemRemove += item => heard.Add("-" + item.Id);
+            }
         }
     }
 }

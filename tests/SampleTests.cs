@@ -6,6 +6,7 @@ using Obriren.Tests.Support;
 using Obriren.Tests.Utility.Messages.Scenes;
 using Obriren.UI;
 using Unity.Netcode;
+using Unity.Netcode.StandIn;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -51,6 +52,21 @@ namespace Obriren.Tests
 
             run.Do("click Leave", "wait 0.5");
             Assert.False(NetworkManager.Singleton.IsListening);
+        }
+
+        [Fact]
+        public void NetworkSample_TintsTheSixthClientsPlayer_InTheFirstColourAgain()
+        {
+            using var run = HostRun.Start("network-sample");
+            run.Do("wait 3", "click Leave session", "wait 1");
+            NetcodeHost.RemoteHostAvailable = true;
+            NetcodeHost.RemoteClientId = 5;
+            run.Do("click Start Client", "wait 3");
+
+            var sixth = Object.FindObjectsByType<SimpleObject3D>(FindObjectsSortMode.None).Single(p => p.OwnerClientId == 5);
+            NetcodeHost.RemoteClientId = 1;
+            Assert.Equal(Color.white, sixth.SpriteRenderer.color);
+            Assert.Empty(run.Exceptions);
         }
 
         [Fact]

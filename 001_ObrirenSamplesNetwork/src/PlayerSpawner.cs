@@ -92,9 +92,9 @@ namespace Obriren.Samples.Network
                 }
                 else
                 {
-                    // Only the session owner despawns a departed remote client's player; other
-                    // peers leave the list entry in place.
-                    if (_networkManager.LocalClient.IsSessionOwner)
+                    // Only the server, or the session owner in a shared-authority session, despawns
+                    // a departed remote client's player; other peers leave the list entry in place.
+                    if (_networkManager.IsServer || _networkManager.LocalClient.IsSessionOwner)
                     {
                         playerInstance.Despawn();
                         _spawnedPlayers.Remove(playerInstance);

@@ -138,19 +138,19 @@ namespace Obriren.Samples.Network
                 {
                     return false;
                 }
-                else if (_animationAwaiter != null && !_animationAwaiter.IsCompleted)
+                else if ((_animationAwaiter != null && !_animationAwaiter.IsCompleted) || !_timeoutController.IsTimeout)
                 {
                     return false;
                 }
 
-                ExecuteAsync(_simpleObject.destroyCancellationToken);
+                _animationAwaiter = ExecuteAsync(_simpleObject.destroyCancellationToken);
 
                 return true;
             }
 
             public async Awaitable ExecuteAsync(System.Threading.CancellationToken token)
             {
-                // The 4-second cooldown is checked here, not in TryExecute.
+                // The 4-second cooldown is checked here as well as in TryExecute.
                 if (!_timeoutController.IsTimeout)
                 {
                     return;
@@ -212,12 +212,12 @@ namespace Obriren.Samples.Network
                 {
                     return false;
                 }
-                else if (_animationAwaiter != null && !_animationAwaiter.IsCompleted)
+                else if ((_animationAwaiter != null && !_animationAwaiter.IsCompleted) || !_timeoutController.IsTimeout)
                 {
                     return false;
                 }
 
-                ExecuteAsync(_simpleObject.destroyCancellationToken);
+                _animationAwaiter = ExecuteAsync(_simpleObject.destroyCancellationToken);
 
                 return true;
             }

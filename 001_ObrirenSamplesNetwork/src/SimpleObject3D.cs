@@ -297,7 +297,7 @@ namespace Obriren.Samples.Network
             // cooldown the sprite is magenta.
             if (_timeoutController.IsTimeout)
             {
-                SpriteRenderer.color = Colors[NetworkObject.OwnerClientId];
+                SpriteRenderer.color = Colors[NetworkObject.OwnerClientId % (ulong)Colors.Length];
             }
             else
             {
@@ -492,12 +492,12 @@ namespace Obriren.Samples.Network
                     return false;
                 }
 
-                if (_animationAwaiter is { IsCompleted: false })
+                if (_animationAwaiter is { IsCompleted: false } || !_timeoutController.IsTimeout)
                 {
                     return false;
                 }
 
-                ExecuteAsync(_simpleObject.destroyCancellationToken);
+                _animationAwaiter = ExecuteAsync(_simpleObject.destroyCancellationToken);
 
                 return true;
             }
@@ -505,7 +505,7 @@ namespace Obriren.Samples.Network
             public async Awaitable ExecuteAsync(CancellationToken token)
             {
                 // Each attack has its own cooldown: 4 s for Attack1 and 3 s for Attack2. During
-                // the cooldown nothing happens, although TryExecute has already returned true.
+                // the cooldown nothing happens, and TryExecute returns false.
                 if (_timeoutController.IsTimeout)
                 {
                     // Movement is blocked for the length of the animation. It is re-enabled in the
@@ -600,12 +600,12 @@ namespace Obriren.Samples.Network
                     return false;
                 }
 
-                if (_animationAwaiter is { IsCompleted: false })
+                if (_animationAwaiter is { IsCompleted: false } || !_timeoutController.IsTimeout)
                 {
                     return false;
                 }
 
-                ExecuteAsync(_simpleObject.destroyCancellationToken);
+                _animationAwaiter = ExecuteAsync(_simpleObject.destroyCancellationToken);
                 return true;
             }
 

@@ -110,7 +110,7 @@ namespace Obriren.Entity.Items
                 if (ItemLoader == null) yield break;
             }
 
-            yield return new WaitUntil(() => _isConnected);
+            yield return new WaitUntil(() => _isConnected || NetworkManager.Singleton is { IsServer: true } or { IsConnectedClient: true });
             _isInitialized = true;
 
             if (_enableInitialSpawn && NetworkManager.Singleton.IsServer)
@@ -205,7 +205,7 @@ namespace Obriren.Entity.Items
                 if (ItemLoader == null) yield break;
             }
 
-            yield return new WaitUntil(() => _isConnected);
+            yield return new WaitUntil(() => _isConnected || NetworkManager.Singleton is { IsServer: true } or { IsConnectedClient: true });
             _isInitialized = true;
 
             // 如果是服务器，重新生成初始物品
@@ -504,7 +504,7 @@ namespace Obriren.Entity.Items
                     Vector3 dropPosition = position;
                     if (dropCount > 1)
                     {
-                        Vector2 randomOffset = Random.insideUnitCircle * DEFAULT_DROP_RADIUS;
+                        Vector2 randomOffset = Random.insideUnitCircle * _dropRadius;
                         dropPosition += new Vector3(randomOffset.x, 0, randomOffset.y);
                     }
 

@@ -17,32 +17,22 @@ namespace Obriren.Entity.Items
         {
             add
             {
-                _itemAddListeners.Add(new WeakReference<OnItemAdd>(value));
+                _itemAddListeners.Add(value);
             }
             remove
             {
-                var listener = _itemAddListeners.FirstOrDefault(listener => listener.TryGetTarget(out var @delegate) && @delegate == value);
-                if (listener == null)
-                {
-                    return;
-                }
-                _ = _itemAddListeners.Remove(listener);
+                _ = _itemAddListeners.Remove(value);
             }
         }
         public event OnItemRemove OnItemRemove
         {
             add
             {
-                _itemRemoveListeners.Add(new WeakReference<OnItemRemove>(value));
+                _itemRemoveListeners.Add(value);
             }
             remove
             {
-                var listener = _itemRemoveListeners.FirstOrDefault(listener => listener.TryGetTarget(out var @delegate) && @delegate == value);
-                if (listener == null)
-                {
-                    return;
-                }
-                _ = _itemRemoveListeners.Remove(listener);
+                _ = _itemRemoveListeners.Remove(value);
             }
         }
 
@@ -126,27 +116,21 @@ namespace Obriren.Entity.Items
             addedItems.ForEach(InvokeItemAddListeners);
         }
 
-        private readonly List<WeakReference<OnItemAdd>> _itemAddListeners = new List<WeakReference<OnItemAdd>>();
-        private readonly List<WeakReference<OnItemRemove>> _itemRemoveListeners = new List<WeakReference<OnItemRemove>>();
+        private readonly List<OnItemAdd> _itemAddListeners = new List<OnItemAdd>();
+        private readonly List<OnItemRemove> _itemRemoveListeners = new List<OnItemRemove>();
 
         private void InvokeItemAddListeners(Item item)
         {
             foreach (var listener in _itemAddListeners)
             {
-                if (listener.TryGetTarget(out var @delegate))
-                {
-                    @delegate(item);
-                }
+                listener(item);
             }
         }
         private void InvokeItemRemoveListeners(Item item)
         {
             foreach (var listener in _itemRemoveListeners)
             {
-                if (listener.TryGetTarget(out var @delegate))
-                {
-                    @delegate(item);
-                }
+                listener(item);
             }
         }
     }

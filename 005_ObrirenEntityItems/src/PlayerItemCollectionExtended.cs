@@ -419,7 +419,7 @@ namespace Obriren.Entity.Items {
                 InvokeConsumableUseListeners(item);
 
                 // 모든 클라이언트에 소모품 사용 알림
-                NotifyConsumableUsedClientRpc(ushort.Parse(item.Id), OwnerClientId);
+                NotifyConsumableUsedServerRpc(ushort.Parse(item.Id));
 
                 Debug.Log($"[ItemCollection] 소모품 사용: {item.Name.Render()}");
             }
@@ -440,12 +440,23 @@ namespace Obriren.Entity.Items {
             if (item == null) return;
 
             _itemSlots[slotIndex] = null;
-            // Writing 0 to the synced list marks the slot empty for every reader.
-            _slotItemIds[slotIndex] = 0;
+            // Writing 0 to the synced list marks the slot empty for every reader; only the server
+            // may write it, so a client asks the server to.
+            if (IsServer) _slotItemIds[slotIndex] = 0;
+            else RequestClearSlotServerRpc(slotIndex);
             UpdateSlotDropdown(slotIndex, "None");
 
             // 슬롯 아이템 제거 이벤트
             InvokeItemRemoveListeners(item, slotIndex);
+        }
+
+        /// <summary>
+        /// 클라이언트가 비운 슬롯을 서버에서 비웁니다.
+        /// </summary>
+        [ServerRpc]
+        private void RequestClearSlotServerRpc(int slotIndex) {
+            if (slotIndex < 0 || slotIndex >= MAX_ITEM_SLOTS) return;
+            _slotItemIds[slotIndex] = 0;
         }
 #endregion
 
@@ -563,6 +574,10 @@ namespace Obriren.Entity.Items {
             // the sender, and the IsOwner check on receipt limits playback to the owning instance.
             PlayDropSoundClientRpc(playerClientParams);
 
+            // The instance id stored for the slot on the server is the one restored, not the id
+            // the client sent.
+            instanceId = itemContainer._slotInstanceIds[slotIndex];
+
             // 서버에서 슬롯에서 제거
             itemContainer._itemSlots[slotIndex] = null;
             itemContainer._slotItemIds[slotIndex] = 0;
@@ -635,12 +650,20 @@ namespace Obriren.Entity.Items {
         }
 
         /// <summary>
+        /// 소모품 사용 알림을 서버를 거쳐 모든 클라이언트에 보냅니다.
+        /// </summary>
+        [ServerRpc]
+        private void NotifyConsumableUsedServerRpc(ushort itemId) {
+            NotifyConsumableUsedClientRpc(itemId, OwnerClientId);
+        }
+
+        /// <summary>
         /// 소모품 사용을 모든 클라이언트에 알림합니다.
         /// </summary>
         [ClientRpc]
         private void NotifyConsumableUsedClientRpc(ushort itemId, ulong playerId) {
-            // Skips the log when playerId equals this object's OwnerClientId.
-            if (playerId == OwnerClientId) return;
+            // Skips the log on the machine of the player who used it, which logged the use itself.
+            if (playerId == NetworkManager.LocalClientId) return;
 
             Debug.Log($"[Item Use] Player {playerId} used consumable {itemId}");
         }
@@ -759,11 +782,11 @@ namespace Obriren.Entity.Items {
 
             // 기존 아이템 제거
             if (_itemSlots[slotIndex] != null) RemoveItemFromSlot(slotIndex);
+            // A null item only clears the slot.
+            if (item == null) return true;
 
             // 새 아이템 추가
             _itemSlots[slotIndex] = item;
-            // item is dereferenced here without a null check, so passing null throws after the old
-            // item has already been removed.
             _slotItemIds[slotIndex] = ushort.Parse(item.Id);
             UpdateSlotDropdown(slotIndex, item.Id);
 

@@ -502,7 +502,7 @@ namespace Obriren.Entity.Items
             };
 
             // The confirmation is sent before Despawn, while the item name can still be read.
-            RemoveSuccessClientRpc(itemName, clientRpcParams);
+            RemoveSuccessClientRpc(itemName, itemNetworkObjectId, clientRpcParams);
 
             // 아이템 제거
             itemNetObj.Despawn();
@@ -531,7 +531,7 @@ namespace Obriren.Entity.Items
         /// 클라이언트에게 아이템 제거 성공 알림
         /// </summary>
         [ClientRpc]
-        private void RemoveSuccessClientRpc(string itemName, ClientRpcParams clientRpcParams = default)
+        private void RemoveSuccessClientRpc(string itemName, ulong itemNetworkObjectId, ClientRpcParams clientRpcParams = default)
         {
             Debug.Log($"[PlayerItemInteraction] 아이템 제거: {itemName}");
 
@@ -541,17 +541,22 @@ namespace Obriren.Entity.Items
                 // The removal sound plays only for the player who asked for it.
                 RuntimeManager.PlayOneShot(ItemBreakSoundPath);
             }
+
+            // As on pickup, the selection is cleared only if it is still the removed item.
+            if (IsOwner && _closestItem != null && _closestItem.NetworkObjectId == itemNetworkObjectId)
+            {
+                _nearbyItems.Remove(_closestItem);
+                _closestItem = null;
+                ItemUIEvents.HideItemInfo();
+            }
         }
 
         public override void OnDestroy()
         {
-            // Mirrors the owner-only subscription in Start; IsOwner must still be true here for
-            // the handlers to be removed.
-            if (IsOwner)
-            {
-                ItemUIEvents.OnRequestPickup -= TryPickupCurrentItem;
-                ItemUIEvents.OnRequestRemove -= TryRemoveCurrentItem;
-            }
+            // Removed without the owner check of the subscription in Start: IsOwner can already
+            // read false during a shutdown, and removing a handler never added does nothing.
+            ItemUIEvents.OnRequestPickup -= TryPickupCurrentItem;
+            ItemUIEvents.OnRequestRemove -= TryRemoveCurrentItem;
 
             // The actions are checked for null, so teardown works even when they were never set
             // up.

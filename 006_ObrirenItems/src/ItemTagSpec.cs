@@ -33,7 +33,7 @@ namespace Obriren.Items
             if (this == other) return true;
             return (
                 Equals(_tag, other._tag)
-                && Equals(_arguments, other._arguments)
+                && Arguments.SequenceEqual(other.Arguments)
             );
         }
 
@@ -47,7 +47,7 @@ namespace Obriren.Items
         public override int GetHashCode() =>
             HashCode.Combine(
                 _tag,
-                _arguments
+                string.Join(",", _arguments)
             );
     }
 }
