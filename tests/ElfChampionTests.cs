@@ -42,6 +42,18 @@ namespace Obriren.Tests
             variable.OnValueChanged?.Invoke(previous, value);
         }
 
+        /// <summary>The remote Pink ally goes down on its own machine: its health and state reach this one.</summary>
+        private static PinkChampion DownedAlly(HostRun run)
+        {
+            run.Do("wait 2.5", "tap tab");
+            var ally = Object.FindAnyObjectByType<PinkChampion>();
+            Arrive(ally.MaxHealthPoint, 150f);
+            Arrive(ally.HealthPoint, 0f);
+            Arrive((NetworkVariable<PinkChampionState>)typeof(PinkChampion).GetField("_currentState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ally),
+                PinkChampionState.Stun);
+            return ally;
+        }
+
         [Fact]
         public void TheFourStepCombo_HitsWithItsFactorsAndDelays_AndReachesTheMonsters()
         {
@@ -144,13 +156,7 @@ namespace Obriren.Tests
         public void TheReviveGauge_FillsWhileInteractIsHeldNextToADownedAlly_AndRevivesItAtHalfHealth()
         {
             using var run = HostRun.Start("SampleScene", () => GameSceneBuilder.RemotePlayers = 1);
-            run.Do("wait 2.5", "tap tab");
-            var ally = Object.FindAnyObjectByType<PinkChampion>();
-            // The ally goes down on its own machine: its health and state reach this one.
-            Arrive(ally.MaxHealthPoint, 150f);
-            Arrive(ally.HealthPoint, 0f);
-            Arrive((NetworkVariable<PinkChampionState>)typeof(PinkChampion).GetField("_currentState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ally),
-                PinkChampionState.Stun);
+            var ally = DownedAlly(run);
 
             // Next to the ally: its revive prompt shows; holding interact fills it, letting go empties it.
             Assert.Contains("head-up NickNameText 'Remote1' white, FillImage 0" + System.Environment.NewLine, run.Do("press s", "wait 0.3", "release s", "wait 0.1", "show"));
@@ -166,12 +172,7 @@ namespace Obriren.Tests
         public void TheReviveGauge_StopsWhenTheReviverWalksOutOfRangeWithInteractHeld()
         {
             using var run = HostRun.Start("SampleScene", () => GameSceneBuilder.RemotePlayers = 1);
-            run.Do("wait 2.5", "tap tab");
-            var ally = Object.FindAnyObjectByType<PinkChampion>();
-            Arrive(ally.MaxHealthPoint, 150f);
-            Arrive(ally.HealthPoint, 0f);
-            Arrive((NetworkVariable<PinkChampionState>)typeof(PinkChampion).GetField("_currentState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ally),
-                PinkChampionState.Stun);
+            var ally = DownedAlly(run);
 
             run.Do("press s", "wait 0.3", "release s", "press f", "wait 1", "press d", "wait 1", "release d");
             string away = run.Do("wait 3.5", "release f", "show");
