@@ -26,11 +26,7 @@ namespace Obriren.Tests
                 go.tag = "MainCamera";
                 go.AddComponent<Camera>();
             });
-            Build("InputManager", go =>
-            {
-                Set(go.AddComponent<PlayerInput>(), "m_Actions", Resources.Load<InputActionAsset>("Input/InputSystem_Actions"));
-                go.AddComponent<InputManager>();
-            });
+            Actors.BuildInputManager();
             StartHost();
             var elf = Object.Instantiate(Resources.Load<GameObject>("Prefab/Champion/ElfChampion")).GetComponent<ElfChampion>();
             elf.NetworkObject.SpawnAsPlayerObject(NetworkManager.ServerClientId);

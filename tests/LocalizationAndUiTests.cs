@@ -82,11 +82,7 @@ namespace Obriren.Tests
         public void MadnessPopup_EachConfirmFlipsTheLayers_SoTheSecondRestoresTheirOrder()
         {
             Build("UiManager", go => go.AddComponent<UiManager>());
-            Build("InputManager", go =>
-            {
-                Set(go.AddComponent<PlayerInput>(), "m_Actions", Resources.Load<InputActionAsset>("Input/InputSystem_Actions"));
-                go.AddComponent<InputManager>();
-            });
+            Actors.BuildInputManager();
             var layers = UiManager.Instance.ShowPopupUI<UiMadnessPopup>().transform.Find("Layers");
             Engine.Step(); // Start runs Init
             string Order() => layers.GetChild(0).name + "," + layers.GetChild(1).name;
@@ -104,13 +100,8 @@ namespace Obriren.Tests
         [Fact]
         public void InputManager_ASecondOne_GoesWithItsGameObjectAndPlayerInput()
         {
-            GameObject Input() => Build("InputManager", go =>
-            {
-                Set(go.AddComponent<PlayerInput>(), "m_Actions", Resources.Load<InputActionAsset>("Input/InputSystem_Actions"));
-                go.AddComponent<InputManager>();
-            });
-            var first = Input();
-            var second = Input();
+            var first = Actors.BuildInputManager();
+            var second = Actors.BuildInputManager();
             Engine.Step();
             Assert.True(second == null);
             Assert.Same(first.GetComponent<PlayerInput>(), Assert.Single(Object.FindObjectsByType<PlayerInput>(FindObjectsSortMode.None)));

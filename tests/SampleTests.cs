@@ -64,7 +64,6 @@ namespace Obriren.Tests
             run.Do("click Start Client", "wait 3");
 
             var sixth = Object.FindObjectsByType<SimpleObject3D>(FindObjectsSortMode.None).Single(p => p.OwnerClientId == 5);
-            NetcodeHost.RemoteClientId = 1;
             Assert.Equal(Color.white, sixth.SpriteRenderer.color);
             Assert.Empty(run.Exceptions);
         }

@@ -10,7 +10,11 @@ namespace Unity.Netcode.StandIn
     {
         static NetcodeHost()
         {
-            Engine.Resetting += () => RemoteHostAvailable = false;
+            Engine.Resetting += () =>
+            {
+                RemoteHostAvailable = false;
+                RemoteClientId = 1;
+            };
         }
 
         /// <summary>When true, StartClient connects to a host in another process (as client RemoteClientId) instead of timing out.</summary>

@@ -1,3 +1,4 @@
+using Obriren;
 using Obriren.Entity;
 using Obriren.Entity.Monster.Implementations;
 using Obriren.Items;
@@ -5,6 +6,7 @@ using Obriren.Localization;
 using Obriren.Test;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using static Obriren.Tests.Support.Scene;
 
 namespace Obriren.Tests.Support
@@ -23,6 +25,13 @@ namespace Obriren.Tests.Support
             loader.LocalizationLoader.Load(language);
             return loader;
         }
+
+        /// <summary>The scene's InputManager, with a PlayerInput on the game's input actions.</summary>
+        public static GameObject BuildInputManager() => Build("InputManager", go =>
+        {
+            Set(go.AddComponent<PlayerInput>(), "m_Actions", Resources.Load<InputActionAsset>("Input/InputSystem_Actions"));
+            go.AddComponent<InputManager>();
+        });
 
         /// <summary>A BasicZombie (its prefab: 50 HP) spawned by the server at the position.</summary>
         public static BasicZombie SpawnZombie(Vector3 position)
