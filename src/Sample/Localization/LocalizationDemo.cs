@@ -31,9 +31,9 @@ namespace Obriren.Sample.Localization
 
             _dropdown.ClearOptions();
 
-            // The lambda parameter shadows the _language field, so the field is not updated here.
-            // Texts render on every language change, not only the first.
-            _localizationLoader.OnLanguageChanged += delegate(bool first, Obriren.Localization.Language _language)
+            // The _language field is not updated here. Texts render on every language change, not
+            // only the first.
+            _localizationLoader.OnLanguageChanged += delegate(bool first, Obriren.Localization.Language language)
             {
                 // The first load must resolve the base path and hook the controls before the texts
                 // below can be rendered.
