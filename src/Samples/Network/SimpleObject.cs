@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Obriren.Entity;
 using Obriren.Entity.Actions;
 using Obriren.Entity.Animation;
@@ -28,7 +30,7 @@ namespace Obriren.Samples.Network
             /// Starting again cancels any pending wait first, so only the newest duration decides
             /// when IsTimeout turns true.
             /// </summary>
-            public void StartTimeout(float duration, System.Threading.CancellationToken cancellationToken)
+            public void StartTimeout(float duration, CancellationToken cancellationToken)
             {
                 if (_awaitable != null && !_awaitable.IsCompleted)
                 {
@@ -46,7 +48,7 @@ namespace Obriren.Samples.Network
                 }
             }
 
-            private async Awaitable StartTimeoutInternalAsync(float duration, System.Threading.CancellationToken cancellationToken)
+            private async Awaitable StartTimeoutInternalAsync(float duration, CancellationToken cancellationToken)
             {
                 try
                 {
@@ -76,7 +78,7 @@ namespace Obriren.Samples.Network
                 _keyboard = Keyboard.current;
             }
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public override bool TryExecute()
             {
                 // When the action is disabled, the vector stays zero and the velocity below is set
@@ -148,7 +150,7 @@ namespace Obriren.Samples.Network
                 return true;
             }
 
-            public async Awaitable ExecuteAsync(System.Threading.CancellationToken token)
+            public async Awaitable ExecuteAsync(CancellationToken token)
             {
                 // The 4-second cooldown is checked here as well as in TryExecute.
                 if (!_timeoutController.IsTimeout)
@@ -185,10 +187,10 @@ namespace Obriren.Samples.Network
             private AttackData CreateAttackData()
             {
                 var entityId = _simpleObject.NetworkObjectId;
-                var domain = _simpleObject.NetworkManager.ServerTime.Time;
+                var serverTime = _simpleObject.NetworkManager.ServerTime.Time;
                 var position = _simpleObject.transform.position;
 
-                return new AttackData(entityId, domain, 0, position, 0.0f, 100.0f, 1.0f, 1.0f);
+                return new AttackData(entityId, serverTime, 0, position, 0.0f, 100.0f, 1.0f, 1.0f);
             }
         }
 
@@ -222,7 +224,7 @@ namespace Obriren.Samples.Network
                 return true;
             }
 
-            public async Awaitable ExecuteAsync(System.Threading.CancellationToken token)
+            public async Awaitable ExecuteAsync(CancellationToken token)
             {
                 // Same cooldown rule as Attack1, but the wait here is 6 seconds.
                 if (!_timeoutController.IsTimeout)
@@ -253,10 +255,10 @@ namespace Obriren.Samples.Network
             private AttackData CreateAttackData()
             {
                 var entityId = _simpleObject.NetworkObjectId;
-                var domain = _simpleObject.NetworkManager.ServerTime.Time;
+                var serverTime = _simpleObject.NetworkManager.ServerTime.Time;
                 var position = _simpleObject.transform.position;
 
-                return new AttackData(entityId, domain, 0, position, 0.0f, 100.0f, 1.0f, 1.0f);
+                return new AttackData(entityId, serverTime, 0, position, 0.0f, 100.0f, 1.0f, 1.0f);
             }
         }
 
@@ -309,12 +311,12 @@ namespace Obriren.Samples.Network
             _timeoutController.StopTimeout();
         }
 
-        public float Speed { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)] get => _speed; [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)] set => _speed = value; }
+        public float Speed { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => _speed; [MethodImpl(MethodImplOptions.AggressiveInlining)] set => _speed = value; }
         /// <summary>
         /// This holds the requested velocity that EntityMoveAction writes. HandleMovement applies
         /// it to the rigidbody on the next physics step.
         /// </summary>
-        public Vector2 LinearVelocity { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)] get => _inputVector; [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)] set => _inputVector = value; }
+        public Vector2 LinearVelocity { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => _inputVector; [MethodImpl(MethodImplOptions.AggressiveInlining)] set => _inputVector = value; }
 
         public void EnableMove()
         {
@@ -346,7 +348,7 @@ namespace Obriren.Samples.Network
             EntityActionManager.AddAction(new Attack2Action(this));
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void Update()
         {
             if (!IsSpawned || !IsOwner)
@@ -387,7 +389,7 @@ namespace Obriren.Samples.Network
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void FixedUpdate()
         {
             // FixedUpdate runs on every peer. HandleMovement returns early for non-owners, but the
@@ -404,7 +406,7 @@ namespace Obriren.Samples.Network
             Debug.LogFormat("All the clients have sent pong");
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void HandleMovement()
         {
             // Only the owner writes velocity, sends the flip RPC and moves the camera, so each
@@ -433,7 +435,7 @@ namespace Obriren.Samples.Network
             _camera.transform.position = transformPosition;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void ShowAttackTimeout()
         {
             if (_timeoutController.IsTimeout)
