@@ -327,14 +327,12 @@ namespace Obriren.Samples.Network
         /// </summary>
         protected override IEnumerable<IChampionAction> GetAvailableActions()
         {
-            var actions = new List<IChampionAction>
+            return new List<IChampionAction>
             {
                 new EntityMoveAction(this),
                 new Attack1Action(this),
                 new Attack2Action(this)
             };
-
-            return actions;
         }
 
         protected override void OnAttackDataReceived(AttackData attackData)
