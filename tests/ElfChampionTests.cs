@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Obriren.Tests
 {
-    /// <summary>The Elf champion (G10) in the game scene, played through its input.</summary>
+    /// <summary>The Elf champion in the game scene, played through its input.</summary>
     public class ElfChampionTests
     {
         /// <summary>The dungeon intro skipped, walked right to the entry stage's portal and through it.</summary>

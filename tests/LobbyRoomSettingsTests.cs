@@ -22,7 +22,7 @@ using Xunit;
 
 namespace Obriren.Tests
 {
-    /// <summary>Lobby (G4), room (G5), settings (G6) and the error dialogs (G19), from the host's "game" scene.</summary>
+    /// <summary>Lobby, room, settings and the error dialogs, from the host's "game" scene.</summary>
     public class LobbyRoomSettingsTests
     {
         private static ISession Session => SessionConnector.Instance.GetCurrentSession();

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Obriren.Tests
 {
-    /// <summary>Monsters and bosses of the game scene against a champion (G13, G14).</summary>
+    /// <summary>Monsters and bosses of the game scene against a champion.</summary>
     public class MonsterJobTests
     {
         private const float GroundY = -49.85f;

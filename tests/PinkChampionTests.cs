@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Obriren.Tests
 {
-    /// <summary>The Pink champion (G11) and its Death Knights (G12) in the game scene's entry stage, played through its input.</summary>
+    /// <summary>The Pink champion and its Death Knights in the game scene's entry stage, played through its input.</summary>
     public class PinkChampionTests
     {
         private static HostRun StartPink()

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Obriren.Tests
 {
-    /// <summary>The sample scenes (S1-S5) run from the host on typed input.</summary>
+    /// <summary>The sample scenes run from the host on typed input.</summary>
     public class SampleTests
     {
         private static GameObject Find(string name) => Engine.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
