@@ -31,7 +31,7 @@ namespace Obriren.Entity.Player.Handlers
             _resetDelay = rt.Combo.ComboResetDelay;
         }
 
-        public override void OnReceiveMessage(string a, PlayerInputMessage msg)
+        public override void OnReceiveMessage(string topic, PlayerInputMessage msg)
         {
             if (!IsMine(msg)) return;
 
