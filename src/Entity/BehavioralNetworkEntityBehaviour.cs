@@ -65,9 +65,9 @@ namespace Obriren.Entity
         {
             // Modifiers run in the manager's enumeration order, each seeing the previous result
             // through ref, so reordering modifiers can change the final attack data.
-            foreach (IAttackDataModifier provider in AttackDataModifierManager)
+            foreach (IAttackDataModifier modifier in AttackDataModifierManager)
             {
-                provider.Modify(ref attackData);
+                modifier.Modify(ref attackData);
             }
 
             // The modified copy is what gets sent; the caller's AttackData is passed by value and
