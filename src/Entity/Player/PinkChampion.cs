@@ -1537,13 +1537,13 @@ namespace Obriren.Entity.Player
         /// </summary>
         private class EntityMoveAction : BaseEntityAction, IChampionAction
         {
-            private readonly PinkChampion _pinkkChampion;
+            private readonly PinkChampion _pinkChampion;
             private readonly Keyboard _keyboard;
 
             public EntityMoveAction(PinkChampion pinkChampion)
                 : base("Move", true)
             {
-                _pinkkChampion = pinkChampion;
+                _pinkChampion = pinkChampion;
                 _keyboard = Keyboard.current;
             }
 
@@ -1553,13 +1553,13 @@ namespace Obriren.Entity.Player
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public override bool TryExecute()
             {
-                Vector2 beforeVector = _pinkkChampion.LinearVelocity;
-                _pinkkChampion.LinearVelocity = _pinkkChampion._input.normalized * _pinkkChampion._moveSpeed.Value;
+                Vector2 beforeVector = _pinkChampion.LinearVelocity;
+                _pinkChampion.LinearVelocity = _pinkChampion._input.normalized * _pinkChampion._moveSpeed.Value;
 
                 // 방향을 값 어디론가 저장해두기
-                if (_pinkkChampion.LinearVelocity.magnitude > 0)
-                    _pinkkChampion.LastLinearVelocity = _pinkkChampion.LinearVelocity;
-                return beforeVector != _pinkkChampion.LinearVelocity;
+                if (_pinkChampion.LinearVelocity.magnitude > 0)
+                    _pinkChampion.LastLinearVelocity = _pinkChampion.LinearVelocity;
+                return beforeVector != _pinkChampion.LinearVelocity;
             }
         }
 
