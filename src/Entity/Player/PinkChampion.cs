@@ -309,7 +309,7 @@ namespace Obriren.Entity.Player
                 Debug.Log("Cannot execute MouseR action");
         }
 
-        private void HandleJusticeTacke()
+        private void HandleJusticeTackle()
         {
             HandleAttackFlip();
             if (!EntityActionManager.GetAction("JusticeTackle").TryExecute())
@@ -683,7 +683,7 @@ namespace Obriren.Entity.Player
                     HandleUltimateFinish();
                     break;
                 case PinkChampionState.JusticeTackle:
-                    HandleJusticeTacke();
+                    HandleJusticeTackle();
                     break;
                 case PinkChampionState.Charge:
                     HandleMouseR();
