@@ -1637,10 +1637,10 @@ namespace Obriren.Entity.Player
                 Vector3 position = _pinkChampion.transform.position;
                 float flipRotation = _pinkChampion.SpriteRenderer.flipX ? 180f : 0f;
 
-                float rotation = flipRotation == 0 ? 1 : -1;
+                float direction = flipRotation == 0 ? 1 : -1;
                 // The stack indexes _moveDistance from 1, so only values 1 and 2 are valid here;
                 // the hitbox sits 0.95 or 0.7 units in front of the champion.
-                position.x += (0.7f + _moveDistance[_pinkChampion._attackStack - 1]) * rotation;
+                position.x += (0.7f + _moveDistance[_pinkChampion._attackStack - 1]) * direction;
 
                 // With the stack at 1 or 2 this sends state flag 8 or 9.
                 var stateFlag = _pinkChampion._attackStack + 7;
@@ -1731,8 +1731,8 @@ namespace Obriren.Entity.Player
                 float flipRotation = _pinkChampion.SpriteRenderer.flipX ? 0f : 180f;
 
 
-                float rotation = flipRotation == 0 ? -1 : 1;
-                position.x += 0.7f * rotation;
+                float direction = flipRotation == 0 ? -1 : 1;
+                position.x += 0.7f * direction;
 
                 var stateFlag = 1;
 
@@ -1895,8 +1895,8 @@ namespace Obriren.Entity.Player
                 Vector3 position = _pinkChampion.transform.position;
                 float flipRotation = _pinkChampion.SpriteRenderer.flipX ? 0f : 180f;
 
-                float rotation = flipRotation == 0 ? -1 : 1;
-                position.x += 1.5f * rotation;
+                float direction = flipRotation == 0 ? -1 : 1;
+                position.x += 1.5f * direction;
 
                 var stateFlag = 0;
 
@@ -2107,8 +2107,8 @@ namespace Obriren.Entity.Player
                 float flipRotation = _pinkChampion.SpriteRenderer.flipX ? 0f : 180f;
 
 
-                float rotation = flipRotation == 0 ? -1 : 1;
-                position.x += 1.8f * rotation;
+                float direction = flipRotation == 0 ? -1 : 1;
+                position.x += 1.8f * direction;
 
                 var stateFlag = 0;
 
@@ -2202,8 +2202,8 @@ namespace Obriren.Entity.Player
                 float flipRotation = _pinkChampion.SpriteRenderer.flipX ? 0f : 180f;
 
 
-                float rotation = flipRotation == 0 ? -1 : 1;
-                position.x += 2f * rotation;
+                float direction = flipRotation == 0 ? -1 : 1;
+                position.x += 2f * direction;
 
                 var stateFlag = 1;
 
