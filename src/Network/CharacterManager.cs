@@ -276,13 +276,13 @@ namespace Obriren.Network
             CheckAllPlayersSpawned();
         }
         
-        private Vector3 GetSpawnPosition(ulong index)
+        private Vector3 GetSpawnPosition(ulong clientId)
         {
             if (_characterSpawnPoints.Count > 0)
             {
                 // Spawn points are picked by client id modulo the point count. For example, with 3
                 // points, client 4 uses point 1.
-                return _characterSpawnPoints[(int)index % _characterSpawnPoints.Count].position;
+                return _characterSpawnPoints[(int)clientId % _characterSpawnPoints.Count].position;
             }
 
             return Vector3.zero;
