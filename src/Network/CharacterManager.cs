@@ -324,20 +324,20 @@ namespace Obriren.Network
             }
         }
         
-        private void OnPlayerStunned(ulong playerId)
+        private void OnPlayerStunned(ulong clientId)
         {
-            if (!_stunedPlayer.Contains(playerId))
+            if (!_stunedPlayer.Contains(clientId))
             {
-                _stunedPlayer.Add(playerId);
+                _stunedPlayer.Add(clientId);
                 CheckGameOver();
             }
         }
         
-        private void OnPlayerRevived(ulong playerId)
+        private void OnPlayerRevived(ulong clientId)
         {
-            if (_stunedPlayer.Contains(playerId))
+            if (_stunedPlayer.Contains(clientId))
             {
-                _stunedPlayer.Remove(playerId);
+                _stunedPlayer.Remove(clientId);
             }
         }
 
