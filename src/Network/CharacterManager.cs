@@ -375,7 +375,7 @@ namespace Obriren.Network
         }
         
         // ─── 신규: 다른 플레이어 강제 퇴장 시 세션에서 탈퇴 후 메인 메뉴로 돌아가기 ───
-        private void OnLeftPlayer(string player)
+        private void OnLeftPlayer(string playerId)
         {
             // 1) 팝업을 띄워 플레이어에게 알림
             var popup = UiManager.Instance.ShowPopupUI<UiDialoguePopup>();
