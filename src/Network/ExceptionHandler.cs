@@ -47,7 +47,7 @@ namespace Obriren.Network
             }
         }
         
-        private void HandleLanguageChanged(bool first, Language a)
+        private void HandleLanguageChanged(bool first, Language language)
         {
             if (string.IsNullOrEmpty(_basePath))
             {
