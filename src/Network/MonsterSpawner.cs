@@ -44,9 +44,9 @@ namespace Obriren.Network
             // replication.
             if (!_networkManager.IsHost) return;
 
-            foreach (var target in _monsterSpawnPoints)
+            foreach (var spawnPoint in _monsterSpawnPoints)
             {
-                GameObject monsterInstance = Instantiate(target.MonsterPrefab, target.SpawnTransform.position, Quaternion.identity);
+                GameObject monsterInstance = Instantiate(spawnPoint.MonsterPrefab, spawnPoint.SpawnTransform.position, Quaternion.identity);
                 // Spawn must come before the OnDeath hookup and list add; the lambda captures this
                 // exact instance for removal.
                 monsterInstance.GetComponent<NetworkObject>().Spawn();
