@@ -88,16 +88,16 @@ namespace Obriren.Entity.Monster.Implementations
         {
             if (IsServer)
             {
-                SpawnMonsterInternal(position);
+                SpawnProjectileInternal(position);
                 
                 return;
             }
         
-            SpawnMonsterRpc(position);
+            SpawnProjectileRpc(position);
         }
 
         [Rpc(SendTo.Server, DeferLocal = false)]
-        private void SpawnMonsterRpc(Vector3 position)
+        private void SpawnProjectileRpc(Vector3 position)
         {
             // Drops the request when networking is already shut down, since spawning would fail
             // without a listening NetworkManager.
@@ -106,14 +106,14 @@ namespace Obriren.Entity.Monster.Implementations
                 return;
             }
             
-            SpawnMonsterInternal(position);
+            SpawnProjectileInternal(position);
         }
 
         /// <summary>
         /// Bind must come before Spawn so the projectile has its owner when its Start coroutine
         /// reads the attack point.
         /// </summary>
-        private void SpawnMonsterInternal(Vector3 position)
+        private void SpawnProjectileInternal(Vector3 position)
         {
             var projectile = Instantiate(_projectile, position, Quaternion.identity);
             
