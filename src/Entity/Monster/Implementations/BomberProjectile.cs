@@ -40,7 +40,7 @@ namespace Obriren.Entity.Monster.Implementations
 
             var spritePosition = position;
             
-            var fallingCoroutine = StartCoroutine(MoveSprite());
+            var attackCoroutine = StartCoroutine(AttackOnLanding());
 
             // Start height is speed times duration above the impact point, e.g. speed 4 and
             // duration 1.5 give 6 above it; the fall ends at the impact point.
@@ -64,7 +64,7 @@ namespace Obriren.Entity.Monster.Implementations
 
             // Explodes only after the damage coroutine finishes, so damage is already scheduled
             // when the animation plays.
-            yield return fallingCoroutine;
+            yield return attackCoroutine;
 
             yield return _animationSynchronizer.StartAnimationAsync("explosion", true);
             
@@ -72,7 +72,7 @@ namespace Obriren.Entity.Monster.Implementations
             
             yield break;
 
-            IEnumerator MoveSprite()
+            IEnumerator AttackOnLanding()
             {
                 // Only the server deals damage; clients just animate the fall.
                 if (IsServer)
