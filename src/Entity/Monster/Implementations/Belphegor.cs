@@ -873,9 +873,9 @@ namespace Obriren.Entity.Monster.Implementations
                 var result = new MonsterUtility.Reference<bool>();
                 // The 0.2 s sleep runs alongside the chase. Awaiting both means this step lasts at
                 // least 0.2 s even when the chase ends at once.
-                var chaseCoroutine = _entity.StartCoroutine(SleepAsync(0.2f));
+                var sleepCoroutine = _entity.StartCoroutine(SleepAsync(0.2f));
                 yield return MonsterUtility.ChaseAsync(_entity, 4f, _entity.ChaseRange, _entity.AttackRange, 999f, result);
-                yield return chaseCoroutine;
+                yield return sleepCoroutine;
 
                 yield return _coroutine = new MonsterAttackActionSequence<Belphegor>("punch1")
                     .AddEvent(0f, e => e.MoveForwardToTargetAsync(3f, 0.2f))
