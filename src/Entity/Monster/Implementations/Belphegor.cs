@@ -157,7 +157,7 @@ namespace Obriren.Entity.Monster.Implementations
             // Created in Awake from Profile so they exist before spawn. Only the server can write
             // them, and every peer can read them.
             _groggyPoint = NetworkVariableProvider.CreateEveryoneReadonly(Profile.GroggyPoint);
-            _groggyRecoveryDuration = NetworkVariableProvider.CreateEveryoneReadonly<float>(Profile.GroggyRecoveryDuration);
+            _groggyRecoveryDuration = NetworkVariableProvider.CreateEveryoneReadonly(Profile.GroggyRecoveryDuration);
 
             _actionSelector = new AttackActionSelector();
             _coroutineRegistry = new MonsterActionCoroutineRegistry<Belphegor>(this);
