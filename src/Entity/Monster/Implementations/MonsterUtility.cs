@@ -221,8 +221,8 @@ namespace Obriren.Entity.Monster.Implementations
         /// </summary>
         public static float ToAngle(this Vector3 vector)
         {
-            var a = Mathf.Acos(vector.x / vector.magnitude) * 180f / Mathf.PI;
-            return vector.z < 0f ? 360f - a : a;
+            var angle = Mathf.Acos(vector.x / vector.magnitude) * 180f / Mathf.PI;
+            return vector.z < 0f ? 360f - angle : angle;
         }
         
         /// <summary>
