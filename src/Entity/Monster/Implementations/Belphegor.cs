@@ -641,7 +641,7 @@ namespace Obriren.Entity.Monster.Implementations
                 yield return _coroutine = new MonsterAttackActionSequence<Belphegor>("smash1", "smash1_to_idle")
                     .AddEvent(0.8f, _entity.CreateAttackData(new AttackDataOptions
                     {
-                        SpriteType = 1,
+                        SpriteType = AttackDataResolver.RectangleRangeAttack,
                         Position = new Vector3(2.5f, 0),
                         Scale = new Vector2(3.75f, 3),
                         Damage = _entity.AttackPoint,
@@ -693,7 +693,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(0f, e => e.MoveForwardToTargetAsync(1.25f, 0.1f))
                     .AddEvent(0.4f, e => e.Attack(_entity.CreateAttackData(new AttackDataOptions
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(1f, 0),
                         Scale = new Vector2(4f, 4f),
                         Damage = _entity.AttackPoint,
@@ -760,7 +760,7 @@ namespace Obriren.Entity.Monster.Implementations
                 yield return _coroutine = new MonsterAttackActionSequence<Belphegor>("smash1")
                     .AddEvent(0.8f, e => e.Attack(e.CreateAttackData(new AttackDataOptions
                     {
-                        SpriteType = 1,
+                        SpriteType = AttackDataResolver.RectangleRangeAttack,
                         Position = new Vector3(2.5f, 0),
                         Scale = new Vector2(3.75f, 3),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -796,7 +796,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(0.1f, e => e.MoveForwardToTargetAsync(1f, 0.6f))
                     .AddEvent(0.7f, e => e.Attack(e.CreateAttackData(new AttackDataOptions()
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(2.25f, 0),
                         Scale = new Vector2(3, 3),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -808,7 +808,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(1.2f, e => e.MoveForwardToTargetAsync(4f, 0.4f))
                     .AddEvent(1.7f, e => e.Attack(e.CreateAttackData(new AttackDataOptions()
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(2.25f, 0),
                         Scale = new Vector2(6f, 4f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -881,7 +881,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(0f, e => e.MoveForwardToTargetAsync(3f, 0.2f))
                     .AddEvent(0.4f, e => e.Attack(e.CreateAttackData(new AttackDataOptions()
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(0.5f, 0),
                         Scale = new Vector2(4f, 4f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -897,7 +897,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(0f, e => e.MoveForwardToTargetAsync(2f, 0.2f))
                     .AddEvent(0.2f, e => e.Attack(e.CreateAttackData(new AttackDataOptions()
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(0.5f, 0),
                         Scale = new Vector2(4f, 4f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -912,7 +912,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(0f, e => e.MoveForwardToTargetAsync(2f, 0.2f))
                     .AddEvent(0.2f, e => e.Attack(e.CreateAttackData(new AttackDataOptions()
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(0.5f, 0),
                         Scale = new Vector2(4f, 4f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -928,7 +928,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(0f, e => e.MoveForwardAsync(2f, 0.3f))
                     .AddEvent(0.4f, e => e.Attack(e.CreateAttackData(new AttackDataOptions()
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(1f, 0),
                         Scale = new Vector2(4f, 4f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -988,7 +988,7 @@ namespace Obriren.Entity.Monster.Implementations
                 yield return _coroutine = new MonsterAttackActionSequence<Belphegor>("starfinger", "starfinger_to_idle")
                     .AddEvent(1.1f, _entity.CreateAttackData(new AttackDataOptions
                     {
-                        SpriteType = 1,
+                        SpriteType = AttackDataResolver.RectangleRangeAttack,
                         Position = new Vector3(3.25f, 0),
                         Scale = new Vector2(6, 1),
                         Damage = _entity.AttackPoint,
@@ -1038,7 +1038,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(0f, e => e.MoveForwardToTargetAsync(1.25f, 0.1f))
                     .AddEvent(0.4f, e => e.Attack(_entity.CreateAttackData(new AttackDataOptions
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(1f, 0),
                         Scale = new Vector2(4f, 4f),
                         Damage = _entity.AttackPoint,
@@ -1053,7 +1053,7 @@ namespace Obriren.Entity.Monster.Implementations
                 yield return _coroutine = new MonsterAttackActionSequence<Belphegor>("starfinger", "starfinger_to_idle")
                     .AddEvent(1.1f, _entity.CreateAttackData(new AttackDataOptions
                     {
-                        SpriteType = 1,
+                        SpriteType = AttackDataResolver.RectangleRangeAttack,
                         Position = new Vector3(3.25f, 0),
                         Scale = new Vector2(6, 1),
                         Damage = _entity.AttackPoint,

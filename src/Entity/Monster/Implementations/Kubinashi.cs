@@ -414,7 +414,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(1.1f, e => e.MoveForwardAsync(0.1f))
                     .AddEvent(1.2f, MonsterAttackDataExtensions.CreateAttackData(_entity, new AttackDataOptions
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(1.75f, 0.0f, 0.0f),
                         Scale = new Vector2(3.3f, 3.3f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -481,7 +481,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(1.7f, e => e.MoveForwardAsync(0.1f))
                     .AddEvent(1.8f, MonsterAttackDataExtensions.CreateAttackData(_entity, new AttackDataOptions
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(1.75f, 0.0f, 0.0f),
                         Scale = new Vector2(3.3f, 3.3f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -559,7 +559,7 @@ namespace Obriren.Entity.Monster.Implementations
                     .AddEvent(2.2f, e => e.MoveForwardAsync(0.1f))
                     .AddEvent(2.3f, MonsterAttackDataExtensions.CreateAttackData(_entity, new AttackDataOptions
                     {
-                        SpriteType = 0,
+                        SpriteType = AttackDataResolver.CircleRangeAttack,
                         Position = new Vector3(1.75f, 0.0f, 0.0f),
                         Scale = new Vector2(3.3f, 3.3f),
                         Damage = _entity.AttackPoint * 1.5f,
@@ -600,7 +600,7 @@ namespace Obriren.Entity.Monster.Implementations
                 _coroutine = new MonsterAttackActionSequence<Kubinashi>("blood")
                         .AddEvent(1.5f, MonsterAttackDataExtensions.CreateAttackData(_entity, new AttackDataOptions
                         {
-                            SpriteType = 0,
+                            SpriteType = AttackDataResolver.CircleRangeAttack,
                             Position = new Vector3(1.75f, 0.0f, 0.0f),
                             Scale = new Vector2(3.3f, 3.3f),
                             Damage = _entity.AttackPoint * 1.5f,
