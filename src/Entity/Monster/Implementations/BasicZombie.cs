@@ -177,7 +177,7 @@ namespace Obriren.Entity.Monster.Implementations {
                 // The cooldown comes before the sequence, so the first attack also waits for it.
                 yield return _entity.AwaitAttackCooldown();
                 
-                var task = new MonsterAttackActionSequence<BasicZombie>("attack01")
+                var sequence = new MonsterAttackActionSequence<BasicZombie>("attack01")
                     .AddEvent(0.57f, _entity.CreateAttackData(new AttackDataOptions()
                     {
                         SpriteType = AttackSpriteType.Hit,
@@ -191,7 +191,7 @@ namespace Obriren.Entity.Monster.Implementations {
                     }, true));
  
                 // The sequence is kept in _coroutine so OnAfterExecute can stop it.
-                yield return _coroutine = task.StartCoroutine(_entity, _entity._coroutineRegistry);
+                yield return _coroutine = sequence.StartCoroutine(_entity, _entity._coroutineRegistry);
             }
  
             private Coroutine _coroutine;
@@ -217,7 +217,7 @@ namespace Obriren.Entity.Monster.Implementations {
                 
                 // The lunge at 0.5 s starts before the hit at 0.7 s. Both times are measured from
                 // the start of the animation.
-                var task = new MonsterAttackActionSequence<BasicZombie>("attack02")
+                var sequence = new MonsterAttackActionSequence<BasicZombie>("attack02")
                     .AddEvent(0.7f, _entity.CreateAttackData(new AttackDataOptions()
                               {
                                   SpriteType = AttackSpriteType.Hit,
@@ -231,7 +231,7 @@ namespace Obriren.Entity.Monster.Implementations {
                               }, true))
                     .AddEvent(0.5f, (e) => e.MoveForwardAsync(0.2f));
  
-                yield return _coroutine = task.StartCoroutine(_entity, _entity._coroutineRegistry);
+                yield return _coroutine = sequence.StartCoroutine(_entity, _entity._coroutineRegistry);
             }
  
             private Coroutine _coroutine;
