@@ -111,7 +111,7 @@ namespace Obriren.Entity.Summon.Implementations
         /// <returns>가까운 몬스터 엔티티 데이터를 반환합니다.</returns>
         public static BehavioralNetworkEntityBehaviour GetNearestMonster(this BaseSummon summon, float rangeRadius)
         {
-            var monsterV = summon.transform.position;
+            var summonPosition = summon.transform.position;
             var monsters = GameObject.FindGameObjectsWithTag("Monster")
                 .Select(o => o.GetComponent<BehavioralNetworkEntityBehaviour>())
                 .Where(c => c != null)
@@ -123,11 +123,11 @@ namespace Obriren.Entity.Summon.Implementations
             // Seeds the search with the first element; the loop then compares it against itself
             // harmlessly.
             var targetMonster = monsters[0];
-            var minDistance = Vector3.Distance(monsterV, targetMonster.transform.position);
+            var minDistance = Vector3.Distance(summonPosition, targetMonster.transform.position);
 
             foreach (var monster in monsters)
             {
-                var distance = Vector3.Distance(monsterV, monster.transform.position);
+                var distance = Vector3.Distance(summonPosition, monster.transform.position);
                 if (distance < minDistance)
                 {
                     targetMonster = monster;
@@ -152,7 +152,7 @@ namespace Obriren.Entity.Summon.Implementations
         public static BehavioralNetworkEntityBehaviour GetNearestEntity(this BaseSummon summon, float rangeRadius,
             List<string> targetTags)
         {
-            var monsterV = summon.transform.position;
+            var summonPosition = summon.transform.position;
             // Entities carrying several listed tags, or a tag listed twice, appear more than once;
             // this does not change which is nearest.
             List<BehavioralNetworkEntityBehaviour> entities = new();
@@ -192,7 +192,7 @@ namespace Obriren.Entity.Summon.Implementations
                         ownerChampion.HitTargets.HasFlag(AttackTargets.Monster) == false)
                         continue;
 
-                var distance = Vector3.Distance(monsterV, entity.transform.position);
+                var distance = Vector3.Distance(summonPosition, entity.transform.position);
                 if (distance < minDistance)
                 {
                     minDistance = distance;
