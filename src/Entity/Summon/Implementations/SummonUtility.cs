@@ -178,18 +178,18 @@ namespace Obriren.Entity.Summon.Implementations
                 if (entity == summon || entity == summon.Owner)
                     continue;
                 
-                var ownerSummon = entity as BaseSummon;
+                var otherSummon = entity as BaseSummon;
                 // Summons that share this summon's owner are skipped, so allied summons never
                 // target each other.
-                if (ownerSummon != null && ownerSummon.Owner == summon.Owner)
+                if (otherSummon != null && otherSummon.Owner == summon.Owner)
                     continue;
 
-                var ownerChampion = entity as Champions.BaseChampion;
+                var otherChampion = entity as Champions.BaseChampion;
                 // A champion is skipped only when the owner cannot attack champions and that
                 // champion's HitTargets also lack Monster.
-                if (ownerChampion != null)
+                if (otherChampion != null)
                     if (summon.Owner.AttackTargets.HasFlag(AttackTargets.Champion) == false &&
-                        ownerChampion.HitTargets.HasFlag(AttackTargets.Monster) == false)
+                        otherChampion.HitTargets.HasFlag(AttackTargets.Monster) == false)
                         continue;
 
                 var distance = Vector3.Distance(summonPosition, entity.transform.position);
