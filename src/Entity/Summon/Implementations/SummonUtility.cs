@@ -210,19 +210,19 @@ namespace Obriren.Entity.Summon.Implementations
         /// 소환된 몬스터의 움직임(애니메이션, 몸체 관성)을 멈춥니다.
         /// </summary>
         /// <typeparam name="TSummon">소환물 클래스 타입입니다.</typeparam>
-        /// <param name="monster">소환물 매개기자입니다.</param>
+        /// <param name="summon">소환물 매개기자입니다.</param>
         /// <param name="synchronizesAnimation">애니메이션에도 갱신을 할 지를 나타냅니다.</param>
-        public static void Stop<TSummon>(this TSummon monster, bool synchronizesAnimation = true) where TSummon : BaseSummon
+        public static void Stop<TSummon>(this TSummon summon, bool synchronizesAnimation = true) where TSummon : BaseSummon
         {
-            var networkRigidbody = monster.NetworkRigidbody;
+            var networkRigidbody = summon.NetworkRigidbody;
             networkRigidbody.SetLinearVelocity(Vector3.zero);
 
             // Clears WALK before setting IDLE so a pending walk trigger cannot fire after the
             // stop.
             if (synchronizesAnimation)
             {
-                monster.AnimationSynchronizer.ResetTrigger("WALK");
-                monster.AnimationSynchronizer.SetTrigger("IDLE");
+                summon.AnimationSynchronizer.ResetTrigger("WALK");
+                summon.AnimationSynchronizer.SetTrigger("IDLE");
             }
         }
     }
