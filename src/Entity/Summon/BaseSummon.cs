@@ -413,8 +413,8 @@ namespace Obriren.Entity.Summon
 
         public IEnumerator MovePositionAsync(Vector3 position)
         {
-            Transform parentTransform = transform;
-            Vector3 direction = (position - parentTransform.position).normalized * MoveSpeed;
+            Transform summonTransform = transform;
+            Vector3 direction = (position - summonTransform.position).normalized * MoveSpeed;
 
             if (direction.x != 0f)
             {
@@ -425,7 +425,7 @@ namespace Obriren.Entity.Summon
 
             // Stops within 0.3 units of the target, because exact arrival under physics steps is
             // unlikely; the loop only ends once that distance is reached.
-            while (Mathf.Abs(Vector3.Distance(parentTransform.position, position)) > 0.3f)
+            while (Mathf.Abs(Vector3.Distance(summonTransform.position, position)) > 0.3f)
             {
                 yield return new WaitForFixedUpdate();
             }
