@@ -27,8 +27,8 @@ namespace Obriren.Entity.Animation
         protected RuntimeAnimatorController _animatorController = null!;
         protected readonly System.Collections.Generic.Dictionary<int, AnimationClip> _clips = new();
         protected Coroutine? _previousCoroutine = null;
-        protected AnimationClip? _clip = null!;
-        protected bool _isIdle = false!;
+        protected AnimationClip? _clip = null;
+        protected bool _isIdle = false;
         #endregion Data Members
 
 
@@ -69,7 +69,7 @@ namespace Obriren.Entity.Animation
         /// <summary>
         /// The dictionary is filled in Awake; it is empty if read before Awake runs.
         /// </summary>
-        public System.Collections.Generic.IReadOnlyDictionary<int, AnimationClip> AnimationStates => _clips!;
+        public System.Collections.Generic.IReadOnlyDictionary<int, AnimationClip> AnimationStates => _clips;
         #endregion Accessors
 
 
@@ -82,7 +82,7 @@ namespace Obriren.Entity.Animation
         /// </summary>
         /// <param name="stateName"></param>
         /// <returns></returns>
-        public AnimationClip? GetClip(string stateName) => _clips!.GetValueOrDefault(Animator.StringToHash(stateName));
+        public AnimationClip? GetClip(string stateName) => _clips.GetValueOrDefault(Animator.StringToHash(stateName));
 
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace Obriren.Entity.Animation
             try
             {
                 // A hash with no clip is reported and skipped, so the sequence still ends idle.
-                if (!_clips!.TryGetValue(stateHash, out var clip))
+                if (!_clips.TryGetValue(stateHash, out var clip))
                 {
                     Debug.LogErrorFormat("No animation clip for state hash {0}", stateHash);
                     yield break;
