@@ -81,8 +81,8 @@ namespace Obriren.UI
 
                 // With from 0, to 1 and duration 1, a timer of 0.5 gives alpha 0.5; Lerp clamps
                 // overshooting frames to the end value.
-                var seconds = Mathf.Lerp(from, to, timer / duration);
-                color.a = seconds;
+                var alpha = Mathf.Lerp(from, to, timer / duration);
+                color.a = alpha;
                 image.color = color;
 
                 yield return null;
