@@ -241,9 +241,9 @@ namespace Obriren.UI
             UiManager.Instance.ShowPopupUI<UiStartPopup>();
         }
         
-        private async Task OnClickedArrowButton(int num)
+        private async Task OnClickedArrowButton(int direction)
         {
-            Debug.Log($"OnClickedArrowButton: {num}");
+            Debug.Log($"OnClickedArrowButton: {direction}");
             
             // Both arrows stay disabled across the await so a second click cannot start another
             // update while the first is still in flight and overwrite _selectIndex out of order.
@@ -251,8 +251,8 @@ namespace Obriren.UI
             GetButton<ButtonList>(ButtonList.RightArrowButton).SetInteractable(false);
             GetText<TextList>(TextList.SkillInfoText).text = "";
             var tempIndex = _selectIndex;
-            _selectIndex += num;
-            // Wraps the index into 0..1 even when num is negative, since C# % keeps the sign of
+            _selectIndex += direction;
+            // Wraps the index into 0..1 even when direction is negative, since C# % keeps the sign of
             // the dividend: 0 + (-1) gives (-1 % 2 + 2) % 2 = 1, and 1 + 1 gives 0. The 2 must
             // match the number of selectable characters.
             _selectIndex = (_selectIndex % 2 + 2) % 2; // 음수를 고려한 계산
