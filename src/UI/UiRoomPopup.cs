@@ -119,9 +119,9 @@ namespace Obriren.UI
             // 현재 세션 가져옴
             var session = SessionConnector.Instance.GetCurrentSession();
 
-            SetStartOrReadtButtonText();
+            SetStartOrReadyButtonText();
 
-            // SetStartOrReadtButtonText already set _isReady by host role; this sets it again with
+            // SetStartOrReadyButtonText already set _isReady by host role; this sets it again with
             // the same rule.
             if (session.IsHost)
             {
@@ -369,7 +369,7 @@ namespace Obriren.UI
             }
         }
 
-        private void SetStartOrReadtButtonText()
+        private void SetStartOrReadyButtonText()
         {
             if (SessionConnector.Instance.IsHost)
             {
