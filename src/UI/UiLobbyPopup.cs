@@ -213,22 +213,22 @@ namespace Obriren.UI
         
         protected override void RefreshLocalization()
         {
-             var localizationPath = _baseLocalizationPath.Get("room-Name/text");
-            var localizationPath2 = _baseLocalizationPath.Get("max-Player/text");
-            var localizationPath3 = _baseLocalizationPath.Get("create-Room/text");
-            var localizationPath4 = _baseLocalizationPath.Get("join-Room/text");
-            var localizationPath5 = _baseLocalizationPath.Get("join/text");
-            var localizationPath6 = _baseLocalizationPath.Get("create-room-Button/text");
-            var localizationPath7 = _baseLocalizationPath.Get("pre-Button/text");
-            var localizationPath8 = _baseLocalizationPath.Get("private-room/text");
+             var roomNamePath = _baseLocalizationPath.Get("room-Name/text");
+            var maxPlayerPath = _baseLocalizationPath.Get("max-Player/text");
+            var createRoomPath = _baseLocalizationPath.Get("create-Room/text");
+            var joinRoomPath = _baseLocalizationPath.Get("join-Room/text");
+            var joinPath = _baseLocalizationPath.Get("join/text");
+            var createRoomButtonPath = _baseLocalizationPath.Get("create-room-Button/text");
+            var preButtonPath = _baseLocalizationPath.Get("pre-Button/text");
+            var privateRoomPath = _baseLocalizationPath.Get("private-room/text");
             
-            GetText<TextList>(TextList.MaxPlayerText).text = localizationPath2.Renderer.Render();
-            GetText<TextList>(TextList.JoinRoomText).text = localizationPath5.Renderer.Render();
-            GetText<TextList>(TextList.CreateRoomButtonText).text = localizationPath6.Renderer.Render();
-            GetText<TextList>(TextList.PrivteRoomText).text = localizationPath8.Renderer.Render();
+            GetText<TextList>(TextList.MaxPlayerText).text = maxPlayerPath.Renderer.Render();
+            GetText<TextList>(TextList.JoinRoomText).text = joinPath.Renderer.Render();
+            GetText<TextList>(TextList.CreateRoomButtonText).text = createRoomButtonPath.Renderer.Render();
+            GetText<TextList>(TextList.PrivteRoomText).text = privateRoomPath.Renderer.Render();
             
-            GetText<TextList>(TextList.CreateRoomText).text = localizationPath3.Renderer.Render();
-            GetText<TextList>(TextList.JoinCodeText).text = localizationPath4.Renderer.Render();
+            GetText<TextList>(TextList.CreateRoomText).text = createRoomPath.Renderer.Render();
+            GetText<TextList>(TextList.JoinCodeText).text = joinRoomPath.Renderer.Render();
             
         }
         
