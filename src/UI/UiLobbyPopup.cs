@@ -408,12 +408,12 @@ namespace Obriren.UI
                 ClearRoomButtons();
                 foreach (var sessionInfo in sessionList)
                 {
-                    Button instantiate = Instantiate(_roomButton, GetObject<GameObjectList>(GameObjectList.RoomListContent).transform); 
-                    instantiate.GetComponentInChildren<TMP_Text>().text = sessionInfo.Name ?? "";
+                    Button roomButton = Instantiate(_roomButton, GetObject<GameObjectList>(GameObjectList.RoomListContent).transform); 
+                    roomButton.GetComponentInChildren<TMP_Text>().text = sessionInfo.Name ?? "";
                     // Each lambda captures its own loop variable, so every button joins its own
                     // session id.
-                    instantiate.BindEvent(() => JoinRoomById(sessionInfo.Id));
-                    _roomButtons.Add(instantiate);
+                    roomButton.BindEvent(() => JoinRoomById(sessionInfo.Id));
+                    _roomButtons.Add(roomButton);
                 }
             }
             catch (Exception ex)
