@@ -16,7 +16,7 @@ namespace Obriren.UI
 			var lines = item.GetSpecs()
 				.Select(spec =>
 				{
-					var base_ = spec.Tag.Description.Render();
+					var line = spec.Tag.Description.Render();
 
 					// Only the first argument is shown; any further arguments are ignored.
 					if (spec.Arguments.Length > 0)
@@ -28,15 +28,15 @@ namespace Obriren.UI
 						if (float.TryParse(arg, out var number))
 						{
 							var suffix = spec.Tag.Id == "34" || spec.Tag.Id == "36" ? "%" : "";
-							base_ = $"{base_}: +{number}{suffix}";
+							line = $"{line}: +{number}{suffix}";
 						}
 						else
 						{
-							base_ = $"{base_}: {arg}";
+							line = $"{line}: {arg}";
 						}
 					}
 
-					return base_;
+					return line;
 				})
 				.ToList();
 
