@@ -83,8 +83,8 @@ namespace Obriren.UI
             var inputField = Get<TMP_InputField>(InputFieldList.NicknameInputField);
             // The placeholder must be a TextMeshProUGUI; otherwise the cast yields null and the
             // next line throws.
-            var nicknameInputField = inputField.placeholder as TextMeshProUGUI;
-            nicknameInputField.text = inputFieldLocaPath.Renderer.Render();
+            var placeholderText = inputField.placeholder as TextMeshProUGUI;
+            placeholderText.text = inputFieldLocaPath.Renderer.Render();
 
             var confirmButtonText = GetText(TextList.ConfirmButtonText);
             confirmButtonText.text = confirmButtonTextLocaPath.Renderer.Render();
