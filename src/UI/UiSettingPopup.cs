@@ -188,16 +188,16 @@ namespace Obriren.UI
         private void DisableAllGuideAndOptionObject()
         {
             // OptionList and RightPanel stay as they are; only the three option panels are hidden.
-            foreach (GameObjectList btn in Enum.GetValues(typeof(GameObjectList)))
+            foreach (GameObjectList panel in Enum.GetValues(typeof(GameObjectList)))
             {
-                switch (btn)
+                switch (panel)
                 {
                     case GameObjectList.OptionList:
                     case GameObjectList.RightPanel:
                         continue;
                 }
 
-                GetObject(btn).SetActive(false);
+                GetObject(panel).SetActive(false);
             }
         }
 
