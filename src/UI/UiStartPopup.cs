@@ -144,7 +144,7 @@ namespace Obriren.UI
             int localeIndex = PlayerPrefs.GetInt("Locale", 0);
             // The saved locale index defaults to 0 when nothing is stored, and it is cast straight
             // to Language with no range check.
-            _localizationLoader.Load((Language)(int)localeIndex);
+            _localizationLoader.Load((Language)localeIndex);
             
             foreach (ButtonList item in System.Enum.GetValues(typeof(ButtonList)))
             {
