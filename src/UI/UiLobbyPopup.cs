@@ -161,26 +161,26 @@ namespace Obriren.UI
 
             // Every button id named in ButtonList must exist under this popup, because Bind and
             // the enum loops below look up each value.
-            GetButton<ButtonList>(ButtonList.CreateRoomButton).BindEvent(OnClickedCreateRoomButton);
-            GetButton<ButtonList>(ButtonList.JoinRoomButton).BindEvent(OnClickedJoinRoomButton);
+            GetButton(ButtonList.CreateRoomButton).BindEvent(OnClickedCreateRoomButton);
+            GetButton(ButtonList.JoinRoomButton).BindEvent(OnClickedJoinRoomButton);
 
-            GetButton<ButtonList>(ButtonList.ShowJoinRoomPanelButton).BindEvent(
-                () => ShowPanel(GetObject<GameObjectList>(GameObjectList.JoinRoomPanel)));
+            GetButton(ButtonList.ShowJoinRoomPanelButton).BindEvent(
+                () => ShowPanel(GetObject(GameObjectList.JoinRoomPanel)));
 
-            GetButton<ButtonList>(ButtonList.ShowCreateRoomPanelButton).BindEvent(
-                () => ShowPanel(GetObject<GameObjectList>(GameObjectList.CreateRoomPanel)));
+            GetButton(ButtonList.ShowCreateRoomPanelButton).BindEvent(
+                () => ShowPanel(GetObject(GameObjectList.CreateRoomPanel)));
 
-            GetButton<ButtonList>(ButtonList.DecreaseButton).BindEvent(() => ChangeMaxPlayer(-1));
-            GetButton<ButtonList>(ButtonList.IncreaseButton).BindEvent(() => ChangeMaxPlayer(1));
-            GetButton<ButtonList>(ButtonList.RefreshButton).BindEvent(OnRefreshButtonClicked);
+            GetButton(ButtonList.DecreaseButton).BindEvent(() => ChangeMaxPlayer(-1));
+            GetButton(ButtonList.IncreaseButton).BindEvent(() => ChangeMaxPlayer(1));
+            GetButton(ButtonList.RefreshButton).BindEvent(OnRefreshButtonClicked);
 
             Get<Toggle>(ToggleList.IsPrivateToggle)
                 .onValueChanged.AddListener(delegate(bool isOn) { _isPrivate = isOn; });
 
             // Both panels start hidden, which leaves no panel showing, so the first ESC closes the
             // whole popup.
-            GetObject<GameObjectList>(GameObjectList.JoinRoomPanel).SetActive(false);
-            GetObject<GameObjectList>(GameObjectList.CreateRoomPanel).SetActive(false);
+            GetObject(GameObjectList.JoinRoomPanel).SetActive(false);
+            GetObject(GameObjectList.CreateRoomPanel).SetActive(false);
 
             SetBasePath("ui/lobby");
             int locale = PlayerPrefs.GetInt("Locale", 0);
@@ -198,16 +198,16 @@ namespace Obriren.UI
 
         private void BindButtonSound()
         {
-            GetButton<ButtonList>(ButtonList.ShowJoinRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.PointerEnter);
-            GetButton<ButtonList>(ButtonList.ShowJoinRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.Select);
-            GetButton<ButtonList>(ButtonList.ShowCreateRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.PointerEnter);
-            GetButton<ButtonList>(ButtonList.ShowCreateRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.Select);
+            GetButton(ButtonList.ShowJoinRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.PointerEnter);
+            GetButton(ButtonList.ShowJoinRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.Select);
+            GetButton(ButtonList.ShowCreateRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.PointerEnter);
+            GetButton(ButtonList.ShowCreateRoomPanelButton).BindEvent(PlayOnHoverBasicSound, null, UiEvent.Select);
 
             // Every button also gets a click sound, including the refresh and count buttons that
             // have no hover sound.
             foreach (ButtonList type in Enum.GetValues(typeof(ButtonList)))
             {
-                GetButton<ButtonList>(type).BindEvent(PlayOnClickBasicSound); 
+                GetButton(type).BindEvent(PlayOnClickBasicSound); 
             }
         }
         
@@ -222,13 +222,13 @@ namespace Obriren.UI
             var preButtonPath = _baseLocalizationPath.Get("pre-Button/text");
             var privateRoomPath = _baseLocalizationPath.Get("private-room/text");
             
-            GetText<TextList>(TextList.MaxPlayerText).text = maxPlayerPath.Renderer.Render();
-            GetText<TextList>(TextList.JoinRoomText).text = joinPath.Renderer.Render();
-            GetText<TextList>(TextList.CreateRoomButtonText).text = createRoomButtonPath.Renderer.Render();
-            GetText<TextList>(TextList.PrivteRoomText).text = privateRoomPath.Renderer.Render();
+            GetText(TextList.MaxPlayerText).text = maxPlayerPath.Renderer.Render();
+            GetText(TextList.JoinRoomText).text = joinPath.Renderer.Render();
+            GetText(TextList.CreateRoomButtonText).text = createRoomButtonPath.Renderer.Render();
+            GetText(TextList.PrivteRoomText).text = privateRoomPath.Renderer.Render();
             
-            GetText<TextList>(TextList.CreateRoomText).text = createRoomPath.Renderer.Render();
-            GetText<TextList>(TextList.JoinCodeText).text = joinRoomPath.Renderer.Render();
+            GetText(TextList.CreateRoomText).text = createRoomPath.Renderer.Render();
+            GetText(TextList.JoinCodeText).text = joinRoomPath.Renderer.Render();
             
         }
         
@@ -240,7 +240,7 @@ namespace Obriren.UI
         {
             _maxPlayer += delta;
             _maxPlayer = Mathf.Clamp(_maxPlayer, 2, 4);
-            GetText<TextList>(TextList.MaxPlayerCountText).text = _maxPlayer.ToString();
+            GetText(TextList.MaxPlayerCountText).text = _maxPlayer.ToString();
         }
 
         /// <summary>
@@ -336,8 +336,8 @@ namespace Obriren.UI
         /// </summary>
         private void ShowPanel(GameObject panel)
         {
-            GetObject<GameObjectList>(GameObjectList.JoinRoomPanel).SetActive(false);
-            GetObject<GameObjectList>(GameObjectList.CreateRoomPanel).SetActive(false);
+            GetObject(GameObjectList.JoinRoomPanel).SetActive(false);
+            GetObject(GameObjectList.CreateRoomPanel).SetActive(false);
             panel.SetActive(true);
 
             _showingPanel = panel;
@@ -352,8 +352,8 @@ namespace Obriren.UI
         {
             foreach (ButtonList list in Enum.GetValues(typeof(ButtonList)))
             {
-                GetButton<ButtonList>(list).interactable = value;
-                GetButton<ButtonList>(list).SetInteractable(value);
+                GetButton(list).interactable = value;
+                GetButton(list).SetInteractable(value);
             }
             
             foreach (Button button in _roomButtons)
@@ -408,7 +408,7 @@ namespace Obriren.UI
                 ClearRoomButtons();
                 foreach (var sessionInfo in sessionList)
                 {
-                    Button roomButton = Instantiate(_roomButton, GetObject<GameObjectList>(GameObjectList.RoomListContent).transform); 
+                    Button roomButton = Instantiate(_roomButton, GetObject(GameObjectList.RoomListContent).transform); 
                     roomButton.GetComponentInChildren<TMP_Text>().text = sessionInfo.Name ?? "";
                     // Each lambda captures its own loop variable, so every button joins its own
                     // session id.

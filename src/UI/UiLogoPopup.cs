@@ -38,8 +38,8 @@ namespace Obriren.UI
 
         private IEnumerator FadeLogo()
         {
-            UiFadeEffect logo = GetObject<GameObjectList>(GameObjectList.Logo).GetComponent<UiFadeEffect>();
-            UiFadeEffect blackImage = GetObject<GameObjectList>(GameObjectList.BlackImage).GetComponent<UiFadeEffect>();
+            UiFadeEffect logo = GetObject(GameObjectList.Logo).GetComponent<UiFadeEffect>();
+            UiFadeEffect blackImage = GetObject(GameObjectList.BlackImage).GetComponent<UiFadeEffect>();
 
             // Both fade components are initialised before any fade starts; each step then waits on
             // its completion callback, not on a fixed delay.

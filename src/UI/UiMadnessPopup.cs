@@ -42,7 +42,7 @@ namespace Obriren.UI
             BindImage(typeof(ImageList));
             BindObject(typeof(GameObjectList));
             
-            GetImage<ImageList>(ImageList.TextImage).sprite = (_textSprites[index]);
+            GetImage(ImageList.TextImage).sprite = (_textSprites[index]);
             
             InputManager.Instance.PlayerInput
                 .actions["ConfirmText"]
@@ -69,7 +69,7 @@ namespace Obriren.UI
                 // Every slide change flips the layer order, so layers alternate on successive
                 // slides.
                 ToggleReverse();
-                GetImage<ImageList>(ImageList.TextImage).sprite = (_textSprites[index]);
+                GetImage(ImageList.TextImage).sprite = (_textSprites[index]);
             }
         }
 
@@ -96,7 +96,7 @@ namespace Obriren.UI
         /// </summary>
         public void ToggleReverse()
         {
-            Transform parent = GetObject<GameObjectList>(GameObjectList.Layers).transform;
+            Transform parent = GetObject(GameObjectList.Layers).transform;
 
             int count = parent.childCount;
             Transform[] children = new Transform[count];

@@ -133,16 +133,16 @@ namespace Obriren.UI
                 
             }
 
-            GetText<TextList>(TextList.RoomNameText).text = session.Name;
-            GetText<TextList>(TextList.RoomCodeText).text = $"Join Code : {session.Code}";
-            BindEvent(GetButton<ButtonList>(ButtonList.StartOrReadyButton), () => OnClickedStartOrReadyButton(), null); // 클릭 이벤트
+            GetText(TextList.RoomNameText).text = session.Name;
+            GetText(TextList.RoomCodeText).text = $"Join Code : {session.Code}";
+            BindEvent(GetButton(ButtonList.StartOrReadyButton), () => OnClickedStartOrReadyButton(), null); // 클릭 이벤트
 
             // The host starts as ready and may start at once while alone; a client may not start.
             _canStart = _isReady;
 
             // lobby info item 추가
             UiPlayerInfoItem baseItem =
-                UiManager.Instance.MakeSubItem<UiPlayerInfoItem>(GetObject<GameObjectList>(GameObjectList.PlayerIconContent).transform);
+                UiManager.Instance.MakeSubItem<UiPlayerInfoItem>(GetObject(GameObjectList.PlayerIconContent).transform);
             baseItem.Init();
             baseItem.SetReadyText(_isReady);
             baseItem.SetCharacterImage(((Character)_selectIndex).ToString());
@@ -153,33 +153,33 @@ namespace Obriren.UI
             _playerInfoItems.Add(AuthenticationService.Instance.PlayerId, baseItem);
             SetCharacterInfo();
             
-            BindEvent(GetButton<ButtonList>(ButtonList.SkillIconButton0), () =>
+            BindEvent(GetButton(ButtonList.SkillIconButton0), () =>
             {
-                GetObject<GameObjectList>(GameObjectList.OutlineImage).transform.position = GetButton<ButtonList>(ButtonList.SkillIconButton0).transform.position;
+                GetObject(GameObjectList.OutlineImage).transform.position = GetButton(ButtonList.SkillIconButton0).transform.position;
                 OnClickedSkillIconButton(0);
             }, null);
-            BindEvent(GetButton<ButtonList>(ButtonList.SkillIconButton1), () =>
+            BindEvent(GetButton(ButtonList.SkillIconButton1), () =>
             {
-                GetObject<GameObjectList>(GameObjectList.OutlineImage).transform.position = GetButton<ButtonList>(ButtonList.SkillIconButton1).transform.position;
+                GetObject(GameObjectList.OutlineImage).transform.position = GetButton(ButtonList.SkillIconButton1).transform.position;
                 OnClickedSkillIconButton(1);
             }, null);
-            BindEvent(GetButton<ButtonList>(ButtonList.SkillIconButton2), () =>
+            BindEvent(GetButton(ButtonList.SkillIconButton2), () =>
             {
-                GetObject<GameObjectList>(GameObjectList.OutlineImage).transform.position = GetButton<ButtonList>(ButtonList.SkillIconButton2).transform.position;
+                GetObject(GameObjectList.OutlineImage).transform.position = GetButton(ButtonList.SkillIconButton2).transform.position;
                 OnClickedSkillIconButton(2);
             }, null);
-            BindEvent(GetButton<ButtonList>(ButtonList.SkillIconButton3), () =>
+            BindEvent(GetButton(ButtonList.SkillIconButton3), () =>
             {
-                GetObject<GameObjectList>(GameObjectList.OutlineImage).transform.position = GetButton<ButtonList>(ButtonList.SkillIconButton3).transform.position;
+                GetObject(GameObjectList.OutlineImage).transform.position = GetButton(ButtonList.SkillIconButton3).transform.position;
                 OnClickedSkillIconButton(3);
             }, null);
-            BindEvent(GetButton<ButtonList>(ButtonList.SkillIconButton4), () =>
+            BindEvent(GetButton(ButtonList.SkillIconButton4), () =>
             {
-                GetObject<GameObjectList>(GameObjectList.OutlineImage).transform.position = GetButton<ButtonList>(ButtonList.SkillIconButton4).transform.position;
+                GetObject(GameObjectList.OutlineImage).transform.position = GetButton(ButtonList.SkillIconButton4).transform.position;
                 OnClickedSkillIconButton(4);
             }, null);
-            BindEvent(GetButton<ButtonList>(ButtonList.LeftArrowButton), () => OnClickedArrowButton(-1), null);
-            BindEvent(GetButton<ButtonList>(ButtonList.RightArrowButton), () => OnClickedArrowButton(1), null);
+            BindEvent(GetButton(ButtonList.LeftArrowButton), () => OnClickedArrowButton(-1), null);
+            BindEvent(GetButton(ButtonList.RightArrowButton), () => OnClickedArrowButton(1), null);
 
             // Shows the first skill so the info text and video are filled before any icon is
             // clicked.
@@ -199,11 +199,11 @@ namespace Obriren.UI
             // handlers bound earlier.
             foreach(ButtonList buttonList in Enum.GetValues(typeof(ButtonList)))
             {
-                BindEvent(GetButton<ButtonList>(buttonList), () => PlayOnClickBasicSound());
+                BindEvent(GetButton(buttonList), () => PlayOnClickBasicSound());
 
-                BindEvent(GetButton<ButtonList>(buttonList), () => PlayOnHoverBasicSound(), null, UiEvent.PointerEnter);
+                BindEvent(GetButton(buttonList), () => PlayOnHoverBasicSound(), null, UiEvent.PointerEnter);
 
-                BindEvent(GetButton<ButtonList>(buttonList), () => PlayOnHoverBasicSound(), null, UiEvent.Select);
+                BindEvent(GetButton(buttonList), () => PlayOnHoverBasicSound(), null, UiEvent.Select);
             }
         }
 
@@ -247,9 +247,9 @@ namespace Obriren.UI
             
             // Both arrows stay disabled across the await so a second click cannot start another
             // update while the first is still in flight and overwrite _selectIndex out of order.
-            GetButton<ButtonList>(ButtonList.LeftArrowButton).SetInteractable(false);
-            GetButton<ButtonList>(ButtonList.RightArrowButton).SetInteractable(false);
-            GetText<TextList>(TextList.SkillInfoText).text = "";
+            GetButton(ButtonList.LeftArrowButton).SetInteractable(false);
+            GetButton(ButtonList.RightArrowButton).SetInteractable(false);
+            GetText(TextList.SkillInfoText).text = "";
             var tempIndex = _selectIndex;
             _selectIndex += direction;
             // Wraps the index into 0..1 even when direction is negative, since C# % keeps the sign of
@@ -272,11 +272,11 @@ namespace Obriren.UI
             OnClickedSkillIconButton(0);
             // _playerHeaderImages is indexed directly by _selectIndex, so it needs at least one
             // sprite per selectable character (two entries for indexes 0 and 1).
-            GetImage<ImageList>(ImageList.SkillInfoHeaderImage).sprite = _playerHeaderImages[_selectIndex];
+            GetImage(ImageList.SkillInfoHeaderImage).sprite = _playerHeaderImages[_selectIndex];
             
             // A client that pressed Ready meanwhile keeps its arrows locked; the host is always ready.
-            GetButton<ButtonList>(ButtonList.LeftArrowButton).SetInteractable(SessionConnector.Instance.IsHost || !_isReady);
-            GetButton<ButtonList>(ButtonList.RightArrowButton).SetInteractable(SessionConnector.Instance.IsHost || !_isReady);
+            GetButton(ButtonList.LeftArrowButton).SetInteractable(SessionConnector.Instance.IsHost || !_isReady);
+            GetButton(ButtonList.RightArrowButton).SetInteractable(SessionConnector.Instance.IsHost || !_isReady);
         }
 
         private async Task OnClickedStartOrReadyButton()
@@ -290,7 +290,7 @@ namespace Obriren.UI
                 {
                     // The button is disabled before the session is locked and the scene loads, so
                     // a second press cannot start the match twice.
-                    GetButton<ButtonList>(ButtonList.StartOrReadyButton).SetInteractable(false);
+                    GetButton(ButtonList.StartOrReadyButton).SetInteractable(false);
                     await SessionConnector.Instance.LockSessionAsync();
                     // The player count is captured after locking, when the session should take no
                     // more joins, so it can be recorded as the count at game start.
@@ -302,7 +302,7 @@ namespace Obriren.UI
             {
                 // The button stays disabled until the property update returns, so repeated clicks
                 // cannot send overlapping toggles.
-                GetButton<ButtonList>(ButtonList.StartOrReadyButton).SetInteractable(false);
+                GetButton(ButtonList.StartOrReadyButton).SetInteractable(false);
                 Debug.Log($"IsReady01: {_isReady}");
                 // The flag flips before the await so the value sent is the new state; on failure
                 // it flips back, keeping local state equal to what the session holds.
@@ -322,9 +322,9 @@ namespace Obriren.UI
                 
                 // A ready player cannot change character: the arrows are enabled only while not
                 // ready.
-                GetButton<ButtonList>(ButtonList.LeftArrowButton).SetInteractable(!_isReady);
-                GetButton<ButtonList>(ButtonList.RightArrowButton).SetInteractable(!_isReady);
-                GetButton<ButtonList>(ButtonList.StartOrReadyButton).SetInteractable(true);
+                GetButton(ButtonList.LeftArrowButton).SetInteractable(!_isReady);
+                GetButton(ButtonList.RightArrowButton).SetInteractable(!_isReady);
+                GetButton(ButtonList.StartOrReadyButton).SetInteractable(true);
             }
         }
 
@@ -340,18 +340,18 @@ namespace Obriren.UI
             var ultimatePath = _baseLocalizationPath.Get($"ultimate/text");
             var spacePath = _baseLocalizationPath.Get($"space/text");
 
-            GetText<TextList>(TextList.AttackText).text = attackPath.Renderer.Render();
-            GetText<TextList>(TextList.Skill1Text).text = skill1Path.Renderer.Render();
-            GetText<TextList>(TextList.Skill2Text).text = skill2Path.Renderer.Render();
-            GetText<TextList>(TextList.UltimateText).text = ultimatePath.Renderer.Render();
-            GetText<TextList>(TextList.SpaceText).text = spacePath.Renderer.Render();
+            GetText(TextList.AttackText).text = attackPath.Renderer.Render();
+            GetText(TextList.Skill1Text).text = skill1Path.Renderer.Render();
+            GetText(TextList.Skill2Text).text = skill2Path.Renderer.Render();
+            GetText(TextList.UltimateText).text = ultimatePath.Renderer.Render();
+            GetText(TextList.SpaceText).text = spacePath.Renderer.Render();
         }
 
         private void SetCharacterInfo()
         {
             // 캐릭터 이름 언어 설정
             var path = _baseLocalizationPath.Get($"{(Character)(_selectIndex % 2)}/name/text");
-            GetText<TextList>(TextList.CharacterNameText).text = path.Renderer.Render();
+            GetText(TextList.CharacterNameText).text = path.Renderer.Render();
             // 캐릭터의 애니메이션 인덱스 변경
             Get<Animator>(AnimatorList.CharacterImage).SetInteger("Index", _selectIndex % 2);
         }
@@ -363,7 +363,7 @@ namespace Obriren.UI
             if (index >= 0)
             {
                 var path = _baseLocalizationPath.Get($"{(Character)(_selectIndex % 2)}/skill-info/{(SkillType)index}/text");
-                GetText<TextList>(TextList.SkillInfoText).text = path.Renderer.Render();
+                GetText(TextList.SkillInfoText).text = path.Renderer.Render();
                 Get<VideoPlayer>(VideoPlayerList.SkillVideoPlayer).clip =
                     Resources.Load<VideoClip>($"SkillVideo/{(Character)(_selectIndex % 2)}/{(SkillType)index}");
             }
@@ -374,13 +374,13 @@ namespace Obriren.UI
             if (SessionConnector.Instance.IsHost)
             {
                 var path = _baseLocalizationPath.Get("start/text");
-                GetText<TextList>(TextList.StartOrReadyText).text = path.Renderer.Render();
+                GetText(TextList.StartOrReadyText).text = path.Renderer.Render();
                 _isReady = true;
             }
             else
             {
                 var path = _baseLocalizationPath.Get("ready/text");
-                GetText<TextList>(TextList.StartOrReadyText).text = path.Renderer.Render();
+                GetText(TextList.StartOrReadyText).text = path.Renderer.Render();
                 _isReady = false;
             }
         }
@@ -414,7 +414,7 @@ namespace Obriren.UI
                 {
                     // 새 플레이어 추가
                     playerInfoItem = UiManager.Instance.MakeSubItem<UiPlayerInfoItem>(
-                        GetObject<GameObjectList>(GameObjectList.PlayerIconContent).transform);
+                        GetObject(GameObjectList.PlayerIconContent).transform);
                     playerInfoItem.Init();
                     _playerInfoItems.Add(player.Id, playerInfoItem);
                 }
