@@ -50,9 +50,9 @@ namespace Obriren.Entity.Items
         [SerializeField]
         private float _dropPickupDelay = 0.3f;
         [SerializeField]
-        private float _dropForce = 5f;
+        private float _dropForce = DEFAULT_DROP_FORCE;
         [SerializeField]
-        private float _dropRadius = 1.5f;
+        private float _dropRadius = DEFAULT_DROP_RADIUS;
 
         private bool _isInitialized;
         private bool _isConnected;
