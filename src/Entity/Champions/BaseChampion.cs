@@ -163,9 +163,9 @@ namespace Obriren.Entity.Champions
 
         protected NetworkVariable<AttackTargets> _attackTargets = new NetworkVariable<AttackTargets>(AttackTargets.MONSTER, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
 
-        public AttackTargets HitTargets => _hitkTargets.Value;
+        public AttackTargets HitTargets => _hitTargets.Value;
 
-        protected NetworkVariable<AttackTargets> _hitkTargets = new NetworkVariable<AttackTargets>(AttackTargets.OPPONNENT, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
+        protected NetworkVariable<AttackTargets> _hitTargets = new NetworkVariable<AttackTargets>(AttackTargets.OPPONNENT, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
         #endregion
 
         #endregion

@@ -78,7 +78,7 @@ namespace Obriren.Entity.Player
         private static readonly string[] SlashAnimations = { "Slash1", "Slash2", "Slash3", "Slash4" };
         private static readonly string[] BloodAnimations = { "Blood1", "Blood2", "Blood3" };
 
-        private Coroutine _reviveCorotine;
+        private Coroutine _reviveCoroutine;
 
         public int AttackStack
         {
@@ -542,7 +542,7 @@ namespace Obriren.Entity.Player
             Debug.Log($"OnAttackDataReceived  entityID : {attackData.EntityId}, ServerTime {attackData.ServerTime}");
 
             // 타겟이 아닌 경우 무시
-            if ((this._hitkTargets.Value & attackData.Targets) == 0)
+            if ((this._hitTargets.Value & attackData.Targets) == 0)
                 return;
 
             // Any qualifying hit while guarding is turned into a parry and deals no damage at all;
@@ -929,7 +929,7 @@ namespace Obriren.Entity.Player
             InputManager.Instance.PlayerInput.actions["Remove"].started += OnRemove;
             InputManager.Instance.PlayerInput.actions["ESC"].started += OnESC;
 
-            InputManager.Instance.PlayerInput.actions["FullMadness"].started += OnFullMadeness;
+            InputManager.Instance.PlayerInput.actions["FullMadness"].started += OnFullMadness;
             InputManager.Instance.PlayerInput.actions["GotoMiniboss"].started += OnGotoMiniboss;
             InputManager.Instance.PlayerInput.actions["GotoMainboss"].started += OnGotoMainboss;
 
@@ -1139,13 +1139,13 @@ namespace Obriren.Entity.Player
                 if (newValue >= 100f)
                 {
                     _attackTargets.Value = AttackTargets.ALL;
-                    _hitkTargets.Value = AttackTargets.ALL;
+                    _hitTargets.Value = AttackTargets.ALL;
                     _playerCanvas.SetNickNameColor(Color.red);
                 }
                 else
                 {
                     _attackTargets.Value = AttackTargets.MONSTER;
-                    _hitkTargets.Value = AttackTargets.OPPONNENT;
+                    _hitTargets.Value = AttackTargets.OPPONNENT;
                     _playerCanvas.SetNickNameColor(Color.white);
                 }
             }
@@ -1393,7 +1393,7 @@ namespace Obriren.Entity.Player
             }
         }
 
-        private void OnFullMadeness(InputAction.CallbackContext ctx)
+        private void OnFullMadness(InputAction.CallbackContext ctx)
         {
             if (!IsSpawned || !IsOwner)
                 return;
@@ -1456,10 +1456,10 @@ namespace Obriren.Entity.Player
         {
             _playerCanvas.SetInteractionActive(isVisible);
 
-            if (!isVisible && _reviveCorotine != null)
+            if (!isVisible && _reviveCoroutine != null)
             {
-                StopCoroutine(_reviveCorotine);
-                _reviveCorotine = null;
+                StopCoroutine(_reviveCoroutine);
+                _reviveCoroutine = null;
                 _playerCanvas.SetInteractionFillAmount(0f);
             }
         }
@@ -1472,15 +1472,15 @@ namespace Obriren.Entity.Player
         {
             if (ctx.started)
             {
-                _reviveCorotine = StartCoroutine(StartFillGauge());
+                _reviveCoroutine = StartCoroutine(StartFillGauge());
             }
 
             if (ctx.canceled)
             {
                 Debug.Log("TryInteraction Canceled 호출");
-                if (_reviveCorotine != null)
-                    StopCoroutine(_reviveCorotine);
-                _reviveCorotine = null;
+                if (_reviveCoroutine != null)
+                    StopCoroutine(_reviveCoroutine);
+                _reviveCoroutine = null;
                 _playerCanvas.SetInteractionFillAmount(0f);
             }
 
@@ -1498,7 +1498,7 @@ namespace Obriren.Entity.Player
             }
 
             _playerCanvas.SetInteractionFillAmount(1);
-            _reviveCorotine = null;
+            _reviveCoroutine = null;
 
             SetInteractionUiVisible(false);
 

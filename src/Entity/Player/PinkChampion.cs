@@ -100,7 +100,7 @@ namespace Obriren.Entity.Player
         private PlayerItemInteraction _itemInteraction;
         private PlayerItemCollectionExtended _pinkItemCollection;
 
-        private Coroutine _reviveCorotine;
+        private Coroutine _reviveCoroutine;
 
         [SerializeField] private int _maxSummonCount = 4;
 
@@ -532,7 +532,7 @@ namespace Obriren.Entity.Player
             if (!IsOwner) return;
             if (attackData.EntityId == NetworkObjectId) return;
             if (CurrentState == PinkChampionState.Stun || CurrentState == PinkChampionState.Dead) return;
-            if ((_hitkTargets.Value & attackData.Targets) == 0) return;
+            if ((_hitTargets.Value & attackData.Targets) == 0) return;
             if (_playerDamageState == PlayerDamageState.Invincible) return;
 
             Debug.LogFormat("{0} received attack data: {1}", gameObject.name, attackData.Damage);
@@ -829,7 +829,7 @@ namespace Obriren.Entity.Player
             InputManager.Instance.PlayerInput.actions["Interact"].canceled += OnInteract;
             InputManager.Instance.PlayerInput.actions["Remove"].started += OnRemove;
             InputManager.Instance.PlayerInput.actions["ESC"].started += OnESC;
-            InputManager.Instance.PlayerInput.actions["FullMadness"].started += OnFullMadeness;
+            InputManager.Instance.PlayerInput.actions["FullMadness"].started += OnFullMadness;
             InputManager.Instance.PlayerInput.actions["GotoMiniboss"].started += OnGotoMiniboss;
             InputManager.Instance.PlayerInput.actions["GotoMainboss"].started += OnGotoMainboss;
 
@@ -1051,7 +1051,7 @@ namespace Obriren.Entity.Player
                 if (newValue >= 100)
                 {
                     _attackTargets.Value = AttackTargets.Enemy | AttackTargets.Player;
-                    _hitkTargets.Value = AttackTargets.Enemy | AttackTargets.Player;
+                    _hitTargets.Value = AttackTargets.Enemy | AttackTargets.Player;
                     _playerCanvas.SetNickNameColor(Color.red);
                 }
                 else
@@ -1059,7 +1059,7 @@ namespace Obriren.Entity.Player
                     _attackTargets.Value = AttackTargets.Enemy;
                     // Outside madness the champion can only be hit by attacks that target players,
                     // and can only hit enemies.
-                    _hitkTargets.Value = AttackTargets.Player;
+                    _hitTargets.Value = AttackTargets.Player;
                     _playerCanvas.SetNickNameColor(Color.white);
                 }
             }
@@ -1275,7 +1275,7 @@ namespace Obriren.Entity.Player
             }
         }
 
-        private void OnFullMadeness(InputAction.CallbackContext ctx)
+        private void OnFullMadness(InputAction.CallbackContext ctx)
         {
             if (!IsSpawned || !IsOwner)
                 return;
@@ -1322,10 +1322,10 @@ namespace Obriren.Entity.Player
         {
             _playerCanvas.SetInteractionActive(isVisible);
 
-            if (!isVisible && _reviveCorotine != null)
+            if (!isVisible && _reviveCoroutine != null)
             {
-                StopCoroutine(_reviveCorotine);
-                _reviveCorotine = null;
+                StopCoroutine(_reviveCoroutine);
+                _reviveCoroutine = null;
                 _playerCanvas.SetInteractionFillAmount(0f);
             }
         }
@@ -1338,15 +1338,15 @@ namespace Obriren.Entity.Player
         {
             if (ctx.started)
             {
-                _reviveCorotine = StartCoroutine(StartFillGauge());
+                _reviveCoroutine = StartCoroutine(StartFillGauge());
             }
 
             if (ctx.canceled)
             {
                 Debug.Log("TryInteraction Canceled 호출");
-                if (_reviveCorotine != null)
-                    StopCoroutine(_reviveCorotine);
-                _reviveCorotine = null;
+                if (_reviveCoroutine != null)
+                    StopCoroutine(_reviveCoroutine);
+                _reviveCoroutine = null;
                 _playerCanvas.SetInteractionFillAmount(0f);
             }
 
@@ -1366,7 +1366,7 @@ namespace Obriren.Entity.Player
             }
 
             _playerCanvas.SetInteractionFillAmount(1f);
-            _reviveCorotine = null;
+            _reviveCoroutine = null;
             SetInteractionUiVisible(false);
             ReviveRpc();
         }
