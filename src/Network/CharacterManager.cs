@@ -43,7 +43,7 @@ namespace Obriren.Network
         /// Holds each downed client id at most once; compared against the session player count to
         /// decide game over.
         /// </summary>
-        private List<ulong> _stunedPlayer = new();
+        private List<ulong> _stunnedPlayer = new();
         
         public override AttackRangeVisualizerSet AttackRangeVisualizerSet => _attackRangeVisualizerSet;
         
@@ -53,7 +53,7 @@ namespace Obriren.Network
         
         public bool IsPvpMode { get; set; } = false;
 
-        public int StunPlayerCount => _stunedPlayer.Count;
+        public int StunPlayerCount => _stunnedPlayer.Count;
         
         /// <summary>
         /// Only the first instance survives; a later duplicate destroys itself and returns before
@@ -150,7 +150,7 @@ namespace Obriren.Network
                 _loadPlayerCount = 0;
                 _allPlayersSpawned = false;
                 _idChampionPairs.Clear();
-                _stunedPlayer.Clear();
+                _stunnedPlayer.Clear();
                 IsPvpMode = false;
             }
         }
@@ -326,18 +326,18 @@ namespace Obriren.Network
         
         private void OnPlayerStunned(ulong clientId)
         {
-            if (!_stunedPlayer.Contains(clientId))
+            if (!_stunnedPlayer.Contains(clientId))
             {
-                _stunedPlayer.Add(clientId);
+                _stunnedPlayer.Add(clientId);
                 CheckGameOver();
             }
         }
         
         private void OnPlayerRevived(ulong clientId)
         {
-            if (_stunedPlayer.Contains(clientId))
+            if (_stunnedPlayer.Contains(clientId))
             {
-                _stunedPlayer.Remove(clientId);
+                _stunnedPlayer.Remove(clientId);
             }
         }
 
@@ -348,7 +348,7 @@ namespace Obriren.Network
             // for example, with 4 players the winner is declared at 3 downed.
             if(!IsPvpMode)
             {
-                if (_networkManager.IsServer && _stunedPlayer.Count == _session.Players.Count)
+                if (_networkManager.IsServer && _stunnedPlayer.Count == _session.Players.Count)
                 {
                     // 각 클라이언트에게 게임오버 메시지 전달
                     RpcHandler.Instance.SendEndGameMessageRpc("모든 플레이어가 사망했습니다 게임오버!");
@@ -357,10 +357,10 @@ namespace Obriren.Network
             }
             else
             {
-                if(_networkManager.IsServer && _stunedPlayer.Count + 1 == _session.Players.Count)
+                if(_networkManager.IsServer && _stunnedPlayer.Count + 1 == _session.Players.Count)
                 {
                     // The winner is the first spawned client id that is not in the downed list.
-                    var winnerId = _idChampionPairs.Keys.First(id => !_stunedPlayer.Contains(id));
+                    var winnerId = _idChampionPairs.Keys.First(id => !_stunnedPlayer.Contains(id));
                     RpcHandler.Instance.SendEndGameMessageRpc($"플레이어 {SessionConnector.Instance.GetNicknameByClientId(winnerId)} 가 승리했습니다!");
                     PrepareForSceneTransition();
                     
